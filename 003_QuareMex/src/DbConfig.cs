@@ -19,6 +19,11 @@ namespace QuareMex
             Array.Copy(aesKey, 0, aesIV, 0, 16);
         }
 
+        public static string GetConnectionString()
+        {
+            return GetConnectionString(out _);
+        }
+
         public static string GetConnectionString(out string triedPath)
         {
             triedPath = "";

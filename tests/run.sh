@@ -1,0 +1,39 @@
+#!/usr/bin/env bash
+# Builds everything and runs every test project; prints "tests: N passed, M failed".
+# Starts the SQL Server stand-in (stubs/SqlServer) on 127.0.0.1:$SQL_PORT for the tests and stops it afterwards.
+set -uo pipefail
+cd "$(dirname "$0")/.."
+export SQL_PORT=${SQL_PORT:-14330} MONO_IOMAP=all
+RUNNER=$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+dotnet build pos.sln -v q -nologo || exit 1
+
+pids=()
+cleanup() { for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done; }
+trap cleanup EXIT
+if grep -q SqlServerStandIn pos.sln; then
+  data=$(mktemp -d)
+  dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll --port "$SQL_PORT" --data "$data" \
+    --user sa --password Sa12345 --schema 002_DraveLio/sql/schema.sql > "$data/standin.log" 2>&1 &
+  pids+=($!)
+  for i in $(seq 1 50); do (echo > /dev/tcp/127.0.0.1/$SQL_PORT) 2>/dev/null && break; sleep 0.2; done
+fi
+
+passed=0; failed=0; log=$(mktemp)
+for proj in tests/*/*.Tests.csproj; do
+  name=$(basename "$proj" .csproj)
+  if grep -q '<TargetFramework>net48<' "$proj"; then
+    xvfb-run -a mono "$RUNNER" "$(dirname "$proj")/bin/Debug/net48/$name.dll" -noshadow 2>&1 | tee "$log"
+    s=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$log" | tail -1)
+    t=$(sed -E 's/Total: ([0-9]+).*/\1/' <<< "${s:-Total: 0}"); e=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "${s:-Errors: 0}")
+    f=$(sed -E 's/.*Failed: ([0-9]+)/\1/' <<< "${s:-Failed: 0}")
+    [ "$t" = 0 ] && e=1
+    passed=$((passed + t - f - e)); failed=$((failed + f + e))
+  else
+    dotnet test "$proj" --no-build -v q -nologo 2>&1 | tee "$log"
+    p=$(grep -oE 'Passed: +[0-9]+' "$log" | tail -1 | tr -cd '0-9'); f=$(grep -oE 'Failed: +[0-9]+' "$log" | tail -1 | tr -cd '0-9')
+    [ -z "$p" ] && f=$((${f:-0} + 1))
+    passed=$((passed + ${p:-0})); failed=$((failed + ${f:-0}))
+  fi
+done
+echo "tests: $passed passed, $failed failed"
+[ "$failed" = 0 ]
