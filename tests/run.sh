@@ -19,7 +19,7 @@ if grep -q SqlServerStandIn pos.sln; then
 fi
 
 passed=0; failed=0; log=$(mktemp)
-for proj in tests/*/*.Tests.csproj; do
+for proj in $(grep -oE 'tests\\[^"]+\.Tests\.csproj' pos.sln | tr '\\' /); do
   name=$(basename "$proj" .csproj)
   if grep -q '<TargetFramework>net48<' "$proj"; then
     xvfb-run -a mono "$RUNNER" "$(dirname "$proj")/bin/Debug/net48/$name.dll" -noshadow 2>&1 | tee "$log"
