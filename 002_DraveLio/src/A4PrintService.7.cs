@@ -167,7 +167,7 @@ namespace DraveLio
             }
         }
 
-        private static int DrawRightTextLineWrap(Graphics g, string text, Font f, Brush br, Rectangle rc, int minHeight)
+        private static int DrawRightTextLineWrap(Graphics g, string text, Font f, Brush br, Rectangle rc, int minHeight = 16)
         {
             if (text == null) text = "";
             if (minHeight <= 0) minHeight = 16;
@@ -371,7 +371,7 @@ namespace DraveLio
             }
         }
 
-        private static void DrawWrappedCenteredText(Graphics g, string text, Font f, Brush br, Rectangle rc)
+        private static void DrawWrappedCenteredText(Graphics g, string text, Font font, Brush brush, Rectangle rect)
         {
             if (string.IsNullOrWhiteSpace(text)) return;
 
@@ -381,7 +381,7 @@ namespace DraveLio
                 sf.LineAlignment = StringAlignment.Near;
                 // Text beyond the rectangle's height is dropped at a word boundary.
                 sf.Trimming = StringTrimming.Word;
-                g.DrawString(text, f, br, rc, sf);
+                g.DrawString(text, font, brush, rect, sf);
             }
         }
 

@@ -25,6 +25,7 @@ namespace DraveLio
         public static bool Perm_DailyClose;
         public static bool Perm_StockIn;
         public static bool Perm_NewVale;
+        public static decimal CurrentSurcharge;
 
         /// <summary>
         /// Resets every field to its type default (0, null, false), so after logout no permission
@@ -47,6 +48,7 @@ namespace DraveLio
             Perm_DailyClose = false;
             Perm_StockIn = false;
             Perm_NewVale = false;
+            CurrentSurcharge = 0m;
         }
     }
 }

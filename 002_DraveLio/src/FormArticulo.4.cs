@@ -728,7 +728,7 @@ ORDER BY iva;", conn))
 
                 // The image mark is filled in without awaiting. It receives the saved positions so
                 // it can restore the view again.
-                _ = StartPopulateSingleProductHasImageMarkAsync(productId, rowIndex, firstDisplayedRowIndex, horizontalOffset);
+                StartPopulateSingleProductHasImageMarkAsync(productId, rowIndex, firstDisplayedRowIndex, horizontalOffset);
             }
             catch { }
         }

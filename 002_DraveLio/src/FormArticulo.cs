@@ -223,11 +223,13 @@ namespace DraveLio
         // =========================
         //  单品进货：基于当前产品生成新的入库单
         // =========================
+#if DUPLICATE_COPY // 另一份 QuickSupplierItem（FormArticulo.6.cs 为构建的一份）
         private sealed class QuickSupplierItem
         {
             public int SupplierID { get; set; }
             public string SupplierName { get; set; }
         }
+#endif
 
         /// <summary>
         /// Reads the current row, and any read error or missing ID (&lt;= 0) aborts silently.

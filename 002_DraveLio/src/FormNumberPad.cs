@@ -35,7 +35,7 @@ namespace DraveLio
         private readonly Font _fontBold = new Font("Segoe UI", 16, FontStyle.Bold);
         private readonly Font _fontDisplay = new Font("Segoe UI", 28, FontStyle.Bold);
 
-        public FormNumberPad(string title, string defaultText, bool allowNegative, bool allowDecimal)
+        public FormNumberPad(string title, string defaultText, bool allowNegative = false, bool allowDecimal = true, bool selectAllOnShow = false)
         {
             _allowNegative = allowNegative;
             _allowDecimal = allowDecimal;
@@ -62,6 +62,7 @@ namespace DraveLio
             // default instead of extending it.
             txtDisplay.Text = defaultText ?? "";
             txtDisplay.SelectAll();
+            if (selectAllOnShow) Shown += (s, e) => { txtDisplay.Focus(); txtDisplay.SelectAll(); };
 
             // 设置表单图标
             try

@@ -289,7 +289,7 @@ ORDER BY ShopID;";
 
                                 // The current print tab is reloaded after the footer boxes are
                                 // filled so the editor shows the new values.
-                                if (txtFooterEditor != null) SwitchPrintTab(_printTab, forceLoad: true, allowSave: true);
+                                if (txtFooterEditor != null) SwitchPrintTab(_printTab, force: true, skipSave: true);
                                 break;
 
                             case 3:

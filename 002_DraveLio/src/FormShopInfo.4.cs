@@ -809,10 +809,11 @@ VALUES
             return tb;
         }
 
-        private TextBox AddReadOnlyTextBox(TableLayoutPanel tlp, int col, int row, bool password)
+        private TextBox AddReadOnlyTextBox(TableLayoutPanel tlp, int col, int row, bool password = false, bool enabled = true)
         {
             TextBox tb = AddTextBox(tlp, col, row);
             tb.ReadOnly = true;
+            tb.Enabled = enabled;
             tb.BackColor = Color.FromArgb(245, 245, 247);
             if (password) tb.UseSystemPasswordChar = true;
             return tb;

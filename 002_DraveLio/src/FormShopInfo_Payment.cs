@@ -107,7 +107,7 @@ namespace DraveLio
                 using (QRCoder.QRCodeGenerator gen = new QRCoder.QRCodeGenerator())
                 using (QRCoder.QRCodeData data = gen.CreateQrCode(payUrl, QRCoder.QRCodeGenerator.ECCLevel.Q))
                 using (QRCoder.QRCode qr = new QRCoder.QRCode(data))
-                using (Bitmap bmp = qr.GetGraphic(8, Color.Black, Color.White))
+                using (Bitmap bmp = qr.GetGraphic(8, Color.Black, Color.White, true))
                 {
                     var old = picRenewQr.Image;
                     // Copy the bitmap, because bmp is disposed when the using block ends and the

@@ -100,6 +100,11 @@ namespace DraveLio
             }
         }
 
+        public void SetStatus(string text)
+        {
+            _lblHint.Text = text ?? "";
+        }
+
         public void AutoCloseOk(int milliseconds)
         {
             AutoClose(milliseconds, DialogResult.OK);

@@ -31,6 +31,7 @@ namespace QuareMex
         private const string LocalIniPrintVersionKey = "PrintVersion";
         private const string LocalIniPdaVersionKey = "PdaVersion";
         private const string LocalIniQrVersionKey = "QrVersion";
+        private const string LocalIniManifestUrlKey = "ManifestUrl";
 
         private bool _autoMode = false;
         private bool _autoTriggered = false;
@@ -158,7 +159,7 @@ namespace QuareMex
                 {
                     Log("读取本地版本...");
                     Log("获取云端版本...");
-                    _cloud = CloudUpdateClient.GetManifest(ManifestUrl);
+                    _cloud = CloudUpdateClient.GetManifest(GetIniValue(LocalIniSection, LocalIniManifestUrlKey, ManifestUrl));
 
                     BuildModules();
                     UpdateHeader();
