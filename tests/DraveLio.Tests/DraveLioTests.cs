@@ -17,9 +17,9 @@ namespace DraveLio.Tests
         {
             string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "lang");
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "en.ini"), "; test\n[Login]\nlogin_btn = Log in\n", new UTF8Encoding(false));
+            File.WriteAllText(Path.Combine(dir, "xx.ini"), "; test\n[Login]\nlogin_btn = Log in\n", new UTF8Encoding(false));
 
-            Lang.Load("en");
+            Lang.Load("xx");
 
             Assert.Equal("Log in", Lang.TMulti("login_btn", "登录"));
             Assert.Equal("退出系统", Lang.TMulti("exit_btn", "退出系统"));
