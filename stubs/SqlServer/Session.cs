@@ -79,7 +79,6 @@ sealed partial class Session
     void Flush()
     {
         var data = outBuf.ToArray(); outBuf.SetLength(0);
-        if (Environment.GetEnvironmentVariable("STANDIN_DEBUG") != null) Console.Error.WriteLine("OUT " + Convert.ToHexString(data));
         if (data.Length == 0) return;
         int off = 0, max = packetSize - 8;
         do
