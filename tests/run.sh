@@ -18,6 +18,13 @@ if grep -q SqlServerStandIn pos.sln; then
   for i in $(seq 1 50); do (echo > /dev/tcp/127.0.0.1/$SQL_PORT) 2>/dev/null && break; sleep 0.2; done
 fi
 
+# SMTP sink for the mail tests: MailDev (npm) on 127.0.0.1:1025, its web API on :1080
+MAILDEV=${MAILDEV:-/tmp/maildev}
+[ -x "$MAILDEV/node_modules/.bin/maildev" ] || npm install --no-save --no-audit --no-fund --prefix "$MAILDEV" maildev@3.0.0 >/dev/null 2>&1
+"$MAILDEV/node_modules/.bin/maildev" --ip 127.0.0.1 -s 1025 -w 1080 --mail-directory "$(mktemp -d)" > /dev/null 2>&1 &
+pids+=($!)
+for i in $(seq 1 50); do (echo > /dev/tcp/127.0.0.1/1025) 2>/dev/null && break; sleep 0.2; done
+
 passed=0; failed=0; log=$(mktemp)
 for proj in $(grep -oE 'tests\\[^"]+\.Tests\.csproj' pos.sln | tr '\\' /); do
   name=$(basename "$proj" .csproj)

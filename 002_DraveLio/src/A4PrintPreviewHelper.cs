@@ -12,15 +12,20 @@ namespace DraveLio
     public static class A4PrintPreviewHelper
     {
         /// <summary>
-        /// Mono's printer graphics (CUPS) draws in points while the A4 pages are laid out in
-        /// hundredths of an inch, so each page is scaled by 72/100 there.
+        /// Mono's printer graphics (CUPS) draws text in points and lines in its page unit, while
+        /// the A4 pages are laid out in hundredths of an inch: there each page is drawn in points
+        /// scaled by 72/100 (fonts come out at 72 % of their size).
         /// </summary>
         private class PointsPrintController : StandardPrintController
         {
             public override Graphics OnStartPage(PrintDocument document, PrintPageEventArgs e)
             {
                 Graphics g = base.OnStartPage(document, e);
-                if (g != null && Type.GetType("Mono.Runtime") != null) g.ScaleTransform(0.72f, 0.72f);
+                if (g != null && Type.GetType("Mono.Runtime") != null)
+                {
+                    g.PageUnit = GraphicsUnit.Point;
+                    g.ScaleTransform(0.72f, 0.72f);
+                }
                 return g;
             }
         }

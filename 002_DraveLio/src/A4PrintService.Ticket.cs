@@ -151,14 +151,18 @@ namespace DraveLio
             using (PrintDocument doc = new PrintDocument())
             {
                 doc.DocumentName = docName;
-                doc.PrinterSettings.PrinterName = printerName;
-                if (!doc.PrinterSettings.IsValid)
+                // Checked against the installed list: under Mono an unknown name throws when set.
+                if (!PrinterSettings.InstalledPrinters.Cast<string>().Contains(printerName, StringComparer.OrdinalIgnoreCase))
                 {
                     MessageBox.Show("打印机不存在：" + printerName, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return false;
                 }
+                doc.PrinterSettings.PrinterName = printerName;
 
                 Func<TicketLine, Font> fontOf = l => l.Big ? big : (l.Bold ? bold : font);
+                // Height of a line in the units of g, for a print width w in those units.
+                Func<Graphics, TicketLine, float, float> lineH = (g, l, w) =>
+                    l.Qr != null ? w / 2 + 4 : l.Left == null ? 8 : g.MeasureString(l.Left + " " + l.Right, fontOf(l), (int)w).Height;
                 // Heights are measured in hundredths of an inch so the page is as tall as the
                 // ticket (one page; the roll printer cuts once).
                 float height = 0;
@@ -167,8 +171,9 @@ namespace DraveLio
                 {
                     g.PageUnit = GraphicsUnit.Inch;
                     g.PageScale = 0.01f;
-                    foreach (TicketLine l in t)
-                        height += l.Qr != null ? printW / 2 + 4 : l.Left == null ? 8 : g.MeasureString(l.Left + (l.Right ?? ""), fontOf(l), printW).Height;
+                    // Mono measures text in points whatever the page unit.
+                    float k = IsMono ? 0.72f : 1f;
+                    foreach (TicketLine l in t) height += lineH(g, l, printW * k) / k;
                 }
                 doc.DefaultPageSettings.PaperSize = new PaperSize("Ticket", paperW, (int)Math.Ceiling(height) + margin * 2 + 20);
                 doc.DefaultPageSettings.Margins = new Margins(margin, margin, margin, margin);
@@ -177,9 +182,11 @@ namespace DraveLio
                 doc.PrintPage += (s, e) =>
                 {
                     Graphics g = e.Graphics;
-                    // Mono's printer graphics (CUPS) draws in points while page sizes are in
-                    // hundredths of an inch, so positions are converted.
+                    // Mono's printer graphics (CUPS) draws text in points but lines in its page
+                    // unit, while page sizes are in hundredths of an inch: there everything is
+                    // drawn in points and positions are converted.
                     float k = IsMono ? 0.72f : 1f;
+                    if (IsMono) g.PageUnit = GraphicsUnit.Point;
                     float x = e.MarginBounds.Left * k, y = e.MarginBounds.Top * k, w = printW * k;
                     using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center })
                     using (StringFormat near = new StringFormat())
@@ -189,16 +196,14 @@ namespace DraveLio
                         {
                             if (l.Qr != null)
                             {
-                                float size = w / 2;
                                 using (Bitmap qr = BuildQrBitmap(l.Qr, 4))
-                                    g.DrawImage(qr, x + (w - size) / 2, y, size, size);
-                                y += size + 4 * k;
-                                continue;
+                                    g.DrawImage(qr, x + w / 4, y, w / 2, w / 2);
                             }
-                            if (l.Left == null)
-                            {
+                            else if (l.Left == null)
                                 g.DrawLine(Pens.Black, x, y + 4 * k, x + w, y + 4 * k);
-                                y += 8 * k;
+                            if (l.Qr != null || l.Left == null)
+                            {
+                                y += lineH(g, l, w / k) * k;
                                 continue;
                             }
                             Font f = fontOf(l);
@@ -209,7 +214,7 @@ namespace DraveLio
                                 g.DrawString(l.Right, f, Brushes.Black, new RectangleF(x, y, w, 0), far);
                             }
                             g.DrawString(l.Left, f, Brushes.Black, new RectangleF(x, y, w - rightW, 0), l.Center ? center : near);
-                            y += Math.Max(g.MeasureString(l.Left, f, (int)Math.Max(1, w - rightW)).Height, f.GetHeight(g));
+                            y += lineH(g, l, w);
                         }
                     }
                     e.HasMorePages = false;

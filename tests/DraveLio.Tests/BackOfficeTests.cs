@@ -1,0 +1,387 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SqlClient;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DraveLio;
+using Xunit;
+
+namespace DraveLio.Tests
+{
+    /// <summary>One database (schema applied by the stand-in) for the back-office tests; admin signed in.</summary>
+    public class BackOfficeDb
+    {
+        public readonly string ConnStr;
+
+        public BackOfficeDb()
+        {
+            string port = Environment.GetEnvironmentVariable("SQL_PORT") ?? "14330";
+            ConnStr = "Server=127.0.0.1," + port + ";Database=BackOffice" + Guid.NewGuid().ToString("N").Substring(0, 8)
+                + ";User Id=sa;Password=Sa12345;MultipleActiveResultSets=True;";
+        }
+
+        public object Scalar(string sql)
+        {
+            using (var conn = new SqlConnection(ConnStr))
+            {
+                conn.Open();
+                return new SqlCommand(sql, conn).ExecuteScalar();
+            }
+        }
+
+        /// <summary>Signs in as FormLogin does: the Users row's permission flags go to CurrentUser.</summary>
+        public void SignIn(string login)
+        {
+            using (var conn = new SqlConnection(ConnStr))
+            {
+                conn.Open();
+                var cmd = new SqlCommand("SELECT * FROM Users WHERE LoginName=@l", conn);
+                cmd.Parameters.AddWithValue("@l", login);
+                using (var r = cmd.ExecuteReader())
+                {
+                    Assert.True(r.Read());
+                    CurrentUser.UserID = Convert.ToInt32(r["UserID"]);
+                    CurrentUser.LoginName = login;
+                    CurrentUser.FullName = r["FullName"].ToString();
+                    CurrentUser.Role = r["Role"].ToString();
+                    foreach (var f in typeof(CurrentUser).GetFields().Where(f => f.Name.StartsWith("Perm_")))
+                        f.SetValue(null, Convert.ToBoolean(r[f.Name]));
+                }
+            }
+        }
+    }
+
+    public class BackOfficeTests : IClassFixture<BackOfficeDb>
+    {
+        readonly BackOfficeDb db;
+
+        public BackOfficeTests(BackOfficeDb db)
+        {
+            this.db = db;
+            db.SignIn("admin");
+            Lang.Load("cn"); // no cn.ini: the messages are the code's own texts
+        }
+
+        // ---- driving modal windows: each step handles the next window that opens ----
+
+        /// <summary>Clicks the FormManager button, then runs each step on the next new window (forms, message boxes).</summary>
+        void Run(string managerButton, params Action<Form>[] steps) => Run(db.ConnStr, managerButton, steps);
+
+        static void Run(string connStr, string managerButton, params Action<Form>[] steps)
+        {
+            using (var m = new FormManager(connStr, CurrentUser.UserID, CurrentUser.FullName, CurrentUser.Role))
+            {
+                m.Show();
+                var btn = (Button)m.Controls.Find(managerButton, true).Single();
+                Assert.True(btn.Enabled);
+                Modal(() => btn.PerformClick(), steps);
+            }
+        }
+
+        static void Modal(Action trigger, params Action<Form>[] steps)
+        {
+            var queue = new Queue<Action<Form>>(steps);
+            var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+            Exception error = null;
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !seen.Contains(x) && x.Visible);
+                if (f == null) return;
+                seen.Add(f);
+                var step = queue.Count > 0 ? queue.Dequeue() : null;
+                f.BeginInvoke(new Action(() =>
+                {
+                    try
+                    {
+                        if (step == null) throw new Exception("unexpected window: " + f.Text + " " + MsgText(f));
+                        step(f);
+                    }
+                    catch (Exception ex)
+                    {
+                        error = error ?? ex;
+                        foreach (var o in Application.OpenForms.Cast<Form>().Where(o => !o.IsDisposed && o.Modal).ToList()) o.Close();
+                    }
+                }));
+            };
+            timer.Start();
+            try { trigger(); }
+            finally { timer.Stop(); timer.Dispose(); }
+            if (error != null) throw new Exception(error.Message, error);
+            Assert.Empty(queue);
+        }
+
+        static T Get<T>(object o, string field) =>
+            (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
+
+        static void Click(object form, string button) => Get<Button>(form, button).PerformClick();
+
+        /// <summary>The i-th control of type T in the window (tab order of creation), for dialogs built without fields.</summary>
+        static T Nth<T>(Control root, int i) where T : Control => All<T>(root).ElementAt(i);
+
+        static IEnumerable<T> All<T>(Control root) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is T t) yield return t;
+                foreach (var d in All<T>(c)) yield return d;
+            }
+        }
+
+        /// <summary>A step for Mono's file dialog: types the full path as the file name and presses Save/Open.</summary>
+        static Action<Form> FileName(string path) => f =>
+        {
+            Nth<ComboBox>(f, 1).Text = path;
+            Nth<Button>(f, 1).PerformClick();
+        };
+
+        static Action<Form> Ok(params string[] texts) => f =>
+        {
+            for (int i = 0; i < texts.Length; i++) Nth<TextBox>(f, i).Text = texts[i];
+            f.DialogResult = DialogResult.OK;
+        };
+
+        static void Set(object form, string textBox, string text) => Get<Control>(form, textBox).Text = text;
+
+        /// <summary>The text of a message box (Mono's MessageBoxForm), or the window title.</summary>
+        static string MsgText(Form f)
+        {
+            var fi = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
+            return fi != null ? (string)fi.GetValue(f) : f.Text;
+        }
+
+        /// <summary>A step that expects a message box containing text and answers it.</summary>
+        static Action<Form> Box(string text, DialogResult answer = DialogResult.OK) => f =>
+        {
+            Assert.Contains(text, MsgText(f));
+            f.DialogResult = answer;
+        };
+
+        // ---- jobs ----
+
+        [Fact]
+        public void AddClientFromClientList()
+        {
+            Run("btnClients",
+                list => { Click(list, "btnNew"); list.Close(); },
+                edit =>
+                {
+                    Click(edit, "btnSave");
+                    Set(edit, "txtNombreES", "Cliente Uno");
+                    Set(edit, "txtTelefono", "600111222");
+                    Click(edit, "btnSave");
+                },
+                Box("客户西班牙语名称不能为空"),
+                Box("客户保存成功"));
+
+            Assert.Equal("600111222", db.Scalar("SELECT Telefono FROM Clients WHERE NombreES=N'Cliente Uno'"));
+        }
+
+        [Fact]
+        public void PickClientReturnsTheChosenOne()
+        {
+            db.Scalar("INSERT INTO Clients (NombreES, IsActive) VALUES (N'Cliente Elegido', 1)");
+            using (var f = new FormClients(db.ConnStr, true))
+            {
+                f.Show();
+                Set(f, "txtSearch", "Elegido");
+                Click(f, "btnSearch");
+                Click(f, "btnSelect");
+                Assert.Equal(DialogResult.OK, f.DialogResult);
+                Assert.Equal("Cliente Elegido", f.SelectedClientName);
+                Assert.Equal(f.SelectedClientId, Convert.ToInt32(db.Scalar("SELECT ClientID FROM Clients WHERE NombreES=N'Cliente Elegido'")));
+            }
+        }
+
+        [Fact]
+        public void ShopDataAndLocalSettingsAreLockedWithoutLicence()
+        {
+            Run("btnShopInfo", f => { Assert.False(Get<Button>(f, "btnSave").Enabled); Assert.True(Get<TextBox>(f, "txtStoreName").ReadOnly); f.Close(); });
+            Run("btnLocalSettings", f => { Assert.False(Get<Button>(f, "btnSave").Enabled); f.Close(); });
+        }
+
+        [Fact]
+        public void DailySummaryCountsTodaysSale()
+        {
+            db.Scalar("INSERT INTO SalesHeader (SalesNo, SalesDateTime, UserID, Subtotal, TaxTotal, GrandTotal) VALUES (N'DS-1', GETDATE(), 1, 10, 2.1, 12.1);" +
+                      "INSERT INTO SalesPayment (SalesID, PayMethodID, Amount, [Change]) SELECT SalesID, 1, 20, 7.9 FROM SalesHeader WHERE SalesNo=N'DS-1';");
+            string summary = null;
+            Run("btnDailySummary", f => { Click(f, "btnSearch"); summary = Get<Label>(f, "lblSummary").Text; f.Close(); });
+
+            decimal gross = Convert.ToDecimal(db.Scalar("SELECT SUM(GrandTotal) FROM SalesHeader WHERE SalesDateTime >= CONVERT(date, GETDATE())"));
+            Assert.Contains("含税 " + gross.ToString("0.00"), summary);
+            Assert.Contains("现金 12.10", summary);
+        }
+
+        [Fact]
+        public void BackupThenRestoreDropsLaterChanges()
+        {
+            string bak = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bo_" + Guid.NewGuid().ToString("N") + ".bak");
+            Run("btnBackup", FileName(bak), Box("备份完成"));
+            db.Scalar("INSERT INTO Suppliers (SupplierName) VALUES (N'Tras la copia')");
+
+            Run("btnRestore", FileName(bak), Box("用备份文件覆盖数据库", DialogResult.Yes), Box("数据库已恢复"));
+
+            Assert.Equal(0, db.Scalar("SELECT COUNT(1) FROM Suppliers WHERE SupplierName=N'Tras la copia'"));
+        }
+
+        [Fact]
+        public void BaseDataExportImportsIntoEmptyDatabase()
+        {
+            db.Scalar("INSERT INTO iva (tipo, iva, req) VALUES (N'General', 21, 5.2);" +
+                      "INSERT INTO Articuloclase (ClaseName) VALUES (N'Bebidas');" +
+                      "INSERT INTO articulo (BarCode, ProductName, UnitPrice) VALUES (N'EXP-1', N'Agua', 0.6);");
+            string sql = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bo_" + Guid.NewGuid().ToString("N") + ".sql");
+            Run("btnExportBase", FileName(sql), Box("基础数据已导出"));
+
+            var empty = new BackOfficeDb();
+            Run(empty.ConnStr, "btnImportBase", FileName(sql), Box("导入会清空", DialogResult.Yes), progress => { }, Box("基础数据已成功导入"));
+
+            Assert.Equal(db.Scalar("SELECT COUNT(1) FROM articulo"), empty.Scalar("SELECT COUNT(1) FROM articulo"));
+            Assert.Equal(0.6m, empty.Scalar("SELECT UnitPrice FROM articulo WHERE BarCode=N'EXP-1'"));
+        }
+
+        [Fact]
+        public void DataWipeNeedsItsConfirmationCode()
+        {
+            db.Scalar("INSERT INTO Vale (Amount, ValeCode) VALUES (5, N'WIPE-1')");
+            Run("btnInitialize",
+                f =>
+                {
+                    Get<CheckedListBox>(f, "chkListTables").SetItemChecked(8, true);
+                    Set(f, "txtConfirmCode", "1234");
+                    Click(f, "btnInitialize");
+                    Set(f, "txtConfirmCode", "1688");
+                    Click(f, "btnInitialize");
+                },
+                Box("确认码错误"),
+                Box("确定要清空所选数据吗", DialogResult.Yes),
+                Box("系统初始化完成"));
+
+            Assert.Equal(0, db.Scalar("SELECT COUNT(1) FROM Vale"));
+        }
+
+        [Fact]
+        public void AddSupplier()
+        {
+            Run("btnSuppliers",
+                list => { Click(list, "btnNew"); list.Close(); },
+                edit => { Click(edit, "btnSave"); Set(edit, "txtSupplierName", "Proveedor Uno"); Set(edit, "txtPhone", "911"); Click(edit, "btnSave"); },
+                Box("供应商名称不能为空"),
+                Box("供应商信息保存成功"));
+
+            Assert.Equal("911", db.Scalar("SELECT Phone FROM Suppliers WHERE SupplierName=N'Proveedor Uno'"));
+        }
+
+        [Fact]
+        public void AddTaxRate()
+        {
+            Run("btnTax",
+                list => { Click(list, "btnNew"); list.Close(); },
+                edit => { Click(edit, "btnSave"); Set(edit, "txtName", "Reducido"); Set(edit, "txtRate", "10,5"); Set(edit, "txtReq", "1.4"); Click(edit, "btnSave"); },
+                Box("税率名称不能为空"),
+                Box("税率保存成功"));
+
+            Assert.Equal(10.5m, db.Scalar("SELECT iva FROM iva WHERE tipo=N'Reducido'"));
+        }
+
+        [Fact]
+        public void StockInWithTwoLinesRaisesInventario()
+        {
+            db.Scalar("INSERT INTO Suppliers (SupplierName, IsActive) VALUES (N'Prov StockIn', 1);" +
+                      "INSERT INTO articulo (BarCode, ProductName, UnitPrice, PricePurchase) VALUES (N'SI-1', N'Uno', 2, 1), (N'SI-2', N'Dos', 3, 1.5);" +
+                      "INSERT INTO inventario (ProductID, UnitsInStock) SELECT ProductID, 4 FROM articulo WHERE BarCode=N'SI-1';");
+            Run("btnStockIn",
+                list => { Click(list, "btnNew"); list.Close(); },
+                edit =>
+                {
+                    var sup = Get<ComboBox>(edit, "cboSupplier");
+                    sup.SelectedIndex = sup.FindStringExact("Prov StockIn");
+                    Click(edit, "btnSave");
+                    Set(edit, "txtBarcode", "SI-1"); Click(edit, "btnAddLine");
+                    Set(edit, "txtBarcode", "SI-2"); Click(edit, "btnAddLine");
+                    Set(edit, "txtBarcode", "SI-2"); Click(edit, "btnAddLine");
+                    Get<System.Data.DataTable>(edit, "_lines").Rows[0]["Quantity"] = 10m;
+                    Click(edit, "btnSave");
+                },
+                Box("请至少添加一个商品"),
+                Box("入库单保存成功"));
+
+            Assert.Equal(14m, db.Scalar("SELECT UnitsInStock FROM inventario i JOIN articulo a ON a.ProductID=i.ProductID WHERE a.BarCode=N'SI-1'"));
+            Assert.Equal(2m, db.Scalar("SELECT UnitsInStock FROM inventario i JOIN articulo a ON a.ProductID=i.ProductID WHERE a.BarCode=N'SI-2'"));
+            Assert.Equal(13m, db.Scalar("SELECT TotalAmount FROM StockInHeader h JOIN Suppliers s ON s.SupplierID=h.SupplierID WHERE s.SupplierName=N'Prov StockIn'"));
+        }
+
+        [Fact]
+        public void CreateValeAndFindIt()
+        {
+            string code = null;
+            Run("btnVale",
+                list =>
+                {
+                    Click(list, "btnCreate");
+                    code = Convert.ToString(db.Scalar("SELECT ValeCode FROM Vale WHERE Razon=N'Devolución'"));
+                    Set(list, "txtSearch", code);
+                    Click(list, "btnSearch");
+                    var grid = Get<DataGridView>(list, "dgv");
+                    Assert.Equal(1, grid.Rows.Count);
+                    Assert.Equal(12.5m, Convert.ToDecimal(grid.Rows[0].Cells["Amount"].Value));
+                    list.Close();
+                },
+                create => { Click(create, "btnSave"); Set(create, "txtAmount", "12.50"); Set(create, "txtRazon", "Devolución"); Click(create, "btnSave"); },
+                Box("请输入大于 0 的金额"),
+                Box("未设置小票打印机")); // the new vale goes to the ticket printer, which this machine lacks
+
+            Assert.Equal(12, code.Length);
+        }
+
+        [Fact]
+        public void AddMemoInNewCategory()
+        {
+            Run("btnNota",
+                nota => { Click(nota, "btnCatAdd"); Click(nota, "btnAdd"); nota.Close(); },
+                Ok("Proveedores"),
+                item => { Click(item, "btnSave"); Set(item, "txtTitle", "Llamar"); Set(item, "txtAmount", "7,25"); Click(item, "btnSave"); },
+                Box("名称不能为空"));
+
+            Assert.Equal(7.25m, db.Scalar("SELECT i.Amount FROM NotaItem i JOIN NotaCategory c ON c.CategoryID=i.CategoryID WHERE c.Name=N'Proveedores' AND i.Title=N'Llamar' AND i.OurSide=N'Admin'"));
+        }
+
+        [Fact]
+        public void AddCondimentCategoryAndItem()
+        {
+            Run("btnCondiment",
+                form => { Click(form, "_btnCatAdd"); Click(form, "_btnItemAdd"); form.Close(); },
+                Ok("Salsas", "1"),
+                Ok("Alioli", "0.50", "1"));
+
+            Assert.Equal(0.5m, db.Scalar("SELECT i.Amount FROM CondimentItem i JOIN CondimentCategory c ON c.CategoryID=i.CategoryID WHERE c.Name=N'Salsas' AND i.Name=N'Alioli'"));
+        }
+
+        [Fact]
+        public void UserWithSomePermissionsSeesOnlyThoseButtons()
+        {
+            Run("btnUsers",
+                list => { Click(list, "btnNew"); list.Close(); },
+                edit =>
+                {
+                    Click(edit, "btnSave");
+                    Set(edit, "txtLoginName", "cajero1"); Set(edit, "txtFullName", "Cajero Uno"); Set(edit, "txtPassword", "1234");
+                    Get<CheckBox>(edit, "chkStockIn").Checked = true;
+                    Get<CheckBox>(edit, "chkClientEdit").Checked = true;
+                    Click(edit, "btnSave");
+                },
+                Box("登录名不能为空"),
+                Box("成功"));
+
+            db.SignIn("cajero1");
+            using (var m = new FormManager(db.ConnStr, CurrentUser.UserID, CurrentUser.FullName, CurrentUser.Role))
+            {
+                Func<string, bool> on = n => m.Controls.Find(n, true).Single().Enabled;
+                Assert.True(on("btnStockIn") && on("btnSuppliers") && on("btnClients") && on("btnNota"));
+                Assert.False(on("btnUsers") || on("btnBackup") || on("btnDailySummary") || on("btnVale") || on("btnTax"));
+            }
+        }
+    }
+}
