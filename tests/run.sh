@@ -18,6 +18,13 @@ if grep -q SqlServerStandIn pos.sln; then
   for i in $(seq 1 50); do (echo > /dev/tcp/127.0.0.1/$SQL_PORT) 2>/dev/null && break; sleep 0.2; done
 fi
 
+# The PDF printer "PDF" (CUPS + cups-pdf): each print job becomes a PDF in ~/PDF
+if command -v cupsd >/dev/null; then
+  lpstat -r >/dev/null 2>&1 || cupsd
+  for i in $(seq 1 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+  lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
+fi
+
 # SMTP sink for the mail tests: MailDev (npm) on 127.0.0.1:1025, its web API on :1080
 MAILDEV=${MAILDEV:-/tmp/maildev}
 [ -x "$MAILDEV/node_modules/.bin/maildev" ] || npm install --no-save --no-audit --no-fund --prefix "$MAILDEV" maildev@3.0.0 >/dev/null 2>&1
