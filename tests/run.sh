@@ -18,6 +18,17 @@ if grep -q SqlServerStandIn pos.sln; then
   for i in $(seq 1 50); do (echo > /dev/tcp/127.0.0.1/$SQL_PORT) 2>/dev/null && break; sleep 0.2; done
 fi
 
+# MariaDB for 002's MySQL import sources (FormImport, FormImportBH297): 127.0.0.1:3306, user root with the forms' fixed password
+if command -v mariadbd >/dev/null && ! (echo > /dev/tcp/127.0.0.1/3306) 2>/dev/null; then
+  my=$(mktemp -d)
+  mariadb-install-db --user=root --datadir="$my/data" > "$my/install.log" 2>&1
+  mariadbd --user=root --datadir="$my/data" --socket="$my/sock" --port=3306 --bind-address=127.0.0.1 --skip-name-resolve \
+    --old-mode=NO_NULL_COLLATION_IDS > "$my/mariadb.log" 2>&1 &
+  pids+=($!)
+  for i in $(seq 1 50); do mariadb-admin --socket="$my/sock" -uroot ping >/dev/null 2>&1 && break; sleep 0.2; done
+  mariadb --socket="$my/sock" -uroot -e "CREATE USER root@'127.0.0.1' IDENTIFIED BY 'YOUR_MYSQL_PASSWORD'; GRANT ALL ON *.* TO root@'127.0.0.1';"
+fi
+
 # The PDF printer "PDF" (CUPS + cups-pdf): each print job becomes a PDF in ~/PDF
 if command -v cupsd >/dev/null; then
   lpstat -r >/dev/null 2>&1 || cupsd
@@ -36,7 +47,8 @@ passed=0; failed=0; log=$(mktemp)
 for proj in $(grep -oE 'tests\\[^"]+\.Tests\.csproj' pos.sln | tr '\\' /); do
   name=$(basename "$proj" .csproj)
   if grep -q '<TargetFramework>net48<' "$proj"; then
-    xvfb-run -a mono "$RUNNER" "$(dirname "$proj")/bin/Debug/net48/$name.dll" -noshadow 2>&1 | tee "$log"
+    LD_PRELOAD=$PWD/002_DraveLio/bin/Debug/net48/libptymodem.so xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 1024x768x24 +xinerama" \
+      mono "$RUNNER" "$(dirname "$proj")/bin/Debug/net48/$name.dll" -noshadow 2>&1 | tee "$log"
     s=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$log" | tail -1)
     t=$(sed -E 's/Total: ([0-9]+).*/\1/' <<< "${s:-Total: 0}"); e=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "${s:-Errors: 0}")
     f=$(sed -E 's/.*Failed: ([0-9]+)/\1/' <<< "${s:-Failed: 0}")

@@ -48,7 +48,8 @@ namespace DraveLio
             this.MinimizeBox = false;
             this.BackColor = Color.FromArgb(242, 242, 247);
 
-            TableLayoutPanel t = new TableLayoutPanel { Dock = DockStyle.Top, Height = 440, ColumnCount = 2, Padding = new Padding(16) };
+            TableLayoutPanel t = new TableLayoutPanel { Dock = DockStyle.Top, Height = 440, ColumnCount = 2, RowCount = 12, Padding = new Padding(16) };
+            for (int i = 0; i < 12; i++) t.RowStyles.Add(new RowStyle(SizeType.Absolute, 33));
             t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
             t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 

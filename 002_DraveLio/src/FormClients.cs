@@ -114,6 +114,8 @@ namespace DraveLio
             dgv.DefaultCellStyle.SelectionBackColor = _selectionColor;
             dgv.DefaultCellStyle.SelectionForeColor = Color.FromArgb(28, 28, 30);
             dgv.DataError += (s, e) => { e.ThrowException = false; };
+            // 列在绑定完成后才生成
+            dgv.DataBindingComplete += (s, e) => ConfigureGridColumns();
             dgv.CellDoubleClick += (s, e) =>
             {
                 if (e.RowIndex < 0) return;
@@ -209,7 +211,6 @@ ORDER BY ClientID ASC;";
                     DataTable dt = new DataTable();
                     new SqlDataAdapter(cmd).Fill(dt);
                     dgv.DataSource = dt;
-                    ConfigureGridColumns();
                 }
             }
             catch (Exception ex)

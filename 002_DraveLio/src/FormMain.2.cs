@@ -274,7 +274,7 @@ WHERE ProductID = @id", conn);
         }
 
 
-        private int ToInt(object val)
+        internal static int ToInt(object val)
         {
             if (val == null || val == DBNull.Value) return 0;
             // Boxed bools and "true"/"false" text map to 1/0 before numeric parsing.

@@ -72,7 +72,7 @@ namespace DraveLio
             txtBarcodeInput.Focus();
         }
 
-        private Form CreateProductNotFoundDialog(string barcode)
+        internal static Form CreateProductNotFoundDialog(string barcode)
         {
             // 现代化 macOS 风格的浅色主题
             Color bgColor = Color.FromArgb(242, 242, 247);
@@ -627,7 +627,7 @@ WHERE Discontinued = 0
                     return;
                 }
 
-                OpenSalesList();
+                OpenSalesList(this, _connStr, _userId, _fullName, _role);
                 txtBarcodeInput.Focus();
                 e.Handled = true;
                 return;

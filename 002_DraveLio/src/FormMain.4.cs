@@ -649,7 +649,7 @@ namespace DraveLio
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
-        private void OpenSalesList()
+        internal static void OpenSalesList(IWin32Window owner, string _connStr, int _userId, string _fullName, string _role)
         {
             try
             {
@@ -725,7 +725,7 @@ namespace DraveLio
                 }
 
                 f.StartPosition = FormStartPosition.CenterParent;
-                f.ShowDialog(this);
+                f.ShowDialog(owner);
             }
             catch (Exception ex)
             {

@@ -329,7 +329,7 @@ namespace DraveLio
         }
 
         // ====================== 购物车编辑：数量/改价/删除 ======================
-        private decimal ToDecimal(object v)
+        internal static decimal ToDecimal(object v)
         {
             // Null or unparsable values count as 0. Parsing uses the current culture.
             if (v == null) return 0m;
@@ -338,7 +338,7 @@ namespace DraveLio
         }
 
         // ✅ 整单折扣显示：98、8、92（不带 .00、也不带多余 0）
-        private string FormatDiscountDisplay(decimal value)
+        internal static string FormatDiscountDisplay(decimal value)
         {
             // Up to two decimals with no trailing zeros, so 92.50 shows as "92.5" and 8 shows as
             // "8".

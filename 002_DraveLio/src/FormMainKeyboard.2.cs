@@ -790,146 +790,15 @@ WHERE ProductID = @id", conn);
             }
 
             // 以下保留原内存计算与 UI 写入逻辑
-            _subtotalNet = 0m;
-            _taxTotal = 0m;
-            _reqTotal = 0m;
-            _total = 0m;
-
-            int productCount = 0;
-
-            decimal linesTotal = 0m;
-            decimal eligibleTotal = 0m;
-
-            foreach (var l in _cartLines)
-            {
-                decimal qty = l.Qty;
-                decimal unitPrice = l.Price;
-
-                // 商品折扣
-                decimal productDiscPct = l.Discount;
-
-                // Tax
-                decimal tax = l.Tax;
-
-                if (l.NoDiscount == 1)
-                    productDiscPct = 0m;
-
-                // Worked example: qty 2, price 12.10, discount 10%. Subtotal is 24.20, discount
-                // 2.42, line total 21.78. Each step is rounded to 2 decimals.
-                decimal lineSubTotal = Math.Round(qty * unitPrice, 2, MidpointRounding.AwayFromZero);
-
-                // line discount
-                decimal lineDiscount = Math.Round(lineSubTotal * productDiscPct / 100m, 2, MidpointRounding.AwayFromZero);
-
-                // line total after product discount (still gross)
-
-                decimal lineTotal = Math.Round(lineSubTotal - lineDiscount, 2, MidpointRounding.AwayFromZero);
-
-                linesTotal += lineTotal;
-
-                // Only lines without NoDiscount feed eligibleTotal. The order discount is taken
-                // from that amount, so promo rows and no-discount products are never reduced by
-                // it.
-                if (l.NoDiscount != 1)
-                    eligibleTotal += lineTotal;
-
-                // --- count products for display（整数件数，只影响界面，不影响金额）---
-                int qInt;
-                // 把小数数量先转成 0 位字符串，再用 Parse 安全转回 int
-                if (!int.TryParse(qty.ToString("0"), out qInt))
-                {
-                    qInt = 0;
-                }
-                productCount += qInt;
-
-                // 是否启用税/Req
-                bool hasTax = (_clientFacturaConIVA && tax > 0m);
-                // REQ depends only on the client flags, not on tax > 0. Its rate comes from the
-                // line, or from the iva table when the line has none.
-                bool hasReq = (_clientFacturaConIVA && _clientFacturaConREQ);
-
-                decimal reqRate = 0m;
-                if (hasReq)
-                {
-                    reqRate = l.ReqRate;
-                    if (reqRate <= 0m)
-                        reqRate = GetReqRateByIva(tax);
-                }
-                bool hasPriceWithIva = (_clientFacturaConIVA && _clientPrecioConIVA);
-
-                decimal base1 = lineTotal; // 输出基数：税后 or 税前
-                // When prices include IVA, the net base is taken out of the gross. With IVA 21%:
-                // 21.78 / 1.21 = 18.0000, tax 3.78, and REQ at 5.2% gives 0.94. When prices
-                // exclude IVA, the base stays 21.78 and tax is 4.57. The base is kept to 4
-                // decimals and the sums are rounded to 2 after the loop.
-                if (hasPriceWithIva && hasTax)
-                {
-                    base1 = Math.Round(lineTotal / (1m + (tax / 100m)), 4, MidpointRounding.AwayFromZero);
-                }
-
-                decimal taxAmt = hasTax
-                    ? Math.Round(base1 * tax / 100m, 2, MidpointRounding.AwayFromZero)
-                    : 0m;
-
-                decimal reqAmt = hasReq
-                    ? Math.Round(base1 * reqRate / 100m, 2, MidpointRounding.AwayFromZero)
-                    : 0m;
-
-                _subtotalNet += base1;
-                _taxTotal += taxAmt;
-                _reqTotal += reqAmt;
-
-                l.ReqRate = reqRate;
-                l.LineaReq = reqAmt;
-                l.Total = lineTotal;
-            }
-
-            _subtotalNet = Math.Round(_subtotalNet, 2, MidpointRounding.AwayFromZero);
-            _taxTotal = Math.Round(_taxTotal, 2, MidpointRounding.AwayFromZero);
-            _reqTotal = Math.Round(_reqTotal, 2, MidpointRounding.AwayFromZero);
-
-            linesTotal = Math.Round(linesTotal, 2, MidpointRounding.AwayFromZero);
-            eligibleTotal = Math.Round(eligibleTotal, 2, MidpointRounding.AwayFromZero);
-
-            // Tax and REQ are already summed per line before this point. The order discount is
-            // taken off linesTotal only and does not change _taxTotal or _reqTotal.
-            decimal orderDiscountAmount = 0m;
-            if (_orderDiscountRate > 0m && eligibleTotal > 0m)
-            {
-                orderDiscountAmount = Math.Round(eligibleTotal * _orderDiscountRate / 100m, 2, MidpointRounding.AwayFromZero);
-            }
-            _orderDiscountAmount = orderDiscountAmount;
-
-            // 打勾单价含IVA：不再把税加到 Total
-            decimal taxAdd = (_clientFacturaConIVA && _clientPrecioConIVA) ? 0m : _taxTotal;
-            decimal reqAdd = (_clientFacturaConIVA && _clientFacturaConREQ) ? _reqTotal : 0m;
-
-            _total = Math.Round(linesTotal - orderDiscountAmount + taxAdd + reqAdd, 2, MidpointRounding.AwayFromZero);
-
-            // update UI - 产品数量显示
-            lblProductCountValue.Text = productCount.ToString();
-
-            var lblSub = (Label)lblSubtotal.Tag;
-            var lblTaxVal = (Label)lblTax.Tag;
-            var lblReqVal = (Label)lblReq.Tag;
-            var lblTot = (Label)lblTotal.Tag;
-
-            // The subtotal label shows linesTotal, which is gross after line discounts. It is not
-            // _subtotalNet.
-            lblSub.Text = linesTotal.ToString("0.00");
-            lblTaxVal.Text = _taxTotal.ToString("0.00");
+            var s = SalesCart.Summarize(_cartLines, _clientFacturaConIVA, _clientPrecioConIVA, _clientFacturaConREQ, _orderDiscountRate, GetReqRateByIva);
+            _subtotalNet = s.SubtotalNet;
+            _taxTotal = s.TaxTotal;
+            _reqTotal = s.ReqTotal;
+            _total = s.Total;
+            _orderDiscountAmount = s.OrderDiscountAmount;
 
             bool showReqRow = (_clientFacturaConIVA && _clientFacturaConREQ && _reqTotal > 0m);
-            _lblReqName.Visible = showReqRow;
-            lblReqVal.Visible = showReqRow;
-            if (showReqRow)
-            {
-                lblReqVal.Text = _reqTotal.ToString("0.00");
-            }
-            // Row 3 of the totals layout is the REQ row. A height of 0 collapses it when it is
-            // hidden.
-            _totalsLayout.RowStyles[3].Height = showReqRow ? 25f : 0f;
-            lblTot.Text = _total.ToString("0.00");
+            SalesCart.ShowTotals(s, showReqRow, lblProductCountValue, lblSubtotal, lblTax, lblReq, _lblReqName, lblTotal, _totalsLayout, 25f);
 
             try { dgvCart.Invalidate(); } catch { }
 

@@ -96,7 +96,7 @@ namespace DraveLio
         private CustomerDisplay_CD5220 _customerDisplay;
         private bool _cdInCheckout;
         private bool _applyingPromo = false;
-        private const string PromoBarcodePrefix_BuyXGetY = "PROMO-BXGY-"; // 仅用于识别 BuyXGetY 的赠送行（传入给打印排除）
+        internal const string PromoBarcodePrefix_BuyXGetY = "PROMO-BXGY-"; // 仅用于识别 BuyXGetY 的赠送行（传入给打印排除）
         private const int WM_HOTKEY = 0x0312;
         private const int HOTKEY_ID_F11 = 0xB11;
         private const uint MOD_NOREPEAT = 0x4000;
@@ -118,7 +118,7 @@ namespace DraveLio
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool UnregisterHotKey(IntPtr hWnd, int id);
 
-        private decimal GetDefaultTaxRate()
+        internal static decimal GetDefaultTaxRate(string _connStr)
         {
             try
             {
@@ -158,7 +158,7 @@ namespace DraveLio
             return false;
         }
 
-        private string GetNextHoldNo()
+        internal static string GetNextHoldNo()
         {
             string stamp = DateTime.Now.ToString("yyyyMMddHHmmss");
             // The upper bound of Next is exclusive, so the suffix is 100 to 998. The number is
@@ -313,7 +313,7 @@ namespace DraveLio
             }
         }
 
-        private void ShowCheckoutPrintDefaultDialog()
+        internal static void ShowCheckoutPrintDefaultDialog(IWin32Window owner)
         {
             bool useA4 = false;
             try
@@ -331,7 +331,7 @@ namespace DraveLio
             using (var dlg = new FormCheckoutPrintDefault(useA4))
             {
                 dlg.StartPosition = FormStartPosition.CenterParent;
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
+                if (dlg.ShowDialog(owner) != DialogResult.OK) return;
                 bool a4 = dlg.UseA4;
                 try
                 {
@@ -356,7 +356,7 @@ namespace DraveLio
             }
             if (keyData == (Keys.Control | Keys.I))
             {
-                try { ShowCheckoutPrintDefaultDialog(); } catch { }
+                try { ShowCheckoutPrintDefaultDialog(this); } catch { }
                 return true;
             }
             return base.ProcessCmdKey(ref msg, keyData);
@@ -380,7 +380,7 @@ namespace DraveLio
             catch { return null; }
         }
 
-        private object GetLineValue(VirtualCartLine line, string col)
+        internal static object GetLineValue(VirtualCartLine line, string col)
         {
             if (line == null || string.IsNullOrEmpty(col)) return null;
             // Numbers come back as display strings: Price with 2 decimals, Tax with trailing zeros
@@ -419,7 +419,7 @@ namespace DraveLio
             }
         }
 
-        private void SetLineValue(VirtualCartLine line, string col, object value)
+        internal static void SetLineValue(VirtualCartLine line, string col, object value)
         {
             if (line == null || string.IsNullOrEmpty(col)) return;
             // Unknown column names are ignored, so writing to a display-only column changes
@@ -455,7 +455,7 @@ namespace DraveLio
             }
         }
 
-        private VirtualCartLine NewCartLine(int id, string barcode, string name, decimal qty, decimal price, decimal tax, string userCode = "")
+        internal static VirtualCartLine NewCartLine(int id, string barcode, string name, decimal qty, decimal price, decimal tax, string userCode = "")
         {
             // Price1, Price2 and BasePrice all start at the given price, and Total is qty × price
             // rounded to 2 places, until client pricing and recalculation run.
@@ -625,41 +625,7 @@ namespace DraveLio
         private void ApplyClientToCartLine(VirtualCartLine line)
         {
             if (line == null) return;
-            // Product extras are read from the database once per line. ExtrasLoaded is set even
-            // when the query fails or finds no row, so a failed read is not retried and the line
-            // keeps the values it was created with.
-            if (line.ExtrasLoaded == 0)
-            {
-                try
-                {
-                    using (var cn = new SqlConnection(_connStr))
-                    {
-                        cn.Open();
-                        using (var cmd = new SqlCommand("SELECT TOP 1 ISNULL(UnitPrice,0), ISNULL(UnitPrice2,0), ISNULL(NoDiscount,0), ISNULL(Discount,0), ISNULL(Tax,0), ISNULL(PricePurchase,0), ISNULL(TicketType,0), ISNULL(TicketParam,0), ISNULL(IsTicket,0), ISNULL(UserCode,'') FROM dbo.Articulo WHERE ProductID=@pid", cn))
-                        {
-                            cmd.Parameters.AddWithValue("@pid", line.ProductID);
-                            using (var rd = cmd.ExecuteReader())
-                            {
-                                if (rd.Read())
-                                {
-                                    line.Price1 = Convert.ToDecimal(rd.GetValue(0));
-                                    line.Price2 = Convert.ToDecimal(rd.GetValue(1));
-                                    line.NoDiscount = Convert.ToInt32(rd.GetValue(2));
-                                    line.ProductDiscount = Convert.ToDecimal(rd.GetValue(3));
-                                    line.Tax = Convert.ToDecimal(rd.GetValue(4));
-                                    line.CostPrice = Convert.ToDecimal(rd.GetValue(5));
-                                    line.TicketType = Convert.ToInt32(rd.GetValue(6));
-                                    line.TicketParam = Convert.ToInt32(rd.GetValue(7));
-                                    line.IsTicket = Convert.ToInt32(rd.GetValue(8));
-                                    line.UserCode = Convert.ToString(rd.GetValue(9) ?? "");
-                                }
-                            }
-                        }
-                    }
-                }
-                catch { }
-                line.ExtrasLoaded = 1;
-            }
+            SalesCart.LoadLineExtras(_connStr, line);
             // Price priority: a manually edited price is never replaced; otherwise the VIP price
             // is used for a selected VIP client when it is above 0, else Price1 when above 0, else
             // the price stays as it is.

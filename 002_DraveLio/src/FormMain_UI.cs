@@ -655,8 +655,9 @@ namespace DraveLio
         /// Tab is checked before the control-character test because '\t' is itself a control
         /// character and would otherwise be let through by the next check.
         /// </summary>
-        private void TxtBarcodeInput_KeyPress(object sender, KeyPressEventArgs e)
+        internal static void TxtBarcodeInput_KeyPress(object sender, KeyPressEventArgs e)
         {
+            var txtBarcodeInput = (TextBox)sender;
             // 在更底层的拦截，吸收特殊的操作符输入
             if (e.KeyChar == '\t') { e.Handled = true; return; }
 

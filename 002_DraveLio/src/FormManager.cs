@@ -54,6 +54,7 @@ namespace DraveLio
         private void BuildButtons()
         {
             // 商品
+            AddButton("btnArticulo", Lang.TMulti("manager.btn_products", "商品管理"), CurrentUser.Perm_ProductEdit, () => new FormArticulo(_connStr));
             AddButton("btnCondiment", Lang.TMulti("manager.btn_condiment", "配料管理"), CurrentUser.Perm_ProductEdit, () => new FormCondiment(_connStr, ""));
             AddButton("btnTax", Lang.TMulti("manager.btn_tax", "税率管理"), CurrentUser.Perm_Maintenance, () => new FormTaxManager(_connStr));
 

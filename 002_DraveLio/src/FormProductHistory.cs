@@ -54,11 +54,26 @@ namespace DraveLio
                 AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
             };
             dgv.DataError += (s, e) => { e.ThrowException = false; };
+            // 列在绑定完成后才生成
+            dgv.DataBindingComplete += (s, e) => ConfigureGridColumns();
             this.Controls.Add(dgv);
             this.Controls.Add(lblSummary);
             this.Controls.Add(lblInfo);
 
             LoadData();
+        }
+
+        private void ConfigureGridColumns()
+        {
+            if (!dgv.Columns.Contains("Time")) return;
+            dgv.Columns["Time"].HeaderText = Lang.TMulti("product_history.col_time", "时间");
+            dgv.Columns["Type"].HeaderText = Lang.TMulti("product_history.col_type", "类型");
+            dgv.Columns["DocNo"].HeaderText = Lang.TMulti("product_history.col_doc", "单号");
+            dgv.Columns["Party"].HeaderText = Lang.TMulti("product_history.col_party", "供应商/客户");
+            dgv.Columns["Qty"].HeaderText = Lang.TMulti("stockin.col_qty", "数量");
+            dgv.Columns["Price"].HeaderText = Lang.TMulti("articulo_036", "价格");
+            dgv.Columns["Amount"].HeaderText = Lang.TMulti("common.amount", "金额");
+            dgv.Columns["Amount"].DefaultCellStyle.Format = "0.00";
         }
 
         private void LoadData()
@@ -106,14 +121,6 @@ ORDER BY 1;", conn);
                 }
 
                 dgv.DataSource = dt;
-                dgv.Columns["Time"].HeaderText = Lang.TMulti("product_history.col_time", "时间");
-                dgv.Columns["Type"].HeaderText = Lang.TMulti("product_history.col_type", "类型");
-                dgv.Columns["DocNo"].HeaderText = Lang.TMulti("product_history.col_doc", "单号");
-                dgv.Columns["Party"].HeaderText = Lang.TMulti("product_history.col_party", "供应商/客户");
-                dgv.Columns["Qty"].HeaderText = Lang.TMulti("stockin.col_qty", "数量");
-                dgv.Columns["Price"].HeaderText = Lang.TMulti("articulo_036", "价格");
-                dgv.Columns["Amount"].HeaderText = Lang.TMulti("common.amount", "金额");
-                dgv.Columns["Amount"].DefaultCellStyle.Format = "0.00";
             }
             catch (Exception ex)
             {

@@ -67,7 +67,8 @@ namespace DraveLio
             this.KeyPreview = true;
             this.KeyDown += (s, e) => { if (e.KeyCode == Keys.Escape) this.Close(); };
 
-            TableLayoutPanel head = new TableLayoutPanel { Dock = DockStyle.Top, Height = 150, ColumnCount = 4, RowCount = 4, Padding = new Padding(10) };
+            TableLayoutPanel head = new TableLayoutPanel { Dock = DockStyle.Top, Height = 160, ColumnCount = 4, RowCount = 4, Padding = new Padding(10) };
+            for (int i = 0; i < 4; i++) head.RowStyles.Add(new RowStyle(SizeType.Absolute, 35));
             head.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130));
             head.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             head.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));

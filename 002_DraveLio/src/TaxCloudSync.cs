@@ -16,8 +16,8 @@ namespace DraveLio
     /// </summary>
     internal static class TaxCloudSync
     {
-        private const string FiscalApiUrl = "https://fiscal-api.example/declaracion_fiscal_api.asp";
-        private const string VfMaxNoGetUrl = "https://maxno-api.example/vfmaxno_get.php";
+        private static string FiscalApiUrl => LocalSettings.Get("Fiscal", "FiscalApiUrl", "https://fiscal-api.example/declaracion_fiscal_api.asp");
+        private static string VfMaxNoGetUrl => LocalSettings.Get("Fiscal", "VfMaxNoGetUrl", "https://maxno-api.example/vfmaxno_get.php");
         private const string FiscalApiKey = "YOUR_FISCAL_API_KEY";
 
         /// <summary>

@@ -15,9 +15,9 @@ namespace DraveLio
     /// </summary>
     public static class TicketBAIService
     {
-        private const string ApiUrlAltaFactura          = "https://api.tbai.eu:5244/factura/alta";
-        private const string ApiUrlAnulacionFactura     = "https://api.tbai.eu:5244/factura/anulacion";
-        private const string ApiUrlVerificacionPresencial = "https://api.tbai.eu:5244/verificacion_presencial";
+        private static string ApiUrlAltaFactura          => LocalSettings.Get("Fiscal", "TicketBAIApiUrl", "https://api.tbai.eu:5244") + "/factura/alta";
+        private static string ApiUrlAnulacionFactura     => LocalSettings.Get("Fiscal", "TicketBAIApiUrl", "https://api.tbai.eu:5244") + "/factura/anulacion";
+        private static string ApiUrlVerificacionPresencial => LocalSettings.Get("Fiscal", "TicketBAIApiUrl", "https://api.tbai.eu:5244") + "/verificacion_presencial";
 
         // =========================
         // ✅ NEW: DB-only API

@@ -20,10 +20,10 @@ namespace DraveLio
     /// </summary>
     public static class VerifactuDirectoService
     {
-        private const string EndpointProd1 = "https://www1.agenciatributaria.gob.es/wlpl/TIKE-CONT/ws/SistemaFacturacion/VerifactuSOAP";
-        private const string EndpointProd2 = "https://www1.aeat.es/wlpl/TIKE-CONT/ws/SistemaFacturacion/VerifactuSOAP";
+        private static string EndpointProd1 => LocalSettings.Get("Fiscal", "AeatSoapUrl1", "https://www1.agenciatributaria.gob.es/wlpl/TIKE-CONT/ws/SistemaFacturacion/VerifactuSOAP");
+        private static string EndpointProd2 => LocalSettings.Get("Fiscal", "AeatSoapUrl2", "https://www1.aeat.es/wlpl/TIKE-CONT/ws/SistemaFacturacion/VerifactuSOAP");
         private const string QrBaseUrl = "https://www2.agenciatributaria.gob.es/wlpl/TIKE-CONT/ValidarQR";
-        private const string MaxNoApiUrl = "https://maxno.example/vfmaxno_save.php";
+        private static string MaxNoApiUrl => LocalSettings.Get("Fiscal", "VfMaxNoSaveUrl", "https://maxno.example/vfmaxno_save.php");
 
         private const string SoapEnvNs = "http://schemas.xmlsoap.org/soap/envelope/";
         private const string SumNs = "https://www2.agenciatributaria.gob.es/static_files/common/internet/dep/aplicaciones/es/aeat/tike/cont/ws/SuministroLR.xsd";

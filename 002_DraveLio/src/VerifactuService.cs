@@ -11,7 +11,7 @@ namespace DraveLio
 {
     public static class VerifactuService
     {
-        private const string ApiUrl = "https://api.verifac.es:5244/v2/";
+        private static string ApiUrl => LocalSettings.Get("Fiscal", "VerifactuApiUrl", "https://api.verifac.es:5244/v2/");
 
         // ⚙️ 数据来源：DB-only
         // 1) SalesHeader：GrandTotal/REQtotal/Verifactu* 落库

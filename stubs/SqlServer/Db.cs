@@ -43,7 +43,7 @@ static class Dbs
         var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false, DefaultTimeout = 60 }.ToString());
         c.Open();
         Setup(c, db);
-        using (var cmd = c.CreateCommand()) { cmd.CommandText = "PRAGMA journal_mode=WAL; PRAGMA busy_timeout=60000;"; cmd.ExecuteNonQuery(); }
+        using (var cmd = c.CreateCommand()) { cmd.CommandText = "PRAGMA journal_mode=WAL; PRAGMA busy_timeout=60000; PRAGMA foreign_keys=ON;"; cmd.ExecuteNonQuery(); }
         return c;
     }
 
@@ -74,6 +74,17 @@ static class Dbs
             if (a is long la && b is long lb) return la + lb;
             return (object)(Convert.ToDouble(a, CultureInfo.InvariantCulture) + Convert.ToDouble(b, CultureInfo.InvariantCulture));
         });
+        // decimals are kept as SQLite REAL; each stored value and each result of decimal arithmetic
+        // or SUM is worked out in System.Decimal and is exact to 15 significant digits
+        c.CreateFunction("tdec", (object v, long s) => v == null ? null : (object)(double)Math.Round(TType.ToDec(v), (int)s, MidpointRounding.AwayFromZero));
+        c.CreateFunction("tdop", (string op, object a, object b) =>
+        {
+            if (a == null || b == null) return null;
+            decimal x = TType.ToDec(a), y = TType.ToDec(b);
+            return (object)(double)(op == "+" ? x + y : op == "-" ? x - y : x * y);
+        });
+        c.CreateAggregate("tsum", (decimal?)null, (decimal? acc, object v) => v == null ? acc : (acc ?? 0) + TType.ToDec(v), acc => acc == null ? null : (object)(double)acc.Value);
+        c.CreateFunction("tident", (string type, string sql) => type == "INTEGER" && sql.Contains("AUTOINCREMENT /*bigint*/") ? "BIGINT" : type);
         c.CreateFunction("like", (object p, object v) => Like(p as string ?? Fmt(p), v, null));
         c.CreateFunction("like", (object p, object v, object e) => Like(p as string ?? Fmt(p), v, e as string));
         c.CreateFunction("tconv", (object v, string n, long l, long s, long style, string src, long tryIt) =>
@@ -102,12 +113,12 @@ static class Dbs
         const string Tables = "FROM main.sqlite_master m WHERE m.type IN ('table','view') AND m.name NOT LIKE 'sqlite%'";
         const string Cols = "FROM main.sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table','view') AND m.name NOT LIKE 'sqlite%'";
         using var cmd = c.CreateCommand();
-        cmd.CommandText = $@"
+        cmd.CommandText = ($@"
 CREATE TEMP VIEW ""sys.objects"" AS SELECT objid(m.name) AS object_id, m.name COLLATE CI AS name, 1 AS schema_id, CASE m.type WHEN 'table' THEN 'U' ELSE 'V' END AS type, CASE m.type WHEN 'table' THEN 'USER_TABLE' ELSE 'VIEW' END AS type_desc {Tables};
 CREATE TEMP VIEW ""sys.tables"" AS SELECT * FROM ""sys.objects"" WHERE type = 'U';
 CREATE TEMP VIEW ""sys.columns"" AS SELECT objid(m.name) AS object_id, p.name COLLATE CI AS name, p.cid + 1 AS column_id, tsqlmax(p.type) AS max_length, tsqlprec(p.type) AS precision, tsqlscale(p.type) AS scale, CASE WHEN p.""notnull"" THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk = 1 AND p.type = 'INTEGER' THEN 1 ELSE 0 END AS is_identity, tsqltype(p.type) AS type_name {Cols};
 CREATE TEMP VIEW ""INFORMATION_SCHEMA.TABLES"" AS SELECT dbname() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name COLLATE CI AS TABLE_NAME, CASE m.type WHEN 'table' THEN 'BASE TABLE' ELSE 'VIEW' END COLLATE CI AS TABLE_TYPE {Tables};
-CREATE TEMP VIEW ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT dbname() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name COLLATE CI AS TABLE_NAME, p.name COLLATE CI AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.dflt_value AS COLUMN_DEFAULT, CASE WHEN p.""notnull"" THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, tsqltype(p.type) COLLATE CI AS DATA_TYPE, tsqllen(p.type) AS CHARACTER_MAXIMUM_LENGTH, tsqlprec(p.type) AS NUMERIC_PRECISION, tsqlscale(p.type) AS NUMERIC_SCALE {Cols};";
+CREATE TEMP VIEW ""INFORMATION_SCHEMA.COLUMNS"" AS SELECT dbname() AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name COLLATE CI AS TABLE_NAME, p.name COLLATE CI AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.dflt_value AS COLUMN_DEFAULT, CASE WHEN p.""notnull"" THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, tsqltype(p.type) COLLATE CI AS DATA_TYPE, tsqllen(p.type) AS CHARACTER_MAXIMUM_LENGTH, tsqlprec(p.type) AS NUMERIC_PRECISION, tsqlscale(p.type) AS NUMERIC_SCALE {Cols};").Replace("(p.type)", "(tident(p.type, m.sql))");
         cmd.ExecuteNonQuery();
     }
 

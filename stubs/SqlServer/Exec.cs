@@ -20,6 +20,7 @@ sealed partial class Session
     Dictionary<string, List<NT>> colCache = new(StringComparer.OrdinalIgnoreCase);
     Tr tr;
     string bulkTable;
+    (string kind, string table)? dml; // the statement and table a constraint error is reported against
     sealed class ReturnSignal : Exception { }
     static string Q(string s) => Tr.Q(s);
     static string Lit(string s) => Tr.Lit(s);
@@ -68,10 +69,28 @@ sealed partial class Session
         else if ((x = Regex.Match(m, @"(?:no such column: (?:.+\.)?|has no column named )(.+)")).Success) Error(207, $"Invalid column name '{x.Groups[1].Value}'.");
         else if ((x = Regex.Match(m, @"table (\S+) already exists")).Success) Error(2714, $"There is already an object named '{x.Groups[1].Value.Trim('"')}' in the database.");
         else if ((x = Regex.Match(m, @"duplicate column name: (\S+)")).Success) Error(2705, $"Column names in each table must be unique. Column name '{x.Groups[1].Value}' is specified more than once.");
-        else if (m.Contains("FOREIGN KEY constraint failed")) Error(547, "The statement conflicted with a REFERENCE constraint.");
+        else if (m.Contains("FOREIGN KEY constraint failed")) Error(547, FkMessage());
         else if (m.Contains("Conversion failed")) Error(245, m);
+        else if (m.Contains("was not in a correct format")) Error(8114, "Error converting data type nvarchar to numeric.");
         else if (m.Contains("database is locked")) Error(1222, "Lock request time out period exceeded.");
         else { Console.Error.WriteLine("stand-in error: " + e); Error(50000, m); }
+    }
+
+    // SQLite names no constraint: the one named is a foreign key of the failed statement's table
+    // (INSERT, UPDATE) or one that points at it (DELETE), preferring one that has referencing rows
+    string FkMessage()
+    {
+        var (kind, table) = dml ?? ("DELETE", "");
+        var fks = Rows("SELECT m.name, p.\"from\", p.\"table\", p.\"to\", m.sql FROM main.sqlite_master m JOIN pragma_foreign_key_list(m.name) p WHERE m.type = 'table' AND p.seq = 0");
+        bool child = kind != "DELETE" && fks.Any(f => Eq((string)f[0], table));
+        var fk = fks.Where(f => Eq((string)f[child ? 0 : 2], table))
+            .OrderBy(f => child || Scalar($"SELECT 1 FROM {Q((string)f[0])} WHERE {Q((string)f[1])} IS NOT NULL LIMIT 1") != null ? 0 : 1).FirstOrDefault();
+        if (fk == null) return $"The {kind} statement conflicted with a FOREIGN KEY constraint.";
+        string c = Regex.Escape(Q((string)fk[1])), to = (string)fk[3] ?? (string)Scalar($"SELECT name FROM pragma_table_info({Lit((string)fk[2])}) WHERE pk = 1");
+        var x = Regex.Match((string)fk[4], c + @"[^,]*? CONSTRAINT ""([^""]+)"" REFERENCES|CONSTRAINT ""([^""]+)"" FOREIGN KEY \(" + c, RegexOptions.IgnoreCase);
+        var name = x.Groups[1].Success ? x.Groups[1].Value : x.Groups[2].Value;
+        return child ? $"The {kind} statement conflicted with the FOREIGN KEY constraint \"{name}\". The conflict occurred in database \"{Db}\", table \"dbo.{fk[2]}\", column '{to}'."
+            : $"The {kind} statement conflicted with the REFERENCE constraint \"{name}\". The conflict occurred in database \"{Db}\", table \"dbo.{fk[0]}\", column '{fk[1]}'.";
     }
 
     // ---- SQLite helpers ----
@@ -120,9 +139,11 @@ sealed partial class Session
     {
         if (colCache.TryGetValue(name, out var l)) return l;
         l = new List<NT>();
+        var sql = (string)Scalar($"SELECT sql FROM temp.sqlite_master WHERE name = {Lit(name)} COLLATE NOCASE UNION ALL SELECT sql FROM main.sqlite_master WHERE name = {Lit(name)} COLLATE NOCASE") ?? "";
         foreach (var r in Rows($"SELECT name, type, \"notnull\", pk FROM pragma_table_info({Lit(name)})"))
         {
             var t = TType.FromDecl((string)r[1]);
+            if (t is { Ident: true } && sql.Contains("AUTOINCREMENT /*bigint*/")) t.N = "bigint";
             if (t != null) t.NotNull = (long)r[2] != 0 || t.Ident;
             l.Add(new NT((string)r[0], t));
         }
@@ -158,7 +179,7 @@ sealed partial class Session
     // ---- statements ----
     void Stmt(TSqlStatement st)
     {
-        tr = new Tr(this); used.Clear();
+        tr = new Tr(this); used.Clear(); dml = null;
         switch (st)
         {
             case SelectStatement s: Select(s); return;
@@ -234,6 +255,7 @@ sealed partial class Session
         {
             var c = meta[i];
             c.T ??= FromValues(rows, i);
+            if (c.T.NotNull && rows.Any(x => x[i] == null)) c.T.NotNull = false;
             foreach (var row in rows) row[i] = c.T.Clr(row[i]);
             int lim = c.T.IsStr ? 4000 : 8000;
             c.Plp = (c.T.IsStr || c.T.IsBin) && (c.T.L == -1 || c.T.L > lim || rows.Any(x => x[i] != null && (x[i] is byte[] b ? b.Length : ((string)x[i]).Length) > lim));
@@ -263,7 +285,7 @@ sealed partial class Session
                 catch (Exception) { }
             }
             var name = aligned ? cols[i].Name : r.GetName(i);
-            res.Add(new Col { Name = name.StartsWith("_c") && !aligned ? "" : name, T = t == null ? null : new TType(t.N, t.L, t.P, t.S) { NotNull = t.NotNull, Ident = t.Ident }, Ident = t?.Ident ?? false });
+            res.Add(new Col { Name = name.StartsWith("_c") && !aligned ? "" : name, T = t == null ? null : new TType(t.N, t.L, t.P, t.S) { NotNull = t.NotNull && aligned, Ident = t.Ident }, Ident = t?.Ident ?? false });
         }
         return res;
     }
@@ -289,6 +311,7 @@ sealed partial class Session
             Sql($"CREATE {(table.StartsWith('#') ? "TEMP " : "")}TABLE {Q(table)} ({string.Join(", ", defs)})");
         }
         colCache.Remove(table);
+        DecTriggers(table);
         rowCount = Sql($"INSERT INTO {Q(table)} {sql}");
         StmtDone(0, rowCount);
     }
@@ -310,6 +333,7 @@ sealed partial class Session
             _ => throw Tr.Unsupported(ins.InsertSource),
         };
         long n = 0;
+        dml = ("INSERT", table);
         if (!FmtOnly)
         {
             n = Sql(with + "INSERT INTO " + Q(table) + cols + src);
@@ -344,6 +368,7 @@ sealed partial class Session
                 if (!Flat(u.FirstTableReference, sc, leaves, conds)) return false;
                 var d = (QueryDerivedTable)u.SecondTableReference;
                 sc.L.Add(new Src { Alias = d.Alias.Value, Apply = (QuerySpecification)d.QueryExpression, Outer = sc });
+                if (u.UnqualifiedJoinType == UnqualifiedJoinType.CrossApply) conds.Add(tr.ApplyExists(sc.L[^1]));
                 return true;
             case UnqualifiedJoin u: return Flat(u.FirstTableReference, sc, leaves, conds) && Flat(u.SecondTableReference, sc, leaves, conds);
             case JoinParenthesisTableReference p: return Flat(p.Join, sc, leaves, conds);
@@ -395,6 +420,7 @@ sealed partial class Session
                 sql = with + "UPDATE " + Q(target.Table) + " AS \"__t\" SET " + sets + $" WHERE rowid IN (SELECT {Q(target.Alias)}.rowid FROM {from}{where}{top})";
             }
         }
+        dml = ("UPDATE", sc.L.Count > 0 ? Target(sc, tname).Table : tname);
         long n = FmtOnly ? 0 : Sql(sql);
         rowCount = n; StmtDone(0xC5, n);
     }
@@ -412,6 +438,7 @@ sealed partial class Session
         {
             table = Tr.TableName(tgt.SchemaObject);
             sc.L.Add(new Src { Alias = tgt.Alias?.Value ?? tname, Table = table, Cols = TableCols(table) });
+            dml = ("DELETE", table);
             if (!FmtOnly) n = Sql(with + "DELETE FROM " + Q(table) + Where(d.WhereClause, sc));
             rowCount = n; StmtDone(0xC4, n); return;
         }
@@ -441,6 +468,7 @@ sealed partial class Session
             var sels = tr.Spec(q, osc, cols);
             SendQuery(sels + $" FROM {Q(table)} AS \"deleted\" WHERE rowid IN ({ids}) ORDER BY rowid", cols);
         }
+        dml = ("DELETE", table);
         if (!FmtOnly && ids != "") n = Sql($"DELETE FROM {Q(table)} WHERE rowid IN ({ids})");
         rowCount = n; StmtDone(0xC4, n);
     }
@@ -449,29 +477,54 @@ sealed partial class Session
     {
         var name = Tr.TableName(c.SchemaObjectName);
         var identCol = c.Definition.ColumnDefinitions.FirstOrDefault(x => x.IdentityOptions != null);
-        var defs = c.Definition.ColumnDefinitions.Select(x => ColDef(x, identCol != null)).ToList();
+        var defs = c.Definition.ColumnDefinitions.Select(x => ColDef(x, identCol != null, name)).ToList();
         foreach (var u in c.Definition.TableConstraints.OfType<UniqueConstraintDefinition>())
         {
             var cols = u.Columns.Select(x => x.Column.MultiPartIdentifier.Identifiers[^1].Value).ToList();
             if (u.IsPrimaryKey && identCol != null && cols.Count == 1 && Eq(cols[0], identCol.ColumnIdentifier.Value)) continue;
             defs.Add((u.IsPrimaryKey && identCol == null ? "PRIMARY KEY (" : "UNIQUE (") + string.Join(", ", cols.Select(Q)) + ")");
         }
+        if (!name.StartsWith('#')) defs.AddRange(c.Definition.TableConstraints.OfType<ForeignKeyConstraintDefinition>().Select(f => Fk(f, name, f.Columns)));
         Sql($"CREATE {(name.StartsWith('#') ? "TEMP " : "")}TABLE {Q(name)} ({string.Join(", ", defs)})");
         if (identCol?.IdentityOptions.IdentitySeed is IntegerLiteral seed && seed.Value != "1")
             Sql($"INSERT INTO {(name.StartsWith('#') ? "temp" : "main")}.sqlite_sequence (name, seq) VALUES ({Lit(name)}, {long.Parse(seed.Value) - 1})");
         colCache.Remove(name);
+        DecTriggers(name);
     }
 
-    string ColDef(ColumnDefinition col, bool hasIdent)
+    // a foreign key, enforced by SQLite (PRAGMA foreign_keys); SQL Server ignores those of #temp tables
+    static string Fk(ForeignKeyConstraintDefinition f, string table, IList<Identifier> cols)
+    {
+        string Act(string on, DeleteUpdateAction a) => a switch { DeleteUpdateAction.Cascade => " ON " + on + " CASCADE", DeleteUpdateAction.SetNull => " ON " + on + " SET NULL", DeleteUpdateAction.SetDefault => " ON " + on + " SET DEFAULT", _ => "" };
+        var name = f.ConstraintIdentifier?.Value ?? $"FK__{table}__{cols[0].Value}";
+        var refs = f.ReferencedTableColumns.Count > 0 ? " (" + string.Join(", ", f.ReferencedTableColumns.Select(x => Q(x.Value))) + ")" : "";
+        return $"CONSTRAINT {Q(name)} " + (f.Columns.Count > 0 ? "FOREIGN KEY (" + string.Join(", ", cols.Select(x => Q(x.Value))) + ") " : "")
+            + "REFERENCES " + Q(Tr.TableName(f.ReferenceTableName)) + refs + Act("DELETE", f.DeleteAction) + Act("UPDATE", f.UpdateAction);
+    }
+
+    // a decimal column keeps its declared scale: a value stored into it is rounded as SQL Server rounds it
+    void DecTriggers(string table)
+    {
+        var decs = TableCols(table).Where(c => c.T is { IsDec: true }).ToList();
+        foreach (var k in new[] { "__dec_i", "__dec_u" }) Sql($"DROP TRIGGER IF EXISTS {Q(table + k)}");
+        if (decs.Count == 0) return;
+        var body = $" ON {Q(table)} WHEN {string.Join(" OR ", decs.Select(c => $"NEW.{Q(c.Name)} IS NOT tdec(NEW.{Q(c.Name)}, {c.T.S})"))} BEGIN UPDATE {Q(table)} SET "
+            + string.Join(", ", decs.Select(c => $"{Q(c.Name)} = tdec({Q(c.Name)}, {c.T.S})")) + " WHERE rowid = NEW.rowid; END";
+        Sql($"CREATE TRIGGER {Q(table + "__dec_i")} AFTER INSERT{body}");
+        Sql($"CREATE TRIGGER {Q(table + "__dec_u")} AFTER UPDATE OF {string.Join(", ", decs.Select(c => Q(c.Name)))}{body}");
+    }
+
+    string ColDef(ColumnDefinition col, bool hasIdent, string table)
     {
         var name = Q(col.ColumnIdentifier.Value);
-        if (col.IdentityOptions != null) return name + " INTEGER PRIMARY KEY AUTOINCREMENT";
+        if (col.IdentityOptions != null) return name + " INTEGER PRIMARY KEY AUTOINCREMENT" + (TType.FromRef(col.DataType).N == "bigint" ? " /*bigint*/" : "");
         if (col.DataType == null) throw Tr.Unsupported(col);
         var sb = name + " " + TType.FromRef(col.DataType).Decl();
         foreach (var k in col.Constraints)
         {
             if (k is NullableConstraintDefinition { Nullable: false }) sb += " NOT NULL";
             else if (k is UniqueConstraintDefinition u) sb += u.IsPrimaryKey && !hasIdent ? " PRIMARY KEY" : " UNIQUE";
+            else if (k is ForeignKeyConstraintDefinition f && !table.StartsWith('#')) sb += " " + Fk(f, table, new[] { col.ColumnIdentifier });
         }
         if (col.DefaultConstraint != null) sb += " DEFAULT (" + tr.Expr(col.DefaultConstraint.Expression, null) + ")";
         return sb;
@@ -485,7 +538,7 @@ sealed partial class Session
         var real = RealName(table) ?? throw new SqlError(4902, $"Cannot find the object \"{table}\" because it does not exist or you do not have permissions.");
         foreach (var col in a.Definition.ColumnDefinitions)
         {
-            var def = ColDef(col, true);
+            var def = ColDef(col, true, real);
             var dflt = col.DefaultConstraint?.Expression;
             if ((dflt == null || IsConst(dflt)) && !(def.Contains(" NOT NULL") && dflt == null)) { Sql($"ALTER TABLE {Q(real)} ADD COLUMN {def}"); continue; }
             // SQLite adds no column with a computed default or NOT NULL without default: rebuild the table
@@ -496,11 +549,15 @@ sealed partial class Session
             Sql($"INSERT INTO {Q(tmp)} ({old}) SELECT {old} FROM {Q(real)}");
             if (sql.Contains("AUTOINCREMENT"))
                 Sql($"UPDATE {schema}.sqlite_sequence SET seq = (SELECT max(seq) FROM {schema}.sqlite_sequence WHERE name IN ({Lit(real)}, {Lit(tmp)})) WHERE name = {Lit(tmp)}");
-            Sql($"DROP TABLE {Q(real)}");
-            Sql($"ALTER TABLE {Q(tmp)} RENAME TO {Q(real)}");
+            // dropping a table that other rows reference fails while foreign keys are on; SQLite
+            // turns them off only outside a transaction
+            if (!InTran) Sql("PRAGMA foreign_keys=OFF");
+            try { Sql($"DROP TABLE {Q(real)}"); Sql($"ALTER TABLE {Q(tmp)} RENAME TO {Q(real)}"); }
+            finally { if (!InTran) Sql("PRAGMA foreign_keys=ON"); }
             colCache.Remove(real);
         }
         colCache.Remove(table);
+        DecTriggers(real);
     }
 
     static string LitText(ScalarExpression e) => e switch
@@ -568,6 +625,7 @@ sealed partial class Session
     void BulkInsert(List<string> names, List<object[]> rows)
     {
         bool own = !InTran;
+        dml = ("INSERT", bulkTable);
         if (own) Sql("BEGIN IMMEDIATE");
         try
         {

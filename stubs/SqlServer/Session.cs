@@ -131,10 +131,16 @@ sealed partial class Session
     {
         LastError = msg;
         FlushPending();
-        var m = Encoding.Unicode.GetBytes(msg); var srv = Encoding.Unicode.GetBytes("STANDIN");
-        B(0xAA); U16(4 + 1 + 1 + 2 + m.Length + 1 + srv.Length + 1 + 4);
-        W.Write(number); B(1); B(cls); U16(msg.Length); W.Write(m); B(srv.Length / 2); W.Write(srv); B(0); W.Write(1);
+        Msg(0xAA, number, msg, cls);
+        // a constraint conflict ends the statement, which SQL Server reports as message 3621
+        if (number == 547) Msg(0xAB, 3621, "The statement has been terminated.", 0);
         pending = (0xFD, 2, 0, 0);
+    }
+    void Msg(int tok, int number, string msg, int cls)
+    {
+        var m = Encoding.Unicode.GetBytes(msg); var srv = Encoding.Unicode.GetBytes("STANDIN");
+        B(tok); U16(4 + 1 + 1 + 2 + m.Length + 1 + srv.Length + 1 + 4);
+        W.Write(number); B(1); B(cls); U16(msg.Length); W.Write(m); B(srv.Length / 2); W.Write(srv); B(0); W.Write(1);
     }
 
     void ColMeta(List<Col> cols)
@@ -144,12 +150,15 @@ sealed partial class Session
         foreach (var c in cols)
         {
             var t = c.T;
-            W.Write(0); U16(1 | (c.Ident ? 0x10 : 0x08));
-            if (t.IsInt) { B(0x26); B(IntSize(t)); }
-            else if (t.N == "bit") { B(0x68); B(1); }
+            // a NOT NULL int, bit, float or datetime goes as the fixed-length type: the clients read
+            // such a column's values without a length byte
+            bool fix = t.NotNull;
+            W.Write(0); U16((fix ? 0 : 1) | (c.Ident ? 0x10 : 0x08));
+            if (t.IsInt) { if (fix) B(IntSize(t) switch { 1 => 0x30, 2 => 0x34, 4 => 0x38, _ => 0x7F }); else { B(0x26); B(IntSize(t)); } }
+            else if (t.N == "bit") { if (fix) B(0x32); else { B(0x68); B(1); } }
             else if (t.IsDec) { B(0x6A); B(17); B(Math.Max(t.P, 1)); B(t.S); }
-            else if (t.IsFloat) { B(0x6D); B(8); }
-            else if (t.IsDate) { B(0x6F); B(8); }
+            else if (t.IsFloat) { if (fix) B(0x3E); else { B(0x6D); B(8); } }
+            else if (t.IsDate) { if (fix) B(0x3D); else { B(0x6F); B(8); } }
             else if (t.IsBin) { B(0xA5); U16(c.Plp ? 0xFFFF : 8000); }
             else { B(0xE7); U16(c.Plp ? 0xFFFF : t.L > 0 && t.L <= 4000 ? t.L * 2 : 8000); W.Write(Collation); }
             BVar(c.Name ?? "");
@@ -162,14 +171,14 @@ sealed partial class Session
         B(0xD1);
         for (int i = 0; i < cols.Count; i++)
         {
-            var t = cols[i].T; var v = vals[i];
+            var t = cols[i].T; var v = vals[i]; bool fix = t.NotNull;
             if (t.IsInt)
             {
                 if (v == null) { B(0); continue; }
-                int n = IntSize(t); B(n); long x = Convert.ToInt64(v);
+                int n = IntSize(t); if (!fix) B(n); long x = Convert.ToInt64(v);
                 for (int k = 0; k < n; k++) B((int)(x >> (8 * k)));
             }
-            else if (t.N == "bit") { if (v == null) B(0); else { B(1); B((bool)v ? 1 : 0); } }
+            else if (t.N == "bit") { if (v == null) B(0); else { if (!fix) B(1); B((bool)v ? 1 : 0); } }
             else if (t.IsDec)
             {
                 if (v == null) { B(0); continue; }
@@ -179,14 +188,14 @@ sealed partial class Session
                 mant = sc <= t.S ? mant * BigInteger.Pow(10, t.S - sc) : mant / BigInteger.Pow(10, sc - t.S);
                 var mb = mant.ToByteArray(true, false); W.Write(mb); W.Write(new byte[16 - mb.Length]);
             }
-            else if (t.IsFloat) { if (v == null) B(0); else { B(8); W.Write((double)v); } }
+            else if (t.IsFloat) { if (v == null) B(0); else { if (!fix) B(8); W.Write((double)v); } }
             else if (t.IsDate)
             {
                 if (v == null) { B(0); continue; }
                 var d = (DateTime)v; int days = (d.Date - new DateTime(1900, 1, 1)).Days;
                 long ticks = (long)Math.Round((d - d.Date).Ticks / 10000.0 * 0.3);
                 if (ticks >= 25920000) { days++; ticks = 0; }
-                B(8); W.Write(days); W.Write((uint)ticks);
+                if (!fix) B(8); W.Write(days); W.Write((uint)ticks);
             }
             else
             {

@@ -5,7 +5,7 @@ using Microsoft.SqlServer.TransactSql.ScriptDom;
 namespace SqlServerStandIn;
 
 sealed class NT { public string Name; public TType T; public NT(string n, TType t) { Name = n; T = t; } }
-sealed class Src { public string Alias, Table; public List<NT> Cols = new(); public QuerySpecification Apply; public Scope Outer; public bool Busy; }
+sealed class Src { public string Alias, Table; public List<NT> Cols = new(); public QuerySpecification Apply; public Scope Outer; public bool Busy, Nullable; }
 sealed class Scope { public Scope Up; public List<Src> L = new(); }
 
 sealed class Tr
@@ -49,7 +49,9 @@ sealed class Tr
             case QueryParenthesisExpression p: return "SELECT * FROM (" + Query(p.QueryExpression, up, cols) + ")" + Tail(q, new Scope { Up = up }, null);
             case BinaryQueryExpression b:
                 var op = b.BinaryQueryExpressionType switch { BinaryQueryExpressionType.Union => b.All ? "UNION ALL" : "UNION", BinaryQueryExpressionType.Except => "EXCEPT", _ => "INTERSECT" };
-                return Member(b.FirstQueryExpression, up, cols) + " " + op + " " + Member(b.SecondQueryExpression, up, null) + Tail(q, new Scope { Up = up }, null);
+                var sql = Member(b.FirstQueryExpression, up, cols) + " " + op + " " + Member(b.SecondQueryExpression, up, null) + Tail(q, new Scope { Up = up }, null);
+                cols?.ForEach(c => c.T = OrNull(c.T));
+                return sql;
         }
         throw Unsupported(q);
     }
@@ -95,14 +97,14 @@ sealed class Tr
                 case SelectScalarExpression se:
                     var name = ElemName(se); var sql = Expr(se.Expression, sc);
                     sels.Add(se.ColumnName != null || se.Expression is not ColumnReferenceExpression ? sql + " AS " + Q(name == "" ? "_c" + i : name) : sql);
-                    cols?.Add(new NT(name, TypeOf(se.Expression, sc)));
+                    cols?.Add(new NT(name, se.Expression is ColumnReferenceExpression ? TypeOf(se.Expression, sc) : OrNull(TypeOf(se.Expression, sc))));
                     break;
                 case SelectStarExpression st:
                     var qual = st.Qualifier?.Identifiers[^1].Value;
                     sels.Add(qual == null ? "*" : Q(qual) + ".*");
                     if (cols != null)
                         foreach (var s in sc.L)
-                            if (s.Apply == null && (qual == null || Eq(s.Alias, qual))) cols.AddRange(s.Cols.Select(c => new NT(c.Name, c.T)));
+                            if (s.Apply == null && (qual == null || Eq(s.Alias, qual))) cols.AddRange(s.Cols.Select(c => new NT(c.Name, s.Nullable ? OrNull(c.T) : c.T)));
                     break;
                 default: throw Unsupported(q.SelectElements[i]);
             }
@@ -147,8 +149,10 @@ sealed class Tr
                 }
             case QualifiedJoin j:
                 {
-                    var l = TableRef(j.FirstTableReference, sc); var r = TableRef(j.SecondTableReference, sc);
+                    int k0 = sc.L.Count; var l = TableRef(j.FirstTableReference, sc); int k1 = sc.L.Count; var r = TableRef(j.SecondTableReference, sc);
                     var kind = j.QualifiedJoinType switch { QualifiedJoinType.Inner => "JOIN", QualifiedJoinType.LeftOuter => "LEFT JOIN", QualifiedJoinType.RightOuter => "RIGHT JOIN", _ => "FULL JOIN" };
+                    // the sources on an outer join's optional side give nullable columns
+                    for (int k = kind == "LEFT JOIN" ? k1 : k0; k < (kind == "RIGHT JOIN" ? k1 : kind == "JOIN" ? k0 : sc.L.Count); k++) sc.L[k].Nullable = true;
                     return l + " " + kind + " " + r + " ON " + Bool(j.SearchCondition, sc);
                 }
             case UnqualifiedJoin u:
@@ -158,7 +162,7 @@ sealed class Tr
                         && u.SecondTableReference is QueryDerivedTable { QueryExpression: QuerySpecification qs } d)
                     {
                         sc.L.Add(new Src { Alias = d.Alias.Value, Apply = qs, Outer = sc });
-                        return l;
+                        return u.UnqualifiedJoinType == UnqualifiedJoinType.OuterApply ? l : l + " JOIN (SELECT 1) ON " + ApplyExists(sc.L[^1]);
                     }
                     return l + " CROSS JOIN " + TableRef(u.SecondTableReference, sc);
                 }
@@ -166,6 +170,16 @@ sealed class Tr
         }
         throw Unsupported(t);
     }
+
+    // CROSS APPLY keeps only the rows for which its query gives a row
+    public string ApplyExists(Src src)
+    {
+        src.Busy = true;
+        try { return "EXISTS (" + Spec(src.Apply, src.Outer, null) + ")"; }
+        finally { src.Busy = false; }
+    }
+
+    static TType OrNull(TType t) => t is { NotNull: true } ? new TType(t.N, t.L, t.P, t.S) { Ident = t.Ident } : t;
 
     // ---- columns ----
     static int ApplyIndex(Src s, string col) => s.Apply.SelectElements.ToList().FindIndex(e => e is SelectScalarExpression se && Eq(ElemName(se), col));
@@ -213,11 +227,12 @@ sealed class Tr
             try
             {
                 var cols = new List<NT>(); Spec(src.Apply, src.Outer, cols, i);
-                return cols.Count > 0 ? cols[0].T : null;
+                return cols.Count > 0 ? OrNull(cols[0].T) : null;
             }
             finally { src.Busy = false; }
         }
-        return src.Cols.FirstOrDefault(x => Eq(x.Name, col))?.T;
+        var t = src.Cols.FirstOrDefault(x => Eq(x.Name, col))?.T;
+        return src.Nullable ? OrNull(t) : t;
     }
 
     // ---- scalar expressions ----
@@ -240,6 +255,8 @@ sealed class Tr
             case BinaryExpression b:
                 {
                     string l = Expr(b.FirstExpression, sc), r = Expr(b.SecondExpression, sc);
+                    var dop = b.BinaryExpressionType switch { BinaryExpressionType.Add => "+", BinaryExpressionType.Subtract => "-", BinaryExpressionType.Multiply => "*", _ => null };
+                    if (dop != null && TypeOf(e, sc) is { IsDec: true }) return "tdop('" + dop + "', " + l + ", " + r + ")";
                     if (b.BinaryExpressionType == BinaryExpressionType.Add)
                     {
                         TType t1 = TypeOf(b.FirstExpression, sc), t2 = TypeOf(b.SecondExpression, sc);
@@ -330,6 +347,7 @@ sealed class Tr
                 }
             case "SERVERPROPERTY": return Lit(Eq(ConstStr(a[0]), "ProductVersion") ? "16.0.2000.0" : Eq(ConstStr(a[0]), "Edition") ? "Developer Edition (64-bit)" : "STANDIN");
             case "COUNT": case "COUNT_BIG": return "count(" + distinct + Args() + ")" + over;
+            case "SUM" when over == "" && TypeOf(a[0], sc) is { IsDec: true }: return "tsum(" + distinct + Args() + ")";
             case "SUM": case "AVG": case "MIN": case "MAX": return n.ToLowerInvariant() + "(" + distinct + Args() + ")" + over;
             case "ROW_NUMBER": case "RANK": case "DENSE_RANK": return n.ToLowerInvariant() + "()" + over;
             case "ABS": case "REPLACE": case "LTRIM": case "RTRIM": case "TRIM": case "CHAR": case "NCHAR": case "COALESCE": case "NULLIF": case "CONCAT": case "SIGN": case "UNICODE": case "REVERSE":

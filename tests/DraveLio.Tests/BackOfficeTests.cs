@@ -136,6 +136,18 @@ namespace DraveLio.Tests
             Nth<Button>(f, 1).PerformClick();
         };
 
+        /// <summary>Lets the window's message loop run until the condition holds (async loads).</summary>
+        static void WaitFor(Func<bool> condition)
+        {
+            var until = DateTime.Now.AddSeconds(10);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < until, "timed out");
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
         static Action<Form> Ok(params string[] texts) => f =>
         {
             for (int i = 0; i < texts.Length; i++) Nth<TextBox>(f, i).Text = texts[i];
@@ -260,6 +272,63 @@ namespace DraveLio.Tests
                 Box("系统初始化完成"));
 
             Assert.Equal(0, db.Scalar("SELECT COUNT(1) FROM Vale"));
+        }
+
+        [Fact]
+        public void AddEditFindProductsAndBatchSetCategory()
+        {
+            db.Scalar("INSERT INTO Articuloclase (ClaseName) VALUES (N'Lote')");
+            bool batchDone = false;
+            Run("btnArticulo",
+                list =>
+                {
+                    var grid = Get<DataGridView>(list, "dgv");
+                    // the list loads asynchronously and disables its buttons meanwhile
+                    Action ready = () => WaitFor(() => grid.DataSource != null && !Get<bool>(list, "_isLoading") && Get<Button>(list, "btnNew").Enabled);
+                    ready();
+                    Click(list, "btnNew");
+                    ready();
+                    Click(list, "btnNew");
+                    ready();
+                    Set(list, "txtSearch", "8400000000017");
+                    Click(list, "btnSearch");
+                    WaitFor(() => grid.Rows.Count == 1 && Convert.ToString(grid.Rows[0].Cells["BarCode"].Value) == "8400000000017");
+                    ready();
+                    grid.CurrentCell = grid.Rows[0].Cells["ProductName"];
+                    Click(list, "btnEdit");
+                    ready();
+                    Set(list, "txtSearch", "");
+                    Click(list, "btnSearch");
+                    WaitFor(() => grid.Rows.Count >= 2);
+                    ready();
+                    foreach (DataGridViewRow r in grid.Rows)
+                        if (Convert.ToString(r.Cells["BarCode"].Value).StartsWith("84000000000")) r.Cells["__Sel"].Value = true;
+                    Click(list, "btnEdit"); // two ticked rows: edit opens the batch dialog
+                    WaitFor(() => batchDone); // the batch runs asynchronously, then reloads and reports
+                    list.Close();
+                },
+                edit => { Set(edit, "txtBarCode", "8400000000017"); Set(edit, "txtUnitPrice", "1,20"); Click(edit, "btnSave"); Set(edit, "txtName", "Pan"); Click(edit, "btnSave"); },
+                Box("产品名称不能为空"),
+                Box("新增产品成功"),
+                edit => { Set(edit, "txtBarCode", "8400000000024"); Set(edit, "txtName", "Leche"); Set(edit, "txtUnitPrice", "0.95"); Click(edit, "btnSave"); },
+                Box("新增产品成功"),
+                edit => { Assert.Equal("Pan", Get<TextBox>(edit, "txtName").Text); Set(edit, "txtUnitPrice", "1.35"); Click(edit, "btnSave"); },
+                Box("修改产品成功"),
+                batch =>
+                {
+                    var cat = Get<ComboBox>(batch, "cboCategory");
+                    cat.SelectedIndex = cat.FindStringExact("Lote");
+                    Get<ComboBox>(batch, "cboPriceOp").SelectedIndex = 2; // add
+                    Click(batch, "btnOk");
+                    Set(batch, "txtPriceValue", "2");
+                    Click(batch, "btnOk");
+                },
+                Box("请填写售价调整的数值"),
+                f => { Box("批量设置成功")(f); batchDone = true; });
+
+            Assert.Equal(3.35m, db.Scalar("SELECT UnitPrice FROM articulo WHERE BarCode=N'8400000000017' AND ProductName=N'Pan'")); // 1.35 edited, +2 in batch
+            Assert.Equal(2.95m, db.Scalar("SELECT a.UnitPrice FROM articulo a JOIN Articuloclase c ON c.ClaseID=a.CategoryID WHERE c.ClaseName=N'Lote' AND a.BarCode=N'8400000000024'"));
+            Assert.Equal(2, db.Scalar("SELECT COUNT(1) FROM articulo a JOIN Articuloclase c ON c.ClaseID=a.CategoryID WHERE c.ClaseName=N'Lote'"));
         }
 
         [Fact]
