@@ -105,7 +105,7 @@ namespace DraveLio
                 }
             };
 
-            try { PrintDocumentToPdf(doc, pdfPath); }
+            try { SaveDocumentAsPdf(doc, pdfPath); }
             finally { try { doc.Dispose(); } catch { } }
         }
 

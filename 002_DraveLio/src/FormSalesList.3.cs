@@ -539,9 +539,10 @@ WHERE SalesNo = @SalesNo;", conn3))
 
         /// <summary>
         /// The result is read by reflection, and a nested VerifactuResult property is unwrapped
-        /// first. A Success of false throws with Estado, or with "ERROR" if Estado is blank. A
+        /// first. Success and Estado are read as properties or fields (VerifactuResult has fields).
+        /// A Success of false throws with Estado, or with "ERROR" if Estado is blank. A
         /// non-blank Estado other than OK, in any case, also throws. When there is no Success
-        /// property, the method returns true only for Estado OK. A null result returns false
+        /// member, the method returns true only for Estado OK. A null result returns false
         /// without throwing.
         /// </summary>
         private bool EnsureFiscalCallSucceeded(object result)
@@ -562,18 +563,20 @@ WHERE SalesNo = @SalesNo;", conn3))
                 }
 
                 var successProp = type.GetProperty("Success", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                var successField = type.GetField("Success", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                 bool? success = null;
-                if (successProp != null)
+                if (successProp != null || successField != null)
                 {
-                    object v = successProp.GetValue(actualResult, null);
+                    object v = successProp != null ? successProp.GetValue(actualResult, null) : successField.GetValue(actualResult);
                     if (v != null) success = Convert.ToBoolean(v);
                 }
 
                 var estadoProp = type.GetProperty("Estado", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                var estadoField = type.GetField("Estado", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                 string estado = "";
-                if (estadoProp != null)
+                if (estadoProp != null || estadoField != null)
                 {
-                    object v = estadoProp.GetValue(actualResult, null);
+                    object v = estadoProp != null ? estadoProp.GetValue(actualResult, null) : estadoField.GetValue(actualResult);
                     estado = v == null ? "" : Convert.ToString(v);
                 }
 

@@ -319,6 +319,7 @@ namespace DraveLio
                     using (FormExportProgress pf = new FormExportProgress(Lang.TMulti("SalesList.Title.Exporting", "正在导出PDF..."), salesNos.Count))
                     {
                         pf.StartPosition = FormStartPosition.CenterParent;
+                        pf.OutputPath = sfd.FileName;
 
                         Exception bgEx = null;
                         bool bgCancelled = false;
@@ -379,6 +380,11 @@ namespace DraveLio
                             catch (Exception ex)
                             {
                                 bgEx = ex;
+                            }
+                            finally
+                            {
+                                // Ends the modal progress dialog when the work is done, failed or cancelled.
+                                pf.SafeClose();
                             }
                         });
 

@@ -17,7 +17,9 @@ namespace DraveLio
             /// </summary>
             None = 0,
             Ticket = 1,
-            A4 = 2
+            A4 = 2,
+            // 用户在打印方式选择中取消
+            Skip = 3
         }
 
         internal enum ReprintActionKind
@@ -463,7 +465,7 @@ ORDER BY NombreES;";
             public decimal TaxAmount;
         }
 
-        internal class FormExportProgress : Form
+        internal partial class FormExportProgress : Form
         {
             private Label _lblTitle;
             private Label _lblInfo;
