@@ -324,7 +324,7 @@ ORDER BY H.SalesDate
                     e.HasMorePages = false;
                 };
 
-                pd.Print();
+                A4PrintPreviewHelper.PrintNow(pd);
                 // The document is disposed only after Print returns. If Print throws, this line is
                 // skipped.
                 pd.Dispose();
@@ -589,7 +589,7 @@ ORDER BY SalesDateTime
                     e.HasMorePages = false;
                 };
 
-                pd.Print();
+                A4PrintPreviewHelper.PrintNow(pd);
                 pd.Dispose();
             }
             catch (Exception ex)

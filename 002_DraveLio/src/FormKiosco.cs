@@ -1022,8 +1022,8 @@ namespace DraveLio
                         });
 
                         // Only a boxed true counts as success. A false or non-bool result falls
-                        // through to the next 11-parameter overload, and then to the "signature
-                        // not matched" message. The cart is cleared only on success, so a failed
+                        // through to the next 11-parameter overload, and then returns false
+                        // below. The cart is cleared only on success, so a failed
                         // payment keeps the scanned items.
                         if (result is bool && (bool)result)
                         {
@@ -1033,6 +1033,8 @@ namespace DraveLio
                     }
                 }
 
+                // A matched overload that returned false was cancelled or failed; it showed its own message.
+                if (methods.Any(m => m.GetParameters().Length == 11)) return false;
                 MessageBox.Show("已找到 PosCheckout，但未匹配到当前工程的 DoCheckout 签名。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }

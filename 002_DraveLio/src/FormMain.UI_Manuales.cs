@@ -217,6 +217,9 @@ namespace DraveLio
             {
                 if (lblLastOrderInfo == null) return;
                 string txt = ReceiptPrintService.GetLastOrderSummaryText(_connStr);
+                // The order the label shows (the last sale), opened by a click on it.
+                var last = SalesCart.Query(_connStr, "SELECT TOP 1 SalesNo FROM SalesHeader ORDER BY SalesID DESC", p => { });
+                lastOrderNumber = last.Rows.Count > 0 ? Convert.ToString(last.Rows[0][0]) : null;
                 if (string.IsNullOrEmpty(txt))
                 {
                     lblLastOrderInfo.Text = Lang.TMulti("main_032", "上一单：--");

@@ -513,12 +513,23 @@ ORDER BY D.OrderNo, D.HoldDetailID", p => p.AddWithValue("@h", holdId)).Rows)
             if (!IsCustomerDisplayEnabled()) return null;
             try
             {
-                var cd = new CustomerDisplay_CD5220(LocalSettings.Get("CUSTOMER_DISPLAY", "COM", "COM1"));
+                var cd = new CustomerDisplay_CD5220(ComPort("CUSTOMER_DISPLAY"));
                 cd.Open();
                 cd.ShowWelcome();
                 return cd;
             }
             catch { return null; }
+        }
+
+        /// <summary>
+        /// [section] COM as FormLocalSettings saves it, a port number (3 gives "COM3", 0 none); a
+        /// full port name (/dev/ttyUSB0) is used as it is.
+        /// </summary>
+        internal static string ComPort(string section)
+        {
+            string com = LocalSettings.Get(section, "COM", "").Trim();
+            int n;
+            return int.TryParse(com, out n) ? (n > 0 ? "COM" + n : "") : com;
         }
 
         /// <summary>Line 1: the last line's name and price; line 2: the amount to pay.</summary>

@@ -190,7 +190,7 @@ namespace DraveLio.Tests
             }
         }
 
-        /// <summary>The scale on [SCALES] COM: its weight becomes the weighed line's quantity.</summary>
+        /// <summary>A weighed product added on the scale at [SCALES] COM: the weigh window opens and the weight becomes the line's quantity.</summary>
         [Fact]
         public void ScaleWeightBecomesTheLineQuantity()
         {
@@ -198,12 +198,11 @@ namespace DraveLio.Tests
             LocalSettings.Set("SCALES", "COM", Pty("scale", "EXEC:\"" + Path.Combine(Repo, "stubs", "Scale", "scale.sh") + " 0.735\"", false));
 
             using (var f = OpenScreen())
-            using (var wf = new FormWeighAuto())
             {
                 Ui.Call(f, "AddProductByBarcode", "8400000000042");
+                Assert.Single(Application.OpenForms.OfType<FormWeighAuto>());
                 var line = ((List<VirtualCartLine>)Ui.Get(f, "_cartLines"))[0];
-                var weigh = (System.Threading.Tasks.Task)Ui.Call(f, "ProcessAutoWeighFlowAsync", line.ProductID, false, wf, 1800, 0);
-                WaitFor(() => weigh.IsCompleted && line.Qty != 1m, "weighing");
+                WaitFor(() => line.Qty != 1m && !Application.OpenForms.OfType<FormWeighAuto>().Any(), "weighing");
 
                 Assert.Equal(0.735m, line.Qty);
                 Assert.Equal(0.88m, Math.Round(line.Total, 2));

@@ -119,7 +119,7 @@ UNION ALL SELECT SalesID, 2, 'Pan de molde', '8410000000028', 1, 2.42, 0, 21, 0,
         public void ReprintReceiptPrintsShopLinesTotalsAndPayment()
         {
             string pdf = PrintPdf(() => ReceiptPrintService.ReprintReceipt(ConnStr, "T-0001", "", 0, SaleTime), Shop);
-            Has(pdf, "B12345678", "T-0001", "Ana Pérez", "Leche entera 1L", "2 x 1.10", "2.20", "Pan de molde", "2.42", "4.62", "5.00", "0.38", "Gracias por su visita");
+            Has(pdf, "B12345678", "T-0001", "Ana Pérez", "Leche entera 1L", "2 x 1.10", "2.20", "Pan de molde", "2.42", "4.62", "IVA 21%", "EFECTIVO", "5.00", "CAMBIO", "0.38", "Gracias por su visita");
         }
 
         [Fact]
