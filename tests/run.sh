@@ -47,7 +47,7 @@ passed=0; failed=0; log=$(mktemp)
 for proj in $(grep -oE 'tests\\[^"]+\.Tests\.csproj' pos.sln | tr '\\' /); do
   name=$(basename "$proj" .csproj)
   if grep -q '<TargetFramework>net48<' "$proj"; then
-    LD_PRELOAD=$PWD/002_DraveLio/bin/Debug/net48/libptymodem.so xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 1024x768x24 +xinerama" \
+    LD_PRELOAD=$PWD/002_DraveLio/bin/Debug/net48/libptymodem.so timeout 2400 xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 1024x768x24 +xinerama" \
       mono "$RUNNER" "$(dirname "$proj")/bin/Debug/net48/$name.dll" -noshadow 2>&1 | tee "$log"
     s=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$log" | tail -1)
     t=$(sed -E 's/Total: ([0-9]+).*/\1/' <<< "${s:-Total: 0}"); e=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "${s:-Errors: 0}")
