@@ -23,7 +23,7 @@ if command -v mariadbd >/dev/null && ! (echo > /dev/tcp/127.0.0.1/3306) 2>/dev/n
   my=$(mktemp -d)
   mariadb-install-db --user=root --datadir="$my/data" > "$my/install.log" 2>&1
   mariadbd --user=root --datadir="$my/data" --socket="$my/sock" --port=3306 --bind-address=127.0.0.1 --skip-name-resolve \
-    --old-mode=NO_NULL_COLLATION_IDS > "$my/mariadb.log" 2>&1 &
+    > "$my/mariadb.log" 2>&1 &
   pids+=($!)
   for i in $(seq 1 50); do mariadb-admin --socket="$my/sock" -uroot ping >/dev/null 2>&1 && break; sleep 0.2; done
   mariadb --socket="$my/sock" -uroot -e "CREATE USER root@'127.0.0.1' IDENTIFIED BY 'YOUR_MYSQL_PASSWORD'; GRANT ALL ON *.* TO root@'127.0.0.1';"

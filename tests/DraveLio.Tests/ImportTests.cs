@@ -171,8 +171,7 @@ INSERT INTO proveedor VALUES (7, 'Proveedor Siete', {nombreCn}, 'B7', 'C/ Sol 7'
             using (var conn = new MySqlConnection(MySqlRoot))
             {
                 conn.Open();
-                // sql_notes=0: MySql.Data 6.9 cannot read MariaDB's SHOW WARNINGS (utf8mb3 columns), so no notes
-                new MySqlCommand($"SET sql_notes=0; DROP DATABASE IF EXISTS {database}; CREATE DATABASE {database}; USE {database};" + script, conn).ExecuteNonQuery();
+                new MySqlCommand($"DROP DATABASE IF EXISTS {database}; CREATE DATABASE {database}; USE {database};" + script, conn).ExecuteNonQuery();
             }
         }
 
