@@ -44,16 +44,25 @@ pids+=($!)
 for i in $(seq 1 50); do (echo > /dev/tcp/127.0.0.1/1025) 2>/dev/null && break; sleep 0.2; done
 
 passed=0; failed=0; log=$(mktemp)
+# One xunit console run of a net48 test dll (extra arguments pick classes), counted into passed/failed
+run_net48() {
+  LD_PRELOAD=$PWD/002_DraveLio/bin/Debug/net48/libptymodem.so timeout 1200 xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 1024x768x24 +xinerama" \
+    mono "$RUNNER" "$@" -noshadow 2>&1 | tee "$log"
+  s=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$log" | tail -1)
+  t=$(sed -E 's/Total: ([0-9]+).*/\1/' <<< "${s:-Total: 0}"); e=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "${s:-Errors: 0}")
+  f=$(sed -E 's/.*Failed: ([0-9]+)/\1/' <<< "${s:-Failed: 0}")
+  [ "$t" = 0 ] && e=1
+  passed=$((passed + t - f - e)); failed=$((failed + f + e))
+}
 for proj in $(grep -oE 'tests\\[^"]+\.Tests\.csproj' pos.sln | tr '\\' /); do
   name=$(basename "$proj" .csproj)
-  if grep -q '<TargetFramework>net48<' "$proj"; then
-    LD_PRELOAD=$PWD/002_DraveLio/bin/Debug/net48/libptymodem.so timeout 2400 xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 1024x768x24 +xinerama" \
-      mono "$RUNNER" "$(dirname "$proj")/bin/Debug/net48/$name.dll" -noshadow 2>&1 | tee "$log"
-    s=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$log" | tail -1)
-    t=$(sed -E 's/Total: ([0-9]+).*/\1/' <<< "${s:-Total: 0}"); e=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "${s:-Errors: 0}")
-    f=$(sed -E 's/.*Failed: ([0-9]+)/\1/' <<< "${s:-Failed: 0}")
-    [ "$t" = 0 ] && e=1
-    passed=$((passed + t - f - e)); failed=$((failed + f + e))
+  dll="$(dirname "$proj")/bin/Debug/net48/$name.dll"
+  if [ "$name" = DraveLio.Tests ]; then
+    # The device tests run in a process of their own: after other classes in the same process they can stall
+    run_net48 "$dll" -noclass DraveLio.Tests.DeviceTests
+    run_net48 "$dll" -class DraveLio.Tests.DeviceTests
+  elif grep -q '<TargetFramework>net48<' "$proj"; then
+    run_net48 "$dll"
   else
     dotnet test "$proj" --no-build -v q -nologo 2>&1 | tee "$log"
     p=$(grep -oE 'Passed: +[0-9]+' "$log" | tail -1 | tr -cd '0-9'); f=$(grep -oE 'Failed: +[0-9]+' "$log" | tail -1 | tr -cd '0-9')
