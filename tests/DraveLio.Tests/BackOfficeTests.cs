@@ -385,6 +385,7 @@ namespace DraveLio.Tests
         [Fact]
         public void CreateValeAndFindIt()
         {
+            LocalSettings.Set("Printer", "TicketPrinter", ""); // no ticket printer, whatever an earlier test set
             string code = null;
             Run("btnVale",
                 list =>
