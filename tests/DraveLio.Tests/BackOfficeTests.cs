@@ -79,7 +79,8 @@ namespace DraveLio.Tests
             }
         }
 
-        static void Modal(Action trigger, params Action<Form>[] steps)
+        /// <summary>Runs trigger; each step handles the next window that opens (forms, message boxes); CheckoutTests uses it too.</summary>
+        internal static void Modal(Action trigger, params Action<Form>[] steps)
         {
             var queue = new Queue<Action<Form>>(steps);
             var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
@@ -157,7 +158,7 @@ namespace DraveLio.Tests
         static void Set(object form, string textBox, string text) => Get<Control>(form, textBox).Text = text;
 
         /// <summary>The text of a message box (Mono's MessageBoxForm), or the window title.</summary>
-        static string MsgText(Form f)
+        internal static string MsgText(Form f)
         {
             var fi = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
             return fi != null ? (string)fi.GetValue(f) : f.Text;

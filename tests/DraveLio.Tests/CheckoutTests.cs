@@ -76,55 +76,15 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
 
         // ---- driving windows ----
 
-        /// <summary>Runs trigger; each step handles the next window that opens (forms, message boxes).</summary>
-        static void Modal(Action trigger, params Action<Form>[] steps)
-        {
-            var queue = new Queue<Action<Form>>(steps);
-            var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-            Exception error = null;
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += (s, e) =>
-            {
-                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !seen.Contains(x) && x.Visible);
-                if (f == null) return;
-                seen.Add(f);
-                var step = queue.Count > 0 ? queue.Dequeue() : null;
-                f.BeginInvoke(new Action(() =>
-                {
-                    try
-                    {
-                        if (step == null) throw new Exception("unexpected window: " + f.Text + " " + MsgText(f));
-                        step(f);
-                    }
-                    catch (Exception ex)
-                    {
-                        error = error ?? ex;
-                        foreach (var o in Application.OpenForms.Cast<Form>().Where(o => !o.IsDisposed && o.Modal).ToList()) o.Close();
-                    }
-                }));
-            };
-            timer.Start();
-            try { trigger(); }
-            finally { timer.Stop(); timer.Dispose(); }
-            if (error != null) throw new Exception(error.Message, error);
-            Assert.Empty(queue);
-        }
-
         static object Get(object o, string field) =>
             o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
 
         static object Call(object o, string method, params object[] args) =>
             o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
 
-        static string MsgText(Form f)
-        {
-            var fi = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-            return fi != null ? (string)fi.GetValue(f) : f.Text;
-        }
-
         static Action<Form> Box(string text) => f =>
         {
-            Assert.Contains(text, MsgText(f));
+            Assert.Contains(text, BackOfficeTests.MsgText(f));
             f.DialogResult = DialogResult.OK;
         };
 
@@ -164,7 +124,7 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
             Call(f, "OnCustomerChanged");
         }
 
-        static void Checkout(Form f, params Action<Form>[] steps) => Modal(() => Call(f, "BtnCheckout_Click", null, EventArgs.Empty), steps);
+        static void Checkout(Form f, params Action<Form>[] steps) => BackOfficeTests.Modal(() => Call(f, "BtnCheckout_Click", null, EventArgs.Empty), steps);
 
         /// <summary>Two of A and one of B, paid 20.00 in cash: 12.30 with 7.70 change, stock down.</summary>
         void AssertCashSale(Action sell)
@@ -237,7 +197,7 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
                         ((TextBox)Get(k, "txtScan")).Text = code;
                         Call(k, "TxtScan_KeyDown", null, new KeyEventArgs(Keys.Enter));
                     }
-                    Modal(() => Call(k, "PayByCash"), Pay("20"));
+                    BackOfficeTests.Modal(() => Call(k, "PayByCash"), Pay("20"));
                     Assert.True(((Panel)Get(k, "pnlFinish")).Visible);
                 }
             });
