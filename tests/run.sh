@@ -31,8 +31,9 @@ fi
 
 # The PDF printer "PDF" (CUPS + cups-pdf): each print job becomes a PDF in ~/PDF
 if command -v cupsd >/dev/null; then
-  lpstat -r >/dev/null 2>&1 || cupsd
-  for i in $(seq 1 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+  # lpstat -r exits 0 either way: read what it says
+  lpstat -r 2>/dev/null | grep -q 'scheduler is running' || cupsd
+  for i in $(seq 1 50); do lpstat -r 2>/dev/null | grep -q 'scheduler is running' && break; sleep 0.2; done
   lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -E -v cups-pdf:/ -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd
 fi
 
