@@ -45,7 +45,7 @@ pids+=($!)
 for i in $(seq 1 50); do (echo > /dev/tcp/127.0.0.1/1025) 2>/dev/null && break; sleep 0.2; done
 
 passed=0; failed=0; log=$(mktemp)
-# One xunit console run of a net48 test dll (extra arguments pick classes), counted into passed/failed
+# One xunit console run of a net48 test dll, counted into passed/failed
 run_net48() {
   LD_PRELOAD=$PWD/002_DraveLio/bin/Debug/net48/libptymodem.so timeout 1200 xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 1024x768x24 +xinerama" \
     mono "$RUNNER" "$@" -noshadow 2>&1 | tee "$log"
@@ -58,11 +58,7 @@ run_net48() {
 for proj in $(grep -oE 'tests\\[^"]+\.Tests\.csproj' pos.sln | tr '\\' /); do
   name=$(basename "$proj" .csproj)
   dll="$(dirname "$proj")/bin/Debug/net48/$name.dll"
-  if [ "$name" = DraveLio.Tests ]; then
-    # The device tests run in a process of their own: after other classes in the same process they can stall
-    run_net48 "$dll" -noclass DraveLio.Tests.DeviceTests
-    run_net48 "$dll" -class DraveLio.Tests.DeviceTests
-  elif grep -q '<TargetFramework>net48<' "$proj"; then
+  if grep -q '<TargetFramework>net48<' "$proj"; then
     run_net48 "$dll"
   else
     dotnet test "$proj" --no-build -v q -nologo 2>&1 | tee "$log"

@@ -145,7 +145,8 @@ namespace DraveLio
                 });
 
                 workerThread.IsBackground = true;
-                workerThread.Start();
+                // Starts once the window has its handle: a fast failure's BeginInvoke would otherwise be lost and the window stay open.
+                statusForm.Shown += (s, e) => workerThread.Start();
 
                 statusForm.ShowDialog(owner);
             }
