@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -88,7 +87,7 @@ UNION ALL SELECT SalesID, 2, 'Pan de molde', '8410000000028', 1, 2.42, 0, 21, 0,
             {
                 string s = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                return p.ExitCode == 0 ? s.Normalize(NormalizationForm.FormKC) : ""; // ligatures such as ﬀ back to letters
+                return p.ExitCode == 0 ? s.Replace("\uFB00", "ff") : ""; // pdftotext gives "ff" as the ligature ﬀ
             }
         }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
-using System.Text;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
@@ -195,7 +194,7 @@ namespace DraveLio.Tests
         static string PdfText(string pdf)
         {
             var psi = new ProcessStartInfo("pdftotext", "-layout \"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var p = Process.Start(psi)) { string s = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return s.Normalize(NormalizationForm.FormKC); } // ligatures such as ﬀ back to letters
+            using (var p = Process.Start(psi)) { string s = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return s.Replace("\uFB00", "ff"); } // pdftotext gives "ff" as the ligature ﬀ
         }
 
         // ---- jobs ----

@@ -150,7 +150,7 @@ namespace PrintService.Tests
             foreach (var pdf in new DirectoryInfo(PdfDir).GetFiles("*.pdf").Where(f => f.LastWriteTime >= _start && f.Length > 0).OrderByDescending(f => f.LastWriteTime))
             {
                 var p = Process.Start(new ProcessStartInfo("pdftotext", "-layout \"" + pdf.FullName + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
-                string text = p.StandardOutput.ReadToEnd().Normalize(NormalizationForm.FormKC); // ligatures such as ﬀ back to letters
+                string text = p.StandardOutput.ReadToEnd().Replace("\uFB00", "ff"); // pdftotext gives "ff" as the ligature ﬀ
                 p.WaitForExit();
                 if (text.Contains(_desk)) texts.Add(text);
             }
