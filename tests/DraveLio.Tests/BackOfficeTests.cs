@@ -164,8 +164,8 @@ namespace DraveLio.Tests
             return fi != null ? (string)fi.GetValue(f) : f.Text;
         }
 
-        /// <summary>A step that expects a message box containing text and answers it.</summary>
-        static Action<Form> Box(string text, DialogResult answer = DialogResult.OK) => f =>
+        /// <summary>A step that expects a message box containing text and answers it; CheckoutTests, ImportTests and SalesListTests use it too.</summary>
+        internal static Action<Form> Box(string text, DialogResult answer = DialogResult.OK) => f =>
         {
             Assert.Contains(text, MsgText(f));
             f.DialogResult = answer;

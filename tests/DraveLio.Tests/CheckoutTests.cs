@@ -9,6 +9,7 @@ using System.Text;
 using System.Windows.Forms;
 using DraveLio;
 using Xunit;
+using static DraveLio.Tests.BackOfficeTests;
 
 namespace DraveLio.Tests
 {
@@ -81,12 +82,6 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
 
         static object Call(object o, string method, params object[] args) =>
             o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
-
-        static Action<Form> Box(string text) => f =>
-        {
-            Assert.Contains(text, BackOfficeTests.MsgText(f));
-            f.DialogResult = DialogResult.OK;
-        };
 
         /// <summary>The payment dialog: cash received, then OK (or the full-card button when cash is null).</summary>
         static Action<Form> Pay(string cash) => f =>

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using MySql.Data.MySqlClient;
 using Xunit;
+using static DraveLio.Tests.BackOfficeTests;
 
 namespace DraveLio.Tests
 {
@@ -238,35 +239,7 @@ INSERT INTO proveedor VALUES (7, 'Proveedor Siete', {nombreCn}, 'B7', 'C/ Sol 7'
             using (var m = new FormManager(db.ConnStr, CurrentUser.UserID, CurrentUser.FullName, CurrentUser.Role))
             {
                 m.Show();
-                var queue = new Queue<Action<Form>>(steps);
-                var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-                Exception error = null;
-                var timer = new Timer { Interval = 100 };
-                timer.Tick += (s, e) =>
-                {
-                    var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !seen.Contains(x) && x.Visible);
-                    if (f == null) return;
-                    seen.Add(f);
-                    var step = queue.Count > 0 ? queue.Dequeue() : null;
-                    f.BeginInvoke(new Action(() =>
-                    {
-                        try
-                        {
-                            if (step == null) throw new Exception("unexpected window: " + f.Text + " " + MsgText(f));
-                            step(f);
-                        }
-                        catch (Exception ex)
-                        {
-                            error = error ?? ex;
-                            foreach (var o in Application.OpenForms.Cast<Form>().Where(o => !o.IsDisposed && o.Modal).ToList()) o.Close();
-                        }
-                    }));
-                };
-                timer.Start();
-                try { ((Button)m.Controls.Find(managerButton, true).Single()).PerformClick(); }
-                finally { timer.Stop(); timer.Dispose(); }
-                if (error != null) throw new Exception(error.Message, error);
-                Assert.Empty(queue);
+                BackOfficeTests.Modal(() => ((Button)m.Controls.Find(managerButton, true).Single()).PerformClick(), steps);
             }
         }
 
@@ -276,13 +249,5 @@ INSERT INTO proveedor VALUES (7, 'Proveedor Siete', {nombreCn}, 'B7', 'C/ Sol 7'
 
         static void Set(Form f, string textBox, string text) => Get<TextBox>(f, textBox).Text = text;
 
-        /// <summary>The text of Mono's message box, or the window title.</summary>
-        static string MsgText(Form f) => f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(f) as string ?? f.Text;
-
-        static Action<Form> Box(string text) => f =>
-        {
-            Assert.Contains(text, MsgText(f));
-            f.DialogResult = DialogResult.OK;
-        };
     }
 }

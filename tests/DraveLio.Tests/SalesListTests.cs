@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static DraveLio.Tests.BackOfficeTests;
 
 namespace DraveLio.Tests
 {
@@ -138,18 +139,6 @@ namespace DraveLio.Tests
             if (error != null) throw new Exception(error.Message, error);
             Assert.Empty(queue);
         }
-
-        static string MsgText(Form f)
-        {
-            var fi = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-            return fi != null ? (string)fi.GetValue(f) : f.Text;
-        }
-
-        static Action<Form> Box(string text, DialogResult answer = DialogResult.OK) => f =>
-        {
-            Assert.Contains(text, MsgText(f));
-            f.DialogResult = answer;
-        };
 
         /// <summary>Mono's save dialog: types the path and presses Save.</summary>
         static Action<Form> SaveAs(string path) => f =>
