@@ -65,52 +65,18 @@ namespace DraveLio.Tests
 
         // ---- driving modal windows: each step handles the next window that opens ----
 
-        /// <summary>Clicks the FormManager button, then runs each step on the next new window (forms, message boxes).</summary>
+        /// <summary>Clicks the FormManager button, then runs each step on the next new window (forms, message boxes); ImportTests uses it too.</summary>
         void Run(string managerButton, params Action<Form>[] steps) => Run(db.ConnStr, managerButton, steps);
 
-        static void Run(string connStr, string managerButton, params Action<Form>[] steps)
+        internal static void Run(string connStr, string managerButton, params Action<Form>[] steps)
         {
             using (var m = new FormManager(connStr, CurrentUser.UserID, CurrentUser.FullName, CurrentUser.Role))
             {
                 m.Show();
                 var btn = (Button)m.Controls.Find(managerButton, true).Single();
                 Assert.True(btn.Enabled);
-                Modal(() => btn.PerformClick(), steps);
+                Ui.Modal(() => btn.PerformClick(), steps);
             }
-        }
-
-        /// <summary>Runs trigger; each step handles the next window that opens (forms, message boxes); CheckoutTests uses it too.</summary>
-        internal static void Modal(Action trigger, params Action<Form>[] steps)
-        {
-            var queue = new Queue<Action<Form>>(steps);
-            var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
-            Exception error = null;
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += (s, e) =>
-            {
-                var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !seen.Contains(x) && x.Visible);
-                if (f == null) return;
-                seen.Add(f);
-                var step = queue.Count > 0 ? queue.Dequeue() : null;
-                f.BeginInvoke(new Action(() =>
-                {
-                    try
-                    {
-                        if (step == null) throw new Exception("unexpected window: " + f.Text + " " + MsgText(f));
-                        step(f);
-                    }
-                    catch (Exception ex)
-                    {
-                        error = error ?? ex;
-                        foreach (var o in Application.OpenForms.Cast<Form>().Where(o => !o.IsDisposed && o.Modal).ToList()) o.Close();
-                    }
-                }));
-            };
-            timer.Start();
-            try { trigger(); }
-            finally { timer.Stop(); timer.Dispose(); }
-            if (error != null) throw new Exception(error.Message, error);
-            Assert.Empty(queue);
         }
 
         static T Get<T>(object o, string field) =>

@@ -119,7 +119,7 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
             Call(f, "OnCustomerChanged");
         }
 
-        static void Checkout(Form f, params Action<Form>[] steps) => BackOfficeTests.Modal(() => Call(f, "BtnCheckout_Click", null, EventArgs.Empty), steps);
+        static void Checkout(Form f, params Action<Form>[] steps) => Ui.Modal(() => Call(f, "BtnCheckout_Click", null, EventArgs.Empty), steps);
 
         /// <summary>Two of A and one of B, paid 20.00 in cash: 12.30 with 7.70 change, stock down.</summary>
         void AssertCashSale(Action sell)
@@ -192,7 +192,7 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
                         ((TextBox)Get(k, "txtScan")).Text = code;
                         Call(k, "TxtScan_KeyDown", null, new KeyEventArgs(Keys.Enter));
                     }
-                    BackOfficeTests.Modal(() => Call(k, "PayByCash"), Pay("20"));
+                    Ui.Modal(() => Call(k, "PayByCash"), Pay("20"));
                     Assert.True(((Panel)Get(k, "pnlFinish")).Visible);
                 }
             });

@@ -116,14 +116,14 @@ INSERT INTO dbo.t_sys_sup_info VALUES (7, N'Proveedor Siete', N'Ana', N'91000000
         [Fact]
         public void UnreachableSourceShowsTheFormsMessageAndWritesNothing()
         {
-            Run("btnImport", new Action<Form>[] { f =>
+            Run(db.ConnStr, "btnImport", new Action<Form>[] { f =>
                 {
                     Set(f, "txtHost", "127.0.0.2"); // MariaDB listens on 127.0.0.1 only
                     Click(f, "btnReadCategory");
                     Click(f, "btnImportCategory");
                     f.Close();
                 }, Box("读取分类失败"), Box("请先读取分类") });
-            Run("btnImportDensen", new Action<Form>[] { f =>
+            Run(db.ConnStr, "btnImportDensen", new Action<Form>[] { f =>
                 {
                     SourceBoxes(f, "nosuchdb");
                     Set(f, "txtServer", "127.0.0.1,1");
@@ -221,7 +221,7 @@ INSERT INTO proveedor VALUES (7, 'Proveedor Siete', {nombreCn}, 'B7', 'C/ Sol 7'
 
         /// <summary>Opens the import form from FormManager, points it at the source, then clicks each Read and Import button
         /// in the form's order (categories, products, stock, clients, suppliers, vouchers); any message box fails the test.</summary>
-        void Import(string managerButton, Action<Form> pointAtSource) => Run(managerButton, new Action<Form>[] { f =>
+        void Import(string managerButton, Action<Form> pointAtSource) => Run(db.ConnStr, managerButton, new Action<Form>[] { f =>
         {
             pointAtSource(f);
             foreach (var fi in f.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
@@ -232,16 +232,6 @@ INSERT INTO proveedor VALUES (7, 'Proveedor Siete', {nombreCn}, 'B7', 'C/ Sol 7'
             }
             f.Close();
         } });
-
-        /// <summary>Clicks the FormManager button; each step handles the next window that opens (the form, then its message boxes).</summary>
-        void Run(string managerButton, Action<Form>[] steps)
-        {
-            using (var m = new FormManager(db.ConnStr, CurrentUser.UserID, CurrentUser.FullName, CurrentUser.Role))
-            {
-                m.Show();
-                BackOfficeTests.Modal(() => ((Button)m.Controls.Find(managerButton, true).Single()).PerformClick(), steps);
-            }
-        }
 
         static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 

@@ -63,7 +63,12 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
                 f.BeginInvoke(new Action(() =>
                 {
                     try { (step ?? (x => throw new Exception("unexpected window: " + Text(x))))(f); }
-                    catch (Exception ex) { error = error ?? ex; f.Close(); }
+                    catch (Exception ex)
+                    {
+                        // Closes every open dialog, so that the trigger returns
+                        error = error ?? ex;
+                        foreach (var o in Application.OpenForms.Cast<Form>().Where(o => !o.IsDisposed && o.Modal).ToList()) o.Close();
+                    }
                 }));
             };
             timer.Start();
