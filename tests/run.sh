@@ -3,7 +3,7 @@
 # Starts the SQL Server stand-in (stubs/SqlServer) on 127.0.0.1:$SQL_PORT for the tests and stops it afterwards.
 set -uo pipefail
 cd "$(dirname "$0")/.."
-export SQL_PORT=${SQL_PORT:-14330} MONO_IOMAP=all
+export SQL_PORT=${SQL_PORT:-14330} MONO_IOMAP=all LC_ALL=C.UTF-8 # UTF-8 where the machine sets no locale
 RUNNER=$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 dotnet build pos.sln -v q -nologo || exit 1
 
@@ -48,11 +48,12 @@ passed=0; failed=0; log=$(mktemp)
 # One xunit console run of a net48 test dll, counted into passed/failed
 run_net48() {
   LD_PRELOAD=$PWD/002_DraveLio/bin/Debug/net48/libptymodem.so timeout 1200 xvfb-run -a -s "-screen 0 1280x1024x24 -screen 1 1024x768x24 +xinerama" \
-    mono "$RUNNER" "$@" -noshadow 2>&1 | tee "$log"
+    mono "$RUNNER" "$@" -noshadow -verbose 2>&1 | tee "$log"
+  grep -q "TEST EXECUTION SUMMARY" "$log" || echo "$1 did not finish; last started: $(grep STARTING "$log" | tail -1)"
   s=$(grep -oE 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$log" | tail -1)
   t=$(sed -E 's/Total: ([0-9]+).*/\1/' <<< "${s:-Total: 0}"); e=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<< "${s:-Errors: 0}")
   f=$(sed -E 's/.*Failed: ([0-9]+)/\1/' <<< "${s:-Failed: 0}")
-  [ "$t" = 0 ] && e=1
+  [ "$t" = 0 ] && t=1 e=1
   passed=$((passed + t - f - e)); failed=$((failed + f + e))
 }
 for proj in $(grep -oE 'tests\\[^"]+\.Tests\.csproj' pos.sln | tr '\\' /); do

@@ -37,6 +37,9 @@ namespace DraveLio.Tests
             LocalSettings.Set("Printer", "TicketPrinter", "PDF");
             LocalSettings.Set("Printer", "A4Printer", "PDF");
             LocalSettings.Set("Checkout", "PrintA4", "1");
+            // The fiscal services can't be reached: their settings point at a closed port of this machine
+            foreach (string key in new[] { "VerifactuApiUrl", "TicketBAIApiUrl", "AeatSoapUrl1", "AeatSoapUrl2", "VfMaxNoSaveUrl", "FiscalApiUrl", "VfMaxNoGetUrl" })
+                LocalSettings.Set("Fiscal", key, "http://127.0.0.1:" + FiscalServersFixture.FreePort());
             CurrentUser.UserID = 1;
             CurrentUser.FullName = "Admin";
             CurrentUser.Perm_DailyClose = true;
