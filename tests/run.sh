@@ -6,6 +6,7 @@ cd "$(dirname "$0")/.."
 export SQL_PORT=${SQL_PORT:-14330} MONO_IOMAP=all LC_ALL=C.UTF-8 # UTF-8 where the machine sets no locale
 RUNNER=$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 dotnet build pos.sln -v q -nologo || exit 1
+mkdir -p "$HOME/Desktop" # where Mono's file dialogs start on a new machine; a path typed there is refused when it is missing
 
 pids=()
 cleanup() { for p in "${pids[@]}"; do kill "$p" 2>/dev/null; done; }

@@ -197,9 +197,6 @@ namespace DraveLio.Tests
         public void BackupThenRestoreDropsLaterChanges()
         {
             string bak = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "bo_" + Guid.NewGuid().ToString("N") + ".bak");
-            // The dialogs open in the program's Backup folder, which the sales screen's automatic backup makes;
-            // Mono's file dialog shows a missing one as its virtual Desktop, where a typed path is not taken
-            System.IO.Directory.CreateDirectory(BackupHelper.GetDefaultBackupFolder());
             Run("btnBackup", FileName(bak), Box("备份完成"));
             db.Scalar("INSERT INTO Suppliers (SupplierName) VALUES (N'Tras la copia')");
 
