@@ -62,12 +62,14 @@ UNION ALL SELECT SalesID, 2, 'Pan de molde', '8410000000028', 1, 2.42, 0, 21, 0,
         }
 
         /// <summary>Runs the print and returns the text of the PDF that the queue wrote for it.</summary>
-        static string PrintPdf(Action print, string marker)
+        static string PrintPdf(Action print, string marker) => Printed(() => { string msg = Message(print); Assert.True(msg == null, msg); }, marker);
+
+        /// <summary>Runs the print and returns the text of the new cups-pdf file holding marker; SalesListTests uses it too.</summary>
+        internal static string Printed(Action print, string marker)
         {
             Directory.CreateDirectory(PdfDir);
             var before = new HashSet<string>(Directory.GetFiles(PdfDir, "*.pdf"));
-            string msg = Message(print);
-            Assert.True(msg == null, msg);
+            print();
             for (int i = 0; i < 120; i++)
             {
                 Thread.Sleep(250);
@@ -80,7 +82,7 @@ UNION ALL SELECT SalesID, 2, 'Pan de molde', '8410000000028', 1, 2.42, 0, 21, 0,
             throw new Exception("no PDF with " + marker + " in " + PdfDir);
         }
 
-        static string PdfText(string pdf)
+        internal static string PdfText(string pdf)
         {
             var psi = new ProcessStartInfo("pdftotext", "-layout \"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             using (var p = Process.Start(psi))

@@ -6,10 +6,10 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using static DraveLio.Tests.BackOfficeTests;
+using static DraveLio.Tests.PrintingTests;
 
 namespace DraveLio.Tests
 {
@@ -21,8 +21,6 @@ namespace DraveLio.Tests
     public class SalesListTests
     {
         readonly string connStr;
-        static readonly string PdfDir = Environment.GetEnvironmentVariable("PDF_OUT")
-            ?? Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "/root", "PDF");
         static readonly DateTime Yesterday = DateTime.Today.AddDays(-1);
         readonly string tmp = Path.Combine(Path.GetTempPath(), "saleslist" + Guid.NewGuid().ToString("N").Substring(0, 8));
         // Other tests print to the same queue: the shop name marks this test's PDFs.
@@ -164,30 +162,6 @@ namespace DraveLio.Tests
             g.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Nombre"].Value == name).Selected = true;
             f.GetType().GetMethod("Confirm", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, null);
         };
-
-        /// <summary>Runs the print and returns the text of the new cups-pdf file holding marker.</summary>
-        static string Printed(Action print, string marker)
-        {
-            Directory.CreateDirectory(PdfDir);
-            var before = new HashSet<string>(Directory.GetFiles(PdfDir, "*.pdf"));
-            print();
-            for (int i = 0; i < 120; i++)
-            {
-                Thread.Sleep(250);
-                foreach (string f in Directory.GetFiles(PdfDir, "*.pdf").Where(f => !before.Contains(f)))
-                {
-                    string text = PdfText(f);
-                    if (text.Contains(marker)) return text;
-                }
-            }
-            throw new Exception("no PDF with " + marker + " in " + PdfDir);
-        }
-
-        static string PdfText(string pdf)
-        {
-            var psi = new ProcessStartInfo("pdftotext", "-layout \"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var p = Process.Start(psi)) { string s = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return s.Replace("\uFB00", "ff"); } // pdftotext gives "ff" as the ligature ﬀ
-        }
 
         // ---- jobs ----
 
