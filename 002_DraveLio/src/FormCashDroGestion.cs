@@ -96,7 +96,7 @@ namespace DraveLio
                 Dock = DockStyle.Fill,
                 DefaultBackgroundColor = CBack
             };
-            Controls.Add(web);
+            if (Type.GetType("Mono.Runtime") == null) Controls.Add(web); // its paint calls user32, which Mono lacks: the page then cannot be shown
 
             navTimer = new Timer();
             navTimer.Interval = 5000;

@@ -135,6 +135,7 @@ namespace DraveLio
             };
             dgv.DefaultCellStyle = new DataGridViewCellStyle
             {
+                Font = _font,
                 SelectionBackColor = Color.FromArgb(220, 235, 255),
                 SelectionForeColor = _dark
             };

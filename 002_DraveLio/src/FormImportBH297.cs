@@ -2029,7 +2029,7 @@ WHERE S.rn = 1
             if (o == null || o == DBNull.Value) return false;
 
             if (o is bool) return (bool)o;
-            if (o is sbyte) return ((sbyte)o) == -1;
+            if (o is sbyte) return ((sbyte)o) == -1 || ((sbyte)o) == 1;
             if (o is byte) return ((byte)o) != 0;
             if (o is short) return ((short)o) == -1 || ((short)o) == 1;
             if (o is int) return ((int)o) == -1 || ((int)o) == 1;

@@ -13,10 +13,9 @@ namespace DraveLio
 {
     public partial class FormMain : Form
     {
-        private async Task<decimal?> TryReadAutoStableKgAsync(FormWeighAuto wf, int noCommunicationTimeoutMs)
+        internal static async Task<decimal?> TryReadAutoStableKgAsync(Scale_ZFOC_RS scale, string stageErr, FormWeighAuto wf, int noCommunicationTimeoutMs)
         {
-            string stageErr;
-            if (!TryEnsureScaleOpened(out stageErr))
+            if (scale == null)
             {
                 // If the scale cannot be opened, show its own error text, or a generic not-ready
                 // message when there is none. Null tells the caller to fall back to manual entry.
@@ -45,7 +44,7 @@ namespace DraveLio
                 {
                     // A read that throws counts as no reading, the same as null, so it does not
                     // end the wait.
-                    w = _scale.ReadWeightKg(out onUnstable, out pickErr, out pickRaw);
+                    w = scale.ReadWeightKg(out onUnstable, out pickErr, out pickRaw);
                 }
                 catch
                 {

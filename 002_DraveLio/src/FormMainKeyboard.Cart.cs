@@ -60,6 +60,7 @@ namespace DraveLio
                 _overlayMessageFilterInstalled = false;
                 SaveCartTempNow();
                 try { _customerDisplay?.Dispose(); } catch { }
+                try { _scale?.Dispose(); } catch { }
             };
         }
 
@@ -303,7 +304,8 @@ namespace DraveLio
 
         private void AddToCart(int productId, string barcode, string name, decimal price, decimal tax, string userCode)
         {
-            var line = SalesCart.FindMergeLine(_cartLines, productId, barcode);
+            bool weigh = SalesCart.IsWeightProduct(_connStr, productId);
+            var line = weigh ? null : SalesCart.FindMergeLine(_cartLines, productId, barcode);
             if (line != null)
             {
                 line.Qty += 1m;
@@ -322,6 +324,26 @@ namespace DraveLio
                 AddCartLine(line);
             }
             if (productId > 0) ShowProductPicture(productId);
+            RequestRecalc();
+            if (weigh) WeighLine(line);
+        }
+
+        /// <summary>A weighed product's own line: the touch screen's scale read (1.8 s), else the weight pad.</summary>
+        private async void WeighLine(VirtualCartLine line)
+        {
+            var wf = new FormWeighAuto();
+            wf.Show(this);
+            decimal? kg = await FormMain.TryReadAutoStableKgAsync(FormMain.TryEnsureScaleOpened(ref _scale, out string err) ? _scale : null, err, wf, 1800);
+            wf.Close();
+            wf.Dispose();
+            if (!(kg > 0m))
+                using (var f = new FormNumberPad(Lang.TMulti("main_103", "重量(kg)"), line.Qty.ToString("0.###"), false, true, true))
+                    kg = f.ShowDialog(this) == DialogResult.OK && f.Value > 0m ? f.Value : (decimal?)null;
+            if (kg == null || IsDisposed) return;
+            line.Qty = kg.Value;
+            RecalcCartLine(line);
+            InvalidateCartLine(line);
+            ScheduleSaveCartTemp();
             RequestRecalc();
         }
 

@@ -538,8 +538,8 @@ WHERE SalesNo = @SalesNo;", conn3))
         }
 
         /// <summary>
-        /// The result is read by reflection, and a nested VerifactuResult property is unwrapped
-        /// first. Success and Estado are read as properties or fields (VerifactuResult has fields).
+        /// The result is read by reflection, and a nested VerifactuResult (or TicketBAIResult)
+        /// property is unwrapped first. Success and Estado are read as properties or fields (VerifactuResult has fields).
         /// A Success of false throws with Estado, or with "ERROR" if Estado is blank. A
         /// non-blank Estado other than OK, in any case, also throws. When there is no Success
         /// member, the method returns true only for Estado OK. A null result returns false
@@ -554,7 +554,8 @@ WHERE SalesNo = @SalesNo;", conn3))
                 object actualResult = result;
                 Type type = actualResult.GetType();
 
-                var datosProp = type.GetProperty("VerifactuResult", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+                var datosProp = type.GetProperty("VerifactuResult", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+                    ?? type.GetProperty("TicketBAIResult", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
                 if (datosProp != null)
                 {
                     actualResult = datosProp.GetValue(actualResult, null);

@@ -612,7 +612,7 @@ ORDER BY RecordID DESC;", connLocal))
                 TextBox txtRef = new TextBox { Left = 16, Top = 45, Width = 440, Text = "" };
                 Label lbTip = new Label { Left = 16, Top = 80, Width = 440, Height = 42, ForeColor = Color.DimGray, Text = Lang.TMulti("SalesList.Label.ReqTip", "未选中行时，将导出当前列表全部记录；每个 XML 最多 1000 条。系统会自动分包，并仅在最后一个 XML 自动写入 FinRequerimiento=S。") };
 
-                Button btnOk = new Button { Text = Lang.TMulti("common.ok", "确定"), Width = 88, Height = 30, Left = 280, Top = 128, DialogResult = DialogResult.OK };
+                Button btnOk = new Button { Text = Lang.TMulti("common.ok", "确定"), Width = 88, Height = 30, Left = 280, Top = 128 };
                 Button btnCancel = new Button { Text = Lang.TMulti("common.cancel", "取消"), Width = 88, Height = 30, Left = 372, Top = 128, DialogResult = DialogResult.Cancel };
 
                 frm.Controls.Add(lbRef);

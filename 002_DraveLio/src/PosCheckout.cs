@@ -240,6 +240,13 @@ WHERE ISNULL(TipoFactura,'') = 'F2'
   AND LEFT(FacturaNo, 4) = @Y
   AND LEN(FacturaNo) = 9
   AND FacturaNo NOT LIKE '%[^0-9]%';", true, "@Y", year));
+                    // A ticket converted to FC after the newest F2 ticket took the next F2 number before FormSalesList
+                    // overwrote it: each one counts, so that no F2 number is given twice.
+                    max += Convert.ToInt32(Exec(conn, tx, @"
+SELECT COUNT(1) FROM SalesHeader
+WHERE TipoFactura = 'FC' AND YEAR(SalesDateTime) = @YN
+  AND SalesID > ISNULL((SELECT MAX(SalesID) FROM SalesHeader WHERE ISNULL(TipoFactura,'') = 'F2' AND LEFT(FacturaNo, 4) = @Y), 0);", true,
+                        "@Y", year, "@YN", DateTime.Now.Year));
 
                     int salesId = Convert.ToInt32(Exec(conn, tx, @"
 INSERT INTO SalesHeader (SalesNo, SalesDateTime, StoreID, UserID, ClientID, HoldID, Subtotal, DiscountRate, DiscountAmount,

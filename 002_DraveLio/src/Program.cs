@@ -98,6 +98,9 @@ namespace DraveLio
                 createdNew = true;
             }
 
+            // Mono keeps a named mutex inside its own process: there a first instance is one whose pipe answers
+            if (createdNew && Type.GetType("Mono.Runtime") != null && TrySignalFirstInstanceActivate()) return;
+
             if (!createdNew)
             {
                 // 已有执行中程序 → 通知第一个实例弹到前面，然后关闭这个实例
@@ -275,7 +278,7 @@ namespace DraveLio
         }
 
         // ================== 单实例：第二次重开 exe 时通知第一个实例切换 ==================
-        private static void TrySignalFirstInstanceActivate()
+        private static bool TrySignalFirstInstanceActivate()
         {
             try
             {
@@ -288,10 +291,12 @@ namespace DraveLio
                         writer.WriteLine("ACTIVATE");
                     }
                 }
+                return true;
             }
             catch
             {
                 // 第一个实例没反应也无所谓，不能影响正常关闭
+                return false;
             }
         }
 

@@ -586,6 +586,10 @@ SELECT TOP 1 Enabled, BudgetPrintEnabled, BudgetPrintTemplate, GatewayUrl, AuthU
             return dt.Rows.Count > 0 ? Convert.ToString(dt.Rows[0][0]) : "";
         }
 
+        /// <summary>Articulo.IsWeightProduct: the line's quantity comes from the scale.</summary>
+        internal static bool IsWeightProduct(string connStr, int productId) => productId > 0
+            && Query(connStr, "SELECT ISNULL(IsWeightProduct,0) FROM articulo WHERE ProductID=@id", p => p.AddWithValue("@id", productId)).Rows.Cast<DataRow>().Any(r => Convert.ToBoolean(r[0]));
+
         internal static DataTable Query(string connStr, string sql, Action<SqlParameterCollection> fill)
         {
             using (var conn = new SqlConnection(connStr))

@@ -310,6 +310,52 @@ namespace DraveLio.Tests
             Assert.Equal("911", db.Scalar("SELECT Phone FROM Suppliers WHERE SupplierName=N'Proveedor Uno'"));
         }
 
+        /// <summary>Two tab-separated lines on the clipboard, pasted into the list's paste import and imported: two rows.</summary>
+        [Theory]
+        [InlineData("btnClients", "btnPasteImport", "确认新增 2 条客户", "成功新增 2 条", "SELECT COUNT(1) FROM Clients WHERE NombreES LIKE N'Pegado %'")]
+        [InlineData("btnSuppliers", "btnBatchImport", "确认导入 2 条供应商", "成功导入 2 条", "SELECT COUNT(1) FROM Suppliers WHERE SupplierName LIKE N'Pegado %'")]
+        public void PasteImportAddsTwoRows(string managerButton, string pasteButton, string confirm, string done, string count)
+        {
+            Form paste = null;
+            Run(managerButton,
+                list => { Click(list, pasteButton); list.Close(); },
+                f =>
+                {
+                    paste = f;
+                    Clipboard.SetText("Pegado Uno\tB1\r\nPegado Dos\tB2\r\n");
+                    Click(f, "btnPaste");
+                    Assert.Equal(2, Get<DataGridView>(f, "dgv").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
+                    Application.DoEvents(); // the grid paints its pasted rows
+                    Click(f, "btnImport");
+                },
+                Box(confirm),
+                f => { Box(done)(f); paste.Close(); });
+
+            Assert.Equal(2, db.Scalar(count));
+        }
+
+        /// <summary>CashDro 管理 with a CashDro address: under Mono the page cannot be shown, so the form shows its error page,
+        /// whose reload button works; after it is closed FormManager is still there.</summary>
+        [Fact]
+        public void CashDroAdminShowsItsErrorPageAndCloses()
+        {
+            LocalSettings.Set("CASHDRO", "BaseUrl", "127.0.0.1:1");
+            Func<Form, bool> errorPage = f => All<Label>(f).Any(l => l.Text.StartsWith("当前内嵌浏览器组件不可用"));
+            using (var m = new FormManager(db.ConnStr, CurrentUser.UserID, CurrentUser.FullName, CurrentUser.Role))
+            {
+                m.Show();
+                Ui.Modal(() => ((Button)m.Controls.Find("btnCashDro", true).Single()).PerformClick(), f =>
+                {
+                    WaitFor(() => errorPage(f));
+                    All<Button>(f).Single(b => b.Text == "重新加载").PerformClick();
+                    WaitFor(() => errorPage(f));
+                    f.Close();
+                });
+                Application.DoEvents();
+                Assert.True(m.Visible);
+            }
+        }
+
         [Fact]
         public void AddTaxRate()
         {

@@ -147,6 +147,38 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
 
         // ---- jobs ----
 
+        /// <summary>The newest ticket turned into a full invoice in the sales list (F8): the next sale gets another F2 number.</summary>
+        [Fact]
+        public void NextSaleAfterConvertingTheNewestTicketGetsANewF2Number()
+        {
+            LocalSettings.Set("Checkout", "PrintTicket", "0");
+            CurrentUser.Perm_DailyClose = true; // admin's, as FormLogin sets it
+            db.Exec("INSERT INTO Clients (NombreES, CIF, Domicilio, CodigoPostal, Poblacion, Provincia, facturaconReq, Verifatuverificado, IsActive) VALUES (N'Cliente FC', 'B11111111', 'Calle 1', '48001', 'Bilbao', 'Bizkaia', 0, 1, 1)");
+            using (var f = OpenScreen(false))
+            {
+                Scan(f, CheckoutDb.BarA);
+                Checkout(f, Pay("20"));
+                var converted = LastSale();
+                Ui.Modal(() => Call(f, "FormMain_KeyDown", f, new KeyEventArgs(Keys.F8)),
+                    list =>
+                    {
+                        // The list shows while its Load lists today's sales: the clicks come after that
+                        var later = new Timer { Interval = 300, Enabled = true };
+                        later.Tick += (s, e) =>
+                        {
+                            later.Dispose();
+                            SalesListTests.Select(list, (string)converted["SalesNo"]);
+                            ((ToolStripMenuItem)Get(list, "miConvertToFull")).PerformClick();
+                            list.Close();
+                        };
+                    },
+                    Box("确认将该简易发票转换", DialogResult.Yes), SalesListTests.Client("Cliente FC"), Box("FC"));
+                Scan(f, CheckoutDb.BarA);
+                Checkout(f, Pay("20"));
+                Assert.NotEqual(converted["FacturaNo"], LastSale()["FacturaNo"]);
+            }
+        }
+
         [Fact]
         public void TouchScreenSellsTwoProductsInCashWithChange()
         {

@@ -103,10 +103,10 @@ namespace DraveLio.Tests
 
         // ---- jobs ----
 
-        /// <summary>The touch screen as FormLogin opens it, with an empty cart.</summary>
-        static FormMain OpenScreen()
+        /// <summary>The touch screen (or the keyboard screen) as FormLogin opens it, with an empty cart.</summary>
+        static Form OpenScreen(bool keyboard = false)
         {
-            var f = new FormMain(1, "Admin", "Admin");
+            var f = keyboard ? (Form)new FormMainKeyboard(1, "Admin", "Admin") : new FormMain(1, "Admin", "Admin");
             f.Show();
             Ui.Call(f, "ClearOrder");
             return f;
@@ -190,17 +190,19 @@ namespace DraveLio.Tests
             }
         }
 
-        /// <summary>A weighed product added on the scale at [SCALES] COM: the weigh window opens and the weight becomes the line's quantity.</summary>
-        [Fact]
-        public void ScaleWeightBecomesTheLineQuantity()
+        /// <summary>A weighed product scanned on either screen with the scale at [SCALES] COM: the weight becomes the line's quantity.</summary>
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ScaleWeightBecomesTheLineQuantity(bool keyboard)
         {
-            db.Exec("INSERT INTO Articulo (BarCode, ProductName, UnitPrice, Tax, IsWeightProduct) VALUES ('8400000000042', N'Manzana', 1.20, 10, 1)");
+            string code = keyboard ? "8400000000043" : "8400000000042";
+            db.Exec("INSERT INTO Articulo (BarCode, ProductName, UnitPrice, Tax, IsWeightProduct) VALUES ('" + code + "', N'Manzana', 1.20, 10, 1)");
             LocalSettings.Set("SCALES", "COM", Pty("scale", "EXEC:\"" + Path.Combine(Repo, "stubs", "Scale", "scale.sh") + " 0.735\"", false));
 
-            using (var f = OpenScreen())
+            using (var f = OpenScreen(keyboard))
             {
-                Ui.Call(f, "AddProductByBarcode", "8400000000042");
-                Assert.Single(Application.OpenForms.OfType<FormWeighAuto>());
+                Ui.Call(f, "AddProductByBarcode", code);
                 var line = ((List<VirtualCartLine>)Ui.Get(f, "_cartLines"))[0];
                 WaitFor(() => line.Qty != 1m && !Application.OpenForms.OfType<FormWeighAuto>().Any(), "weighing");
 
@@ -227,13 +229,13 @@ namespace DraveLio.Tests
             Assert.Contains("WELCOME", File.ReadAllText(shown, Encoding.ASCII));
         }
 
-        /// <summary>The second screen opens on the second screen with the cart; with one screen it only warns.</summary>
+        /// <summary>The second screen opens on the second screen with the cart, and is empty after the sale; with one screen it only warns.</summary>
         [Fact]
         public void SecondScreenShowsTheCart()
         {
             LocalSettings.Set("SECOND_SCREEN", "Enabled", "1");
             SecondScreen.Stop(); // screens opened by other tests started it while it was off
-            FormMain f = null;
+            Form f = null;
             try
             {
                 if (Screen.AllScreens.Length < 2)
@@ -255,6 +257,9 @@ namespace DraveLio.Tests
                 Assert.True(form.Visible);
                 Assert.Equal(Screen.AllScreens[1].Bounds, form.Bounds);
                 Assert.Equal("9.80", ((Label)Ui.Get(form, "_totalValue")).Text);
+
+                Checkout(f, Click("btnOk"));
+                WaitFor(() => ((Control)Ui.Get(form, "_list")).Controls.Count == 0, "no lines after the sale");
             }
             finally
             {

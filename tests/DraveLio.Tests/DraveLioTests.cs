@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
@@ -41,6 +43,31 @@ namespace DraveLio.Tests
             }
 
             Assert.StartsWith("Server=127.0.0.1,14330;Database=PosTest;User Id=sa;Password=Sa12345;", DbConfig.GetConnectionString());
+        }
+
+        /// <summary>DraveLio.exe started twice from its folder: the second start signals the first through its pipe and exits.</summary>
+        [Fact]
+        public void SecondStartLeavesOneProgram()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            Func<Process> start = () => Process.Start(new ProcessStartInfo("mono", "DraveLio.exe") { WorkingDirectory = dir, UseShellExecute = false });
+            using (var first = start())
+            {
+                try
+                {
+                    for (int i = 0; i < 100 && !PipeAnswers(); i++) System.Threading.Thread.Sleep(200);
+                    using (var second = start())
+                        Assert.True(second.WaitForExit(20000), "the second start is still running");
+                    Assert.False(first.HasExited);
+                }
+                finally { first.Kill(); first.WaitForExit(5000); }
+            }
+        }
+
+        static bool PipeAnswers()
+        {
+            try { using (var c = new NamedPipeClientStream(".", "DraveLio_ActivatePipe_v2", PipeDirection.Out)) c.Connect(200); return true; }
+            catch { return false; }
         }
 
         static Control Control(Form f, string name) =>

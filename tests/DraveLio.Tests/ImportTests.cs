@@ -45,12 +45,14 @@ INSERT INTO vale VALUES ('V0001', '2026-01-10', '0', '123', 15.50, 'L1', 'devolu
             MySql("bohaosupermarket", BohaoTables("ProveedorID", "varchar(200) CHARACTER SET latin1", "X'CADFB2CB'") + @"
 CREATE TABLE vale (ValeNo varchar(30), Importe decimal(12,2), Fecha date, Localizador varchar(50), TiempoCreado datetime, Usado tinyint,
   TiempoUsado datetime, Observacion varchar(200));
-INSERT INTO vale VALUES ('V0002', 8.25, '2026-01-11', 'L2', '2026-01-11 12:30:00', 0, NULL, 'ok');");
+INSERT INTO vale VALUES ('V0002', 8.25, '2026-01-11', 'L2', '2026-01-11 12:30:00', 0, NULL, 'ok'),
+  ('V0003', 3.00, '2026-01-12', 'L3', '2026-01-12 09:00:00', 1, NULL, '');");
 
             Import("btnImportBH297", f => Set(f, "txtHost", "127.0.0.1"));
 
             AssertBohao();
-            Assert.Equal("8.25:V0002:2026-01-11 12:30:00:False:L2ok", Rows("SELECT Amount, ValeCode, CreateTime, IsUsed, Remark FROM Vale"));
+            Assert.Equal("8.25:V0002:2026-01-11 12:30:00:False:L2ok|3.00:V0003:2026-01-12 09:00:00:True:L3",
+                Rows("SELECT Amount, ValeCode, CreateTime, IsUsed, Remark FROM Vale ORDER BY ValeCode"));
         }
 
         [Fact]

@@ -86,7 +86,7 @@ namespace DraveLio.Tests
 
         static DataGridView Grid(Form f) => Get<DataGridView>(f, "dgv");
 
-        static void Select(Form f, string salesNo)
+        internal static void Select(Form f, string salesNo)
         {
             var g = Grid(f);
             var row = g.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["SalesNo"].Value == salesNo);
@@ -156,7 +156,7 @@ namespace DraveLio.Tests
         static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         /// <summary>The client picker: chooses the client by name and confirms.</summary>
-        static Action<Form> Client(string name) => f =>
+        internal static Action<Form> Client(string name) => f =>
         {
             var g = Get<DataGridView>(f, "_dgv");
             g.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Nombre"].Value == name).Selected = true;
@@ -301,7 +301,7 @@ namespace DraveLio.Tests
             using (var f = Open(Yesterday, DateTime.Today))
             {
                 Select(f, "S-0001");
-                Modal(() => Get<ToolStripMenuItem>(f, "miResendVf").PerformClick(), Box("TicketBAI", DialogResult.Yes), Box(""));
+                Modal(() => Get<ToolStripMenuItem>(f, "miUploadVf").PerformClick(), Box("TicketBAI", DialogResult.Yes), Box("上传 TicketBAI 失败"));
                 Assert.StartsWith("HTTP", (string)Sql("SELECT TicketBAIEstado FROM SalesHeader WHERE SalesNo='S-0001'"));
                 Assert.Equal("重传税务(1)", Get<Button>(f, "btnRetryFiscal").Text);
             }
@@ -354,8 +354,14 @@ VALUES (1, 'S-0001', 'F2', 'NVF', 1, 'NVF1', @p0, 'Tienda', 'B99999999', 2.10, 1
                 Modal(() => Get<ToolStripMenuItem>(f, "miExportNvfXml").PerformClick(), SaveAs(raw), Box("导出完成"));
                 Assert.True(Get<Button>(f, "btnExportFiscalXml").Visible);
                 Modal(() => Get<Button>(f, "btnExportFiscalXml").PerformClick(),
-                    w => { All(w).OfType<TextBox>().Single().Text = "REQ-2024-1"; w.AcceptButton.PerformClick(); },
-                    SaveAs(req), Box("共 1 条记录"));
+                    w =>
+                    {
+                        w.AcceptButton.PerformClick(); // no reference: the dialog stays open
+                        Assert.Equal(DialogResult.None, w.DialogResult);
+                        All(w).OfType<TextBox>().Single().Text = "REQ-2024-1";
+                        w.AcceptButton.PerformClick();
+                    },
+                    Box("请先输入 AEAT requerimiento 参考号"), SaveAs(req), Box("共 1 条记录"));
             }
             Assert.Equal("<Firma>S-0001</Firma>", File.ReadAllText(raw));
             string xml = File.ReadAllText(req);

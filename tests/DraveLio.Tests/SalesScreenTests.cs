@@ -53,6 +53,13 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
             var queue = new Queue<Action<Form>>(steps);
             var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
             Exception error = null;
+            // Closes every open dialog, so that the trigger returns
+            Action<Exception> fail = ex =>
+            {
+                error = error ?? ex;
+                foreach (var o in Application.OpenForms.Cast<Form>().Where(o => !o.IsDisposed && o.Modal).ToList()) o.Close();
+            };
+            System.Threading.ThreadExceptionEventHandler crash = (s, e) => fail(e.Exception); // what the program's message loop did not handle
             var timer = new Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
@@ -63,17 +70,13 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
                 f.BeginInvoke(new Action(() =>
                 {
                     try { (step ?? (x => throw new Exception("unexpected window: " + Text(x))))(f); }
-                    catch (Exception ex)
-                    {
-                        // Closes every open dialog, so that the trigger returns
-                        error = error ?? ex;
-                        foreach (var o in Application.OpenForms.Cast<Form>().Where(o => !o.IsDisposed && o.Modal).ToList()) o.Close();
-                    }
+                    catch (Exception ex) { fail(ex); }
                 }));
             };
             timer.Start();
+            Application.ThreadException += crash;
             try { trigger(); }
-            finally { timer.Dispose(); }
+            finally { timer.Dispose(); Application.ThreadException -= crash; }
             if (error != null) throw new Exception(error.Message, error);
             Assert.Empty(queue);
         }
