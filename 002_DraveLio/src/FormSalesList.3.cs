@@ -539,11 +539,11 @@ WHERE SalesNo = @SalesNo;", conn3))
 
         /// <summary>
         /// The result is read by reflection, and a nested VerifactuResult (or TicketBAIResult)
-        /// property is unwrapped first. Success and Estado are read as properties or fields (VerifactuResult has fields).
-        /// A Success of false throws with Estado, or with "ERROR" if Estado is blank. A
-        /// non-blank Estado other than OK, in any case, also throws. When there is no Success
-        /// member, the method returns true only for Estado OK. A null result returns false
-        /// without throwing.
+        /// property is unwrapped first. Success and Estado are read as properties or fields
+        /// (VerifactuResult and TicketBAIResult have fields). A Success of false throws with
+        /// Estado, or with "ERROR" if Estado is blank. A non-blank Estado other than OK, in any
+        /// case, also throws. When there is no Success member, the method returns true only for
+        /// Estado OK. A null result returns false without throwing.
         /// </summary>
         private bool EnsureFiscalCallSucceeded(object result)
         {

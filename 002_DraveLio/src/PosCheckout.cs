@@ -232,7 +232,8 @@ FROM Clients WHERE ClientID=@id", conn))
                 using (var tx = conn.BeginTransaction(IsolationLevel.Serializable))
                 {
                     // 简易发票号：年份 + 5 位流水（与 FormSalesList 的 FC 完整发票号同一格式，F2 单独计数）
-                    string year = DateTime.Now.Year.ToString();
+                    int yearNo = DateTime.Now.Year;
+                    string year = yearNo.ToString();
                     int max = Convert.ToInt32(Exec(conn, tx, @"
 SELECT ISNULL(MAX(CAST(SUBSTRING(FacturaNo, 5, 5) AS int)), 0)
 FROM SalesHeader WITH (UPDLOCK, HOLDLOCK)
@@ -246,7 +247,7 @@ WHERE ISNULL(TipoFactura,'') = 'F2'
 SELECT COUNT(1) FROM SalesHeader
 WHERE TipoFactura = 'FC' AND YEAR(SalesDateTime) = @YN
   AND SalesID > ISNULL((SELECT MAX(SalesID) FROM SalesHeader WHERE ISNULL(TipoFactura,'') = 'F2' AND LEFT(FacturaNo, 4) = @Y), 0);", true,
-                        "@Y", year, "@YN", DateTime.Now.Year));
+                        "@Y", year, "@YN", yearNo));
 
                     int salesId = Convert.ToInt32(Exec(conn, tx, @"
 INSERT INTO SalesHeader (SalesNo, SalesDateTime, StoreID, UserID, ClientID, HoldID, Subtotal, DiscountRate, DiscountAmount,
