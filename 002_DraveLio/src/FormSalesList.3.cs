@@ -541,9 +541,10 @@ WHERE SalesNo = @SalesNo;", conn3))
         /// The result is read by reflection, and a nested VerifactuResult (or TicketBAIResult)
         /// property is unwrapped first. Success and Estado are read as properties or fields
         /// (VerifactuResult and TicketBAIResult have fields). A Success of false throws with
-        /// Estado, or with "ERROR" if Estado is blank. A non-blank Estado other than OK, in any
-        /// case, also throws. When there is no Success member, the method returns true only for
-        /// Estado OK. A null result returns false without throwing.
+        /// Estado, or with "ERROR" if Estado is blank. A non-blank Estado other than the service's
+        /// success state (OK; Grabada for TicketBAI), in any case, also throws. When there is no
+        /// Success member, the method returns true only for that state. A null result returns
+        /// false without throwing.
         /// </summary>
         private bool EnsureFiscalCallSucceeded(object result)
         {
@@ -584,10 +585,11 @@ WHERE SalesNo = @SalesNo;", conn3))
                 if (success.HasValue && !success.Value)
                     throw new Exception(string.IsNullOrWhiteSpace(estado) ? "ERROR" : estado);
 
-                if (!string.IsNullOrWhiteSpace(estado) && !string.Equals(estado, "OK", StringComparison.OrdinalIgnoreCase))
+                string okEstado = datosProp?.Name == "TicketBAIResult" ? "Grabada" : "OK";
+                if (!string.IsNullOrWhiteSpace(estado) && !string.Equals(estado, okEstado, StringComparison.OrdinalIgnoreCase))
                     throw new Exception(estado);
 
-                return success.HasValue ? success.Value : string.Equals(estado, "OK", StringComparison.OrdinalIgnoreCase);
+                return success.HasValue ? success.Value : string.Equals(estado, okEstado, StringComparison.OrdinalIgnoreCase);
             }
             catch (System.Reflection.TargetInvocationException tex)
             {

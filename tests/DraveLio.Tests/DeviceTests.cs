@@ -78,6 +78,18 @@ namespace DraveLio.Tests
             Assert.True(condition(), "timed out: " + what);
         }
 
+        /// <summary>Whether the scale on the link gives a weight within 10 s.</summary>
+        static bool ScaleAnswers(string link)
+        {
+            using (var scale = new Scale_ZFOC_RS(link))
+            {
+                scale.Open();
+                for (var until = DateTime.Now.AddSeconds(10); DateTime.Now < until;)
+                    try { if (scale.ReadWeightKg(out _, out _, out _) != null) return true; } catch (TimeoutException) { }
+                return false;
+            }
+        }
+
         static bool Listening(int port)
         {
             try { using (var c = new TcpClient()) { c.Connect(IPAddress.Loopback, port); return true; } }
@@ -198,13 +210,25 @@ namespace DraveLio.Tests
         {
             string code = keyboard ? "8400000000043" : "8400000000042";
             db.Exec("INSERT INTO Articulo (BarCode, ProductName, UnitPrice, Tax, IsWeightProduct) VALUES ('" + code + "', N'Manzana', 1.20, 10, 1)");
-            LocalSettings.Set("SCALES", "COM", Pty("scale", "EXEC:\"" + Path.Combine(Repo, "stubs", "Scale", "scale.sh") + " 0.735\"", false));
+            string link = Pty("scale", "EXEC:\"" + Path.Combine(Repo, "stubs", "Scale", "scale.sh") + " 0.735\"", false);
+            LocalSettings.Set("SCALES", "COM", link);
+            // The program waits 1.8 s for the scale's first answer: the stand-in answers before the product is added.
+            Assert.True(ScaleAnswers(link), "no answer from the scale stand-in on " + link);
+            // As under Application.Run, the keyboard screen's weighing goes on on the window's thread after its await.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
 
             using (var f = OpenScreen(keyboard))
             {
-                Ui.Call(f, "AddProductByBarcode", code);
+                string pad = null; // no weight opens the weight pad: it is closed, and the test fails
+                using (var closer = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    closer.Tick += (s, e) => { foreach (var p in Application.OpenForms.OfType<FormNumberPad>().ToList()) { pad = p.Text; p.Close(); } };
+                    closer.Start();
+                    Ui.Call(f, "AddProductByBarcode", code);
+                    WaitFor(() => !Application.OpenForms.OfType<FormWeighAuto>().Any(), "weighing");
+                }
+                Assert.True(pad == null, "no weight from the scale, the pad opened: " + pad);
                 var line = ((List<VirtualCartLine>)Ui.Get(f, "_cartLines"))[0];
-                WaitFor(() => line.Qty != 1m && !Application.OpenForms.OfType<FormWeighAuto>().Any(), "weighing");
 
                 Assert.Equal(0.735m, line.Qty);
                 Assert.Equal(0.88m, Math.Round(line.Total, 2));

@@ -268,7 +268,7 @@ namespace DraveLio.Tests
         }
 
         [Fact]
-        public void FiscalUploadResendCancelAndRetryReportTheServicesErrors()
+        public void FiscalUploadResendCancelAndRetryReportTheServicesAnswers()
         {
             // A pending VeriFactu record: numbered, status not OK. The services cannot be reached here.
             Sql("UPDATE SalesHeader SET VerifactuSerie='F', VerifactuNumero=7, VerifactuEstado='ERROR' WHERE SalesNo='S-0001'");
@@ -304,6 +304,15 @@ namespace DraveLio.Tests
                 Modal(() => Get<ToolStripMenuItem>(f, "miUploadVf").PerformClick(), Box("TicketBAI", DialogResult.Yes), Box("上传 TicketBAI 失败"));
                 Assert.StartsWith("HTTP", (string)Sql("SELECT TicketBAIEstado FROM SalesHeader WHERE SalesNo='S-0001'"));
                 Assert.Equal("重传税务(1)", Get<Button>(f, "btnRetryFiscal").Text);
+
+                // With the service up, the sale is stored (Grabada) and the upload is reported as done.
+                using (var fx = new FiscalServersFixture())
+                {
+                    LocalSettings.Set("Fiscal", "TicketBAIApiUrl", fx.Url);
+                    Select(f, "S-0001");
+                    Modal(() => Get<ToolStripMenuItem>(f, "miUploadVf").PerformClick(), Box("TicketBAI", DialogResult.Yes), Box("已执行 TicketBAI 上传"));
+                    Assert.Equal("Grabada", Sql("SELECT TicketBAIEstado FROM SalesHeader WHERE SalesNo='S-0001'"));
+                }
             }
         }
 
