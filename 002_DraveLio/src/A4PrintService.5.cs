@@ -246,10 +246,11 @@ rightBox = new Rectangle(rightBox.Left, rightBox.Top, rightBox.Width, Math.Max(r
                 // ¿Cuántas filas caben CON reserva?
                 int reservedLimit = e.MarginBounds.Bottom - reservedForTotalsAndFooter;
                 // If every remaining row fits above reservedLimit, the table stops there and the
-                // totals follow on this page. Otherwise the table may run to the full margin and
-                // the totals move to a later page. Example: Bottom 1069, acc 300, simple-mode
-                // reserve 148 gives reservedLimit 921, and (921 − 300) / 22 = 28 rows. A negative
-                // count, when the header already reaches below the limit, is clamped to 0.
+                // totals follow on this page. Otherwise the table may run to the full margin, but
+                // at least one row moves to a later page, and the totals with it. Example: Bottom
+                // 1069, acc 300, simple-mode reserve 148 gives reservedLimit 921, and
+                // (921 − 300) / 22 = 28 rows. A negative count, when the header already reaches
+                // below the limit, is clamped to 0.
                 int rowsWithReserve = 0;
                 if (rowH > 0)
                     rowsWithReserve = (reservedLimit - acc) / rowH;
@@ -259,7 +260,7 @@ rightBox = new Rectangle(rightBox.Left, rightBox.Top, rightBox.Width, Math.Max(r
                 // Bottom dinámico
                 int dynamicBottom = (remaining <= rowsWithReserve)
                     ? reservedLimit
-                    : reservedBottom;
+                    : (rowsWithReserve > 0 ? Math.Min(reservedBottom, acc + (remaining - 1) * rowH) : reservedBottom);
 
                 // Detecta si entró alguna fila en esta página (para el caso “sin artículos”)
                 bool renderedAny = false;
