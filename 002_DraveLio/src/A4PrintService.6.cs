@@ -216,7 +216,7 @@ WHERE SalesNo = @SalesNo", conn))
                     // Only the newest non-cancelled record counts. Records are ranked by RecordID,
                     // not by date.
                     using (var cmd = new System.Data.SqlClient.SqlCommand(@"
-SELECT TOP 1 ISNULL(Serie,'') AS Serie, ISNULL(Numero,0) AS Numero, ISNULL(FacturaNo,'') AS FacturaNo, QRContent, VerifyText
+SELECT TOP 1 ISNULL(Serie,'') AS Serie, Numero AS Numero, ISNULL(FacturaNo,'') AS FacturaNo, QRContent, VerifyText
 FROM FiscalInvoiceRecord
 WHERE SalesNo = @SalesNo
   AND ISNULL(IsCancelled,0)=0
@@ -289,15 +289,15 @@ ORDER BY RecordID DESC", conn))
                     // still falls back to the other source.
                     if (verifactuEnabled)
                     {
-                        var tb = GetTicketBAIInfo(connStr, salesNo);
-                        if (tb != null) return tb;
-                        return GetVerifactuInfo(connStr, salesNo);
-                    }
-                    else if (tbaiEnabled)
-                    {
                         var vf = GetVerifactuInfo(connStr, salesNo);
                         if (vf != null) return vf;
                         return GetTicketBAIInfo(connStr, salesNo);
+                    }
+                    else if (tbaiEnabled)
+                    {
+                        var tb = GetTicketBAIInfo(connStr, salesNo);
+                        if (tb != null) return tb;
+                        return GetVerifactuInfo(connStr, salesNo);
                     }
                     else
                     {
