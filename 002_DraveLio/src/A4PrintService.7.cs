@@ -291,8 +291,8 @@ namespace DraveLio
                     while (currentSize >= 6f)
                     {
                         fontToUse = new Font(f.FontFamily, currentSize, f.Style);
-                        SizeF sz = g.MeasureString(text, fontToUse, rc.Width);
-                        // The width is measured against rc.Width but compared with rc.Width - 6
+                        SizeF sz = g.MeasureString(text, fontToUse, PointF.Empty, sf);
+                        // The width is measured as one unwrapped line but compared with rc.Width - 6
                         // because the text is drawn with a 3 px inset on each side. Sizes drop in
                         // 0.5 pt steps and stop at 6 pt. A 9 pt font tries 9, 8.5, … down to 6,
                         // and at that floor it draws even if the text still does not fit, so the
