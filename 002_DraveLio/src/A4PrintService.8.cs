@@ -10,7 +10,7 @@ namespace DraveLio
     public static partial class A4PrintService
     {
         /// <summary>
-        /// Prints a one-page, per-day summary of non-cancelled tickets between fromDate and toDate,
+        /// Prints a per-day summary of non-cancelled tickets between fromDate and toDate,
         /// including both days. It returns early with a message if no A4 printer is configured or
         /// no rows are found. Any exception is caught and shown in a message box, never rethrown.
         /// </summary>
@@ -106,6 +106,14 @@ ORDER BY H.SalesDate
                     MessageBox.Show("没有找到日报数据。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
+
+                int nextRow = 0;
+                decimal sumSubtotal = 0;
+                decimal sumDisc = 0;
+                decimal sumTax = 0;
+                decimal sumReq = 0;
+                decimal sumTotal = 0;
+                decimal sumCash = 0, sumCard = 0, sumOther = 0;
 
                 var pd = new PrintDocument
                 {
@@ -227,19 +235,13 @@ ORDER BY H.SalesDate
                         // loop.
                         int bottomLimit = e.MarginBounds.Bottom - 120; // 给总计/支付预留更多空间
 
-                        decimal sumSubtotal = 0;
-                        decimal sumDisc = 0;
-                        decimal sumTax = 0;
-                        decimal sumReq = 0;
-                        decimal sumTotal = 0;
-                        decimal sumCash = 0, sumCard = 0, sumOther = 0;
+                        bool more = false;
 
-                        for (int i = 0; i < dt.Rows.Count; i++)
+                        for (int i = nextRow; i < dt.Rows.Count; i++)
                         {
-                            // Rows that would cross bottomLimit end the loop. HasMorePages is
-                            // always false, so the report is one page and the rest of the rows are
-                            // neither printed nor added to the totals.
-                            if (y + rowH > bottomLimit) break;
+                            // Rows that would cross bottomLimit end the page, and printing goes on
+                            // from that row on the next page.
+                            if (y + rowH > bottomLimit) { nextRow = i; more = true; break; }
 
                             // Odd indices get a light band, so the second, fourth and later rows
                             // are shaded.
@@ -275,8 +277,8 @@ ORDER BY H.SalesDate
                             if (delta1 != 0) cash += delta1;
 
                             // The sums are taken after the cash adjustment, so EFECTIVO includes
-                            // every row's rounding delta. Only drawn rows are summed, because the
-                            // loop can stop early on bottomLimit.
+                            // every row's rounding delta. Each row is summed on the page that
+                            // draws it, and the totals follow the last row.
                             sumSubtotal += sub;
                             sumDisc += disc;
                             sumTax += tax;
@@ -303,6 +305,8 @@ ORDER BY H.SalesDate
 
                             y += rowH;
                         }
+
+                        if (more) { e.HasMorePages = true; return; }
 
                         y += 10;
                         // 总计/支付（右侧）
@@ -336,7 +340,7 @@ ORDER BY H.SalesDate
         }
 
         /// <summary>
-        /// Prints a one-page list of every ticket in the date range with its fiscal number, status
+        /// Prints a list of every ticket in the date range with its fiscal number, status
         /// and total, followed by counts and amounts for all, cancelled and real sales. Early
         /// returns and error handling match PrintA4DailySummary.
         /// </summary>
@@ -396,6 +400,12 @@ ORDER BY SalesDateTime
                     MessageBox.Show("没有找到流水数据。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
+
+                int nextRow = 0;
+                decimal sumOrders = 0;       // 所有单据（含取消）
+                int cntOrders = 0;
+                decimal sumCancelled = 0;    // 仅取消单据金额（用于 CANCELADOS）
+                int cntCancelled = 0;
 
                 var pd = new PrintDocument
                 {
@@ -487,17 +497,13 @@ ORDER BY SalesDateTime
 
                         int bottomLimit = e.MarginBounds.Bottom - 120;
 
-                        decimal sumOrders = 0;       // 所有单据（含取消）
-                        int cntOrders = 0;
-                        decimal sumCancelled = 0;    // 仅取消单据金额（用于 CANCELADOS）
-                        int cntCancelled = 0;
+                        bool more = false;
 
-                        for (int i = 0; i < dt.Rows.Count; i++)
+                        for (int i = nextRow; i < dt.Rows.Count; i++)
                         {
-                            // The same single-page cutoff as the summary. Tickets past bottomLimit
-                            // are not drawn and are not counted in PEDIDOS, CANCELADOS or REAL
-                            // VENTA.
-                            if (y + rowH > bottomLimit) break;
+                            // The same page break as the summary. Tickets past bottomLimit go on
+                            // the next page.
+                            if (y + rowH > bottomLimit) { nextRow = i; more = true; break; }
 
                             if (i % 2 == 1)
                                 g.FillRectangle(brushLight, new Rectangle(left, y, contentWidth, rowH));
@@ -568,6 +574,8 @@ ORDER BY SalesDateTime
                             DrawCellText(g, tot2.ToString("0.00"), fontCellBold, Brushes.Black, new Rectangle(x, y, wTotal, rowH), StringAlignment.Far);
                             y += rowH;
                         }
+
+                        if (more) { e.HasMorePages = true; return; }
 
                         // 底部汇总
                         y += 10;
