@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using DraveLio;
@@ -197,16 +198,36 @@ END", conn))
                     cmdSingle.ExecuteNonQuery();
                 }
 
-                using (var cmdRestore = new SqlCommand($@"
+                try
+                {
+                    using (var cmdRestore = new SqlCommand($@"
 RESTORE DATABASE {QuoteIdentifier(dbName)}
 FROM DISK = @path
 WITH REPLACE;", conn))
+                    {
+                        // REPLACE overwrites the existing database even if it differs from the one in
+                        // the backup.
+                        cmdRestore.Parameters.AddWithValue("@path", backupFilePath);
+                        cmdRestore.CommandTimeout = 600;
+                        cmdRestore.ExecuteNonQuery();
+                    }
+                }
+                catch
                 {
-                    // REPLACE overwrites the existing database even if it differs from the one in
-                    // the backup.
-                    cmdRestore.Parameters.AddWithValue("@path", backupFilePath);
-                    cmdRestore.CommandTimeout = 600;
-                    cmdRestore.ExecuteNonQuery();
+                    try
+                    {
+                        using (var cmdReset = new SqlCommand($@"
+IF EXISTS(SELECT * FROM sys.databases WHERE name = @dbName)
+BEGIN
+    ALTER DATABASE {QuoteIdentifier(dbName)} SET MULTI_USER;
+END", conn))
+                        {
+                            cmdReset.Parameters.AddWithValue("@dbName", dbName ?? "");
+                            cmdReset.ExecuteNonQuery();
+                        }
+                    }
+                    catch { }
+                    throw;
                 }
 
                 using (var cmdMulti = new SqlCommand($"ALTER DATABASE {QuoteIdentifier(dbName)} SET MULTI_USER;", conn))
@@ -352,7 +373,10 @@ WITH REPLACE;", conn))
             }
             catch { }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Trace.TraceError("Automatic database backup did not complete: " + ex);
+            }
             finally
             {
                 // Released in finally, so an exception or early return never leaves later calls
