@@ -394,7 +394,7 @@ namespace DraveLio
 
             // Milliseconds are kept. No time zone is written.
             if (value is DateTime)
-                return "'" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff") + "'";
+                return "'" + ((DateTime)value).ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
 
             // Invariant culture keeps the decimal point a dot, so 12.5 stays 12.5 rather than 12,5
             // under a comma-decimal culture.
