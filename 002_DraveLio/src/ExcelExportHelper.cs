@@ -466,7 +466,7 @@ namespace DraveLio
             // NumberStyles.Any also accepts group separators and currency symbols, so "1,234.50"
             // parses as 1234.50. Values that parse in neither are left out of the total, not
             // counted as zero.
-            return decimal.TryParse(Convert.ToString(value), NumberStyles.Any, CultureInfo.InvariantCulture, out result) ||
+            return decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out result) ||
                    decimal.TryParse(Convert.ToString(value), NumberStyles.Any, CultureInfo.CurrentCulture, out result);
         }
 
