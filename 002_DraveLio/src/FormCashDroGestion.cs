@@ -607,22 +607,9 @@ namespace DraveLio
         {
             try
             {
-                string src = string.Empty;
-                try
-                {
-                    if (web != null)
-                    {
-                        src = web.Source == null ? string.Empty : web.Source.ToString();
-                    }
-                }
-                catch { }
-
                 bool success = e != null && e.IsSuccess;
-                bool originOk = !string.IsNullOrWhiteSpace(_origin) &&
-                                !string.IsNullOrWhiteSpace(src) &&
-                                src.StartsWith(_origin, StringComparison.OrdinalIgnoreCase);
 
-                if (success || originOk)
+                if (success)
                 {
                     _loadedOk = true;
                     _showingError = false;
