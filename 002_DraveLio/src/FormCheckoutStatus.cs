@@ -53,6 +53,7 @@ namespace DraveLio
                 table.RowStyles.Add(new RowStyle(SizeType.Absolute, i == 4 ? 44f : 38f));
 
             Controls.Add(table);
+            table.BringToFront();
 
             // AddRow puts the caption in the fixed 110-pixel column and returns the right-aligned
             // value label that later updates write to.
