@@ -758,6 +758,7 @@ namespace DraveLio
             {
                 Font = _fontRegular,
                 Format = DateTimePickerFormat.Short,
+                ShowCheckBox = true,
                 Height = TextH,
                 Margin = Padding.Empty
             };
@@ -1063,6 +1064,7 @@ namespace DraveLio
             chkVeriFactuVerificado.Checked = false;
 
             dtpCumpleano.Value = DateTime.Now.AddYears(-30);
+            dtpCumpleano.Checked = false;
 
             // 默认 España
             SelectCountryByCode("ES");
@@ -1131,6 +1133,7 @@ WHERE ClientID = @id;";
 
                             if (dr["Cumpleano"] != DBNull.Value)
                                 dtpCumpleano.Value = Convert.ToDateTime(dr["Cumpleano"]);
+                            dtpCumpleano.Checked = dr["Cumpleano"] != DBNull.Value;
                         }
                     }
                 }
