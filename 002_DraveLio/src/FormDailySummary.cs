@@ -653,7 +653,7 @@ ORDER BY H.SalesDate;";
                     // Invariant culture is tried first, then the current culture. The number is
                     // always written with InvariantCulture, so the file gets a '.' decimal point
                     // on any locale.
-                    if (decimal.TryParse(Convert.ToString(val), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal dec) ||
+                    if (decimal.TryParse(Convert.ToString(val, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out decimal dec) ||
                         decimal.TryParse(Convert.ToString(val), NumberStyles.Any, CultureInfo.CurrentCulture, out dec))
                     {
                         sb.Append("<Cell ss:StyleID=\"sMoney\"><Data ss:Type=\"Number\">" + dec.ToString(CultureInfo.InvariantCulture) + "</Data></Cell>");
