@@ -1272,9 +1272,9 @@ FROM proveedor;");
         }
 
         /// <summary>
-        /// This import bulk-copies straight into dbo.Vale with no match on ValeCode, so every run
-        /// appends all source rows again. No transaction is passed to SqlBulkCopy, so batches
-        /// already written stay if a later one fails.
+        /// This import upserts into dbo.Vale keyed on ValeCode, so a repeated run updates existing
+        /// vouchers instead of appending them again. No transaction wraps the upsert, so work
+        /// already written stays if a later step fails.
         /// </summary>
         private void ImportVale_BulkFast()
         {
@@ -1336,32 +1336,9 @@ ORDER BY DocumentoNo;");
                 {
                     conn.Open();
 
-                    // TableLock holds a bulk update lock on dbo.Vale for the copy.
-                    using (var bulk = new SqlBulkCopy(conn, SqlBulkCopyOptions.TableLock, null))
-                    {
-                        bulk.DestinationTableName = "dbo.Vale";
-                        bulk.BatchSize = 5000;
-                        bulk.BulkCopyTimeout = 0;
-                        bulk.NotifyAfter = 5000;
-                        // The event fires every NotifyAfter rows, so a final batch smaller than
-                        // 5000 never reports. EndProgress hides the bar afterwards. RowsCopied is
-                        // a long and is cast to int here.
-                        bulk.SqlRowsCopied += (s, e) =>
-                        {
-                            int current = (int)e.RowsCopied;
-                            SetProgress(current, dt.Rows.Count, $"VALE批量导入中：{current}/{dt.Rows.Count}");
-                        };
-
-                        foreach (DataColumn col in dt.Columns)
-                        {
-                            bulk.ColumnMappings.Add(col.ColumnName, col.ColumnName);
-                        }
-
-                        // Validation runs before WriteToServer and also cuts over-long strings in
-                        // dt in place.
-                        ValidateDataTableBeforeBulk(conn, dt, bulk.DestinationTableName);
-                        bulk.WriteToServer(dt);
-                    }
+                    // Validation runs inside the upsert and also cuts over-long strings in dt in
+                    // place.
+                    BulkUpsertValeByCode(conn, dt);
                 }
 
                 EndProgress($"VALE导入完成：{dt.Rows.Count} 条");
