@@ -1143,36 +1143,11 @@ FROM vale;");
 
                 StartProgress(dt.Rows.Count, $"VALE批量导入中：0/{dt.Rows.Count}");
 
-                // SqlBulkCopy 直接写入，启用进度事件
+                // 按 ValeCode 更新已有记录，不存在则新增
                 using (var conn = new SqlConnection(_connStr))
                 {
                     conn.Open();
-                    // Vouchers go straight into dbo.Vale. No existing row is matched on ValeCode
-                    // or updated, so each run turns every source row into a new row. TableLock
-                    // takes a bulk update lock on the table for the copy.
-                    using (var bulk = new SqlBulkCopy(conn, SqlBulkCopyOptions.TableLock, null))
-                    {
-                        bulk.DestinationTableName = "dbo.Vale";
-                        bulk.BatchSize = 5000;
-                        bulk.BulkCopyTimeout = 0;
-                        bulk.NotifyAfter = 5000;
-                        bulk.SqlRowsCopied += (s, e) =>
-                        {
-                            // RowsCopied is a long. With 12,000 rows and NotifyAfter at 5000, the
-                            // bar moves at 5000 and 10000, and EndProgress hides it when the copy
-                            // is done.
-                            int copied = (int)e.RowsCopied;
-                            SetProgress(copied, dt.Rows.Count, $"VALE批量导入中：{copied}/{dt.Rows.Count}");
-                        };
-
-                        foreach (DataColumn col in dt.Columns)
-                            bulk.ColumnMappings.Add(col.ColumnName, col.ColumnName);
-
-                        // 启动 SqlBulkCopy 前强制检查目标表字段长度、类型和空值限制
-                        ValidateDataTableBeforeBulk(conn, dt, bulk.DestinationTableName);
-
-                        bulk.WriteToServer(dt);
-                    }
+                    BulkUpsertValeByCode(conn, dt);
                 }
 
                 EndProgress($"VALE导入完成：{dt.Rows.Count} 条");
@@ -1780,7 +1755,6 @@ WHERE NOT EXISTS (SELECT 1 FROM dbo.Inventario T WHERE T.ProductID = S.ProductID
     WHERE NULLIF(LTRIM(RTRIM(ISNULL(ValeCode,''))), '') IS NOT NULL
 )
 UPDATE T SET
-    T.SalesID = S.SalesID,
     T.Amount = S.Amount,
     T.CreateTime = S.CreateTime,
     T.IsUsed = S.IsUsed,
@@ -1799,10 +1773,10 @@ INNER JOIN S ON ISNULL(T.ValeCode,'') COLLATE DATABASE_DEFAULT = ISNULL(S.ValeCo
 )
 INSERT INTO dbo.Vale
 (
-    SalesID, Amount, ValeCode, CreateTime, IsUsed, UsedTime, Remark, Razon, UserName
+    Amount, ValeCode, CreateTime, IsUsed, UsedTime, Remark, Razon, UserName
 )
 SELECT
-    S.SalesID, S.Amount, S.ValeCode, S.CreateTime, S.IsUsed, S.UsedTime, S.Remark, S.Razon, S.UserName
+    S.Amount, S.ValeCode, S.CreateTime, S.IsUsed, S.UsedTime, S.Remark, S.Razon, S.UserName
 FROM S
 WHERE S.rn = 1
   AND NOT EXISTS (SELECT 1 FROM dbo.Vale T WHERE ISNULL(T.ValeCode,'') COLLATE DATABASE_DEFAULT = ISNULL(S.ValeCode,'') COLLATE DATABASE_DEFAULT);", conn))
