@@ -1214,9 +1214,23 @@ ORDER BY VouchersID;");
                 {
                     conn.Open();
 
-                    // Vouchers go straight into dbo.Vale, with no temp table and no match on
-                    // existing rows. Every run inserts all unused vouchers as new rows. TableLock
-                    // holds a bulk-update lock on dbo.Vale while the copy runs.
+                    // Vouchers go straight into dbo.Vale, with no temp table. Vouchers whose
+                    // ValeCode was already imported (Razon 'Vouchers') are skipped, so only new
+                    // ones are inserted. TableLock holds a bulk-update lock on dbo.Vale while the
+                    // copy runs.
+                    HashSet<string> existingCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    using (SqlCommand existCmd = new SqlCommand("SELECT ValeCode FROM dbo.Vale WHERE Razon = 'Vouchers' AND ValeCode IS NOT NULL;", conn))
+                    using (SqlDataReader rd = existCmd.ExecuteReader())
+                    {
+                        while (rd.Read())
+                            existingCodes.Add(Convert.ToString(rd[0]));
+                    }
+                    for (int i = dt.Rows.Count - 1; i >= 0; i--)
+                    {
+                        if (existingCodes.Contains(SafeStr(dt.Rows[i]["ValeCode"])))
+                            dt.Rows.RemoveAt(i);
+                    }
+
                     using (SqlBulkCopy bulk = new SqlBulkCopy(conn, SqlBulkCopyOptions.TableLock, null))
                     {
                         bulk.DestinationTableName = "dbo.Vale";
