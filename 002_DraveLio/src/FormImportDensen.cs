@@ -1046,8 +1046,8 @@ ORDER BY CustomerID;");
                     // 折扣 0~100
                     nr["Descuento"] = ToDiscount2(r["Discount"]);
 
-                    // These flags and Puntos = 0 also go through the UPDATE, so re-importing
-                    // resets them on existing clients.
+                    // These flags also go through the UPDATE, so re-importing resets them on
+                    // existing clients. Their stored Puntos are kept; new clients get 0.
                     nr["SerSocio"] = false;
                     nr["facturaconiva"] = false;
                     nr["facturaconReq"] = false;
@@ -1761,7 +1761,7 @@ UPDATE T SET
     T.IsActive = S.IsActive,
     T.Observacion = S.Observacion,
     T.UpdateTime = S.UpdateTime,
-    T.Puntos = S.Puntos
+    T.Puntos = ISNULL(T.Puntos, S.Puntos)
 FROM dbo.Clients T
 INNER JOIN S ON T.ClientID = S.ClientID AND S.rn = 1;
 

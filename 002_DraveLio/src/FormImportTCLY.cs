@@ -1412,7 +1412,7 @@ UPDATE T SET
     T.IsActive = S.IsActive,
     T.Observacion = S.Observacion,
     T.UpdateTime = S.UpdateTime,
-    T.Puntos = S.Puntos
+    T.Puntos = ISNULL(T.Puntos, S.Puntos)
 FROM dbo.Clients T
 INNER JOIN S ON T.ClientID = S.ClientID AND S.rn = 1;
 
