@@ -582,7 +582,7 @@ namespace DraveLio
                 _fmManager = null;
                 KeepScanFocus();
             };
-            _fmManager.Show();
+            _fmManager.Show(this);
         }
 
         /// <summary>
@@ -1164,7 +1164,7 @@ namespace DraveLio
                             {
                                 qty = Math.Round(amount / unitPrice, 3, MidpointRounding.AwayFromZero);
                                 if (qty <= 0m) qty = 1m;
-                                price = unitPrice;
+                                price = amount / qty;
                             }
                             else
                             {
