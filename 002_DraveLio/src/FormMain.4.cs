@@ -436,7 +436,14 @@ namespace DraveLio
             // is added.
             _isLoadingProducts = true;
             panelProducts.SuspendLayout();
+            Control[] oldCards = panelProducts.Controls.Cast<Control>().ToArray();
             panelProducts.Controls.Clear();
+            // The old cards are disposed, deferred so a pager button that started this reload
+            // is not disposed inside its own Click.
+            if (IsHandleCreated)
+                BeginInvoke(new Action(() => { foreach (Control old in oldCards) old.Dispose(); }));
+            else
+                foreach (Control old in oldCards) old.Dispose();
 
             try
             {
