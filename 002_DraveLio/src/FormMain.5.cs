@@ -466,7 +466,7 @@ namespace DraveLio
             if (dgvCart.CurrentRow == null) return;
 
             decimal curPrice = ToDecimal(dgvCart.CurrentRow.Cells["Price"].Value);
-            using (var frm = new FormNumberPad(Lang.TMulti("main_083", "改价"), curPrice.ToString("0.00"), allowDecimal: false, selectAllOnShow: true))
+            using (var frm = new FormNumberPad(Lang.TMulti("main_083", "改价"), curPrice.ToString("0.00"), allowDecimal: true, selectAllOnShow: true))
             {
                 SetupNumberPadEnterKey(frm);
                 if (frm.ShowDialog(this) == DialogResult.OK)
