@@ -180,7 +180,7 @@ namespace DraveLio
                     ((bytes[0] == 0xFF && bytes[1] == 0xFE) || (bytes[0] == 0xFE && bytes[1] == 0xFF)))
                 {
                     Encoding enc = (bytes[0] == 0xFF && bytes[1] == 0xFE) ? Encoding.Unicode : Encoding.BigEndianUnicode;
-                    string oem = ReadOemFromIniText(enc.GetString(bytes));
+                    string oem = ReadOemFromIniText(enc.GetString(bytes, 2, bytes.Length - 2));
                     return string.IsNullOrWhiteSpace(oem) ? DefaultOemTitle : oem.Trim();
                 }
 
@@ -277,9 +277,11 @@ namespace DraveLio
             if (source == null || count <= 0) return new byte[0];
             int start = index;
             int end = index + count - 1;
-            // 去掉开头空白与 UTF-8 BOM 字节
+            // 去掉文件开头完整的 UTF-8 BOM 与开头空白
+            if (start == 0 && end >= 2 && source[0] == 0xEF && source[1] == 0xBB && source[2] == 0xBF)
+                start = 3;
             while (start <= end &&
-                   (source[start] == 32 || source[start] == 9 || source[start] == 0xEF || source[start] == 0xBB || source[start] == 0xBF))
+                   (source[start] == 32 || source[start] == 9))
                 start++;
             while (end >= start && (source[end] == 32 || source[end] == 9))
                 end--;
