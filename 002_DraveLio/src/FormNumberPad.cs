@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 
 namespace DraveLio
@@ -168,7 +169,7 @@ namespace DraveLio
                     if (text == "OK")
                     {
                         btnOK = btn;
-                        btn.DialogResult = DialogResult.OK;
+                        btn.DialogResult = DialogResult.None;
                     }
                     else if (text == Lang.TMulti("common.cancel", "取消"))
                     {
@@ -477,7 +478,7 @@ namespace DraveLio
                 return;
             }
 
-            if (!decimal.TryParse(txtDisplay.Text, out decimal result))
+            if (!decimal.TryParse(txtDisplay.Text.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator), NumberStyles.Number, CultureInfo.CurrentCulture, out decimal result))
             {
                 lblError.Text = Lang.TMulti("numpad.err_format", "数字格式不正确");
                 txtDisplay.Focus();
