@@ -132,6 +132,7 @@ namespace DraveLio
             root.Controls.Add(grpResp, 0, 2);
 
             f.Controls.Add(root);
+            root.BringToFront();
 
             // A PictureBox does not dispose its Image when it closes. The bitmap is released here
             // so each preview does not leave a GDI handle behind.
