@@ -411,8 +411,16 @@ WHERE SalesNo = @SalesNo;", conn3))
                             // 兜底恢复旧票快照，防止税务接口把 XML/QR 覆盖为空
                             WriteVfSnapshotBySalesNo(salesNo, oldSnap);
                         }
-                        catch
+                        catch (Exception exRollback)
                         {
+                            MessageBox.Show(
+                                Lang.TMulti("SalesList.Msg.ConvertToFullFail", "转换失败：\n") + exNew.Message + "\n\n" + exRollback.Message,
+                                Lang.TMulti("SalesList.Title.Error", "错误"),
+                                MessageBoxButtons.OK,
+                                MessageBoxIcon.Error);
+
+                            LoadData();
+                            return;
                         }
 
                         MessageBox.Show(
