@@ -154,8 +154,8 @@ namespace DraveLio
             }
             catch
             {
-                // Any error returns null, so callers must handle null.
-                return null;
+                // A missing row returns null; errors are passed on to the caller.
+                throw;
             }
         }
 
@@ -294,8 +294,8 @@ namespace DraveLio
             if (rec.PrevRecordID > 0)
             {
                 // Each record with a predecessor costs one extra database round trip. A
-                // predecessor that cannot be loaded, whether missing or failing to read, is
-                // written as SinRegistroPrevio, exactly like a first record.
+                // missing predecessor is written as SinRegistroPrevio, exactly like a first
+                // record; a read error is passed on to the caller.
                 NvfExportRecord prev = LoadNvfExportRecordById(rec.PrevRecordID);
                 if (prev != null)
                 {
