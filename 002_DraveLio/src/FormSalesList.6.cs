@@ -349,8 +349,20 @@ ORDER BY NombreES;";
 
                 // One keyword is matched as a substring against the name, CIF or phone. These are
                 // the column aliases from the query.
-                _view.RowFilter = "Nombre LIKE '%" + kw + "%' OR CIF LIKE '%" + kw + "%' OR Telefono LIKE '%" + kw + "%'";
+                string pat = EscapeLikeValue(kw);
+                _view.RowFilter = "Nombre LIKE '%" + pat + "%' OR CIF LIKE '%" + pat + "%' OR Telefono LIKE '%" + pat + "%'";
                 FocusSearchBox();
+            }
+
+            private static string EscapeLikeValue(string value)
+            {
+                var sb = new System.Text.StringBuilder(value.Length);
+                foreach (char c in value)
+                {
+                    if (c == '*' || c == '%' || c == '[' || c == ']') sb.Append('[').Append(c).Append(']');
+                    else sb.Append(c);
+                }
+                return sb.ToString();
             }
 
             private void FocusSearchBox()
