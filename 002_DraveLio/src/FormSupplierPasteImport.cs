@@ -254,7 +254,7 @@ namespace DraveLio
             // Pasting is anchored at the current cell. With no current cell it starts at row 0 in
             // SupplierName, skipping Flag.
             int startRow = dgv.CurrentCell != null ? dgv.CurrentCell.RowIndex : 0;
-            int startCol = dgv.CurrentCell != null ? dgv.CurrentCell.ColumnIndex : 1; // 从名称列开始（跳过 Flag）
+            int startCol = dgv.CurrentCell != null ? Math.Max(1, dgv.CurrentCell.ColumnIndex) : 1; // 从名称列开始（跳过 Flag）
             // Fields beyond the last grid column are dropped. Starting at column 1 in a 7-column
             // grid, at most 6 fields per line are used.
             int visibleCols = dgv.Columns.Count - startCol;
