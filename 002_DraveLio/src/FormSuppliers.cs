@@ -72,6 +72,7 @@ namespace DraveLio
                     break;
 
                 case Keys.Delete:
+                    if (txtSearch.Focused) break;
                     BtnDelete_Click(sender, EventArgs.Empty);
                     e.Handled = true;
                     break;
