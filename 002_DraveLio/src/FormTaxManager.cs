@@ -46,7 +46,8 @@ namespace DraveLio
             Shown += (s, e) => txtSearch.Focus();
 
             // The form sees key presses before the focused control, so the shortcuts work from the
-            // grid and the search box alike. Handled stops the key going further.
+            // grid and the search box alike, except Delete, which edits text in the search box.
+            // Handled stops the key going further.
             KeyPreview = true;
             this.KeyDown += FormTaxManager_KeyDown;
 
@@ -72,6 +73,7 @@ namespace DraveLio
                     e.Handled = true;
                     break;
                 case Keys.Delete: // 删除
+                    if (txtSearch.Focused) break;
                     BtnDelete_Click(sender, EventArgs.Empty);
                     e.Handled = true;
                     break;
