@@ -54,7 +54,8 @@ namespace DraveLio
                 txtSearch.Focus();
             };
             // KeyPreview lets the form see keys before the focused control does, so the shortcuts
-            // work whichever control has focus, the search box included.
+            // work whichever control has focus, the search box included, except Delete, which edits
+            // text in the search box.
             this.KeyPreview = true;
             this.KeyDown += FormUsers_KeyDown;
             LoadData();
@@ -83,6 +84,7 @@ namespace DraveLio
                     e.Handled = true;
                     break;
                 case Keys.Delete:
+                    if (txtSearch.Focused) break;
                     BtnDelete_Click(sender, EventArgs.Empty);
                     e.Handled = true;
                     break;
@@ -320,6 +322,7 @@ SELECT
     Perm_Maintenance,
     Perm_DailyClose,
     Perm_StockIn,
+    Perm_NewVale,
 
     CONVERT(varchar, CreatedAt, 120) AS CreatedAt,
     CONVERT(varchar, UpdatedAt, 120) AS UpdatedAt
