@@ -36,7 +36,8 @@ namespace DraveLio
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font("Microsoft YaHei", 12f, FontStyle.Bold)
             };
-            // With Dock set to Top, the order of adding sets how the three labels stack.
+            // With Dock set to Top, the z-order sets how the three labels stack; it is fixed once
+            // all three are added.
             Controls.Add(_lblTitle);
 
             _lblWeight = new Label
@@ -60,6 +61,8 @@ namespace DraveLio
                 Text = Lang.TMulti("kb_auto_071", "放稳后将自动确认")
             };
             Controls.Add(_lblHint);
+            _lblTitle.SendToBack();
+            _lblHint.BringToFront();
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
