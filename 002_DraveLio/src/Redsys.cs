@@ -604,8 +604,8 @@ namespace DraveLio
             if (!string.IsNullOrWhiteSpace(r.ResultadoText))
             {
                 var t = r.ResultadoText.Trim().ToLowerInvariant();
-                if (t.Contains("autoriz")) r.Authorized = true;
-                else if (t.Contains("deneg") || t.Contains("rechaz") || t.Contains("cancel")) r.Authorized = false;
+                if (t.Contains("no autoriz") || t.Contains("deneg") || t.Contains("rechaz") || t.Contains("cancel")) r.Authorized = false;
+                else if (t.Contains("autoriz")) r.Authorized = true;
             }
             else
             {
