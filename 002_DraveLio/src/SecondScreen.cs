@@ -502,8 +502,8 @@ namespace DraveLio
                     // FileShare.ReadWrite allows opening a file that another process has open for
                     // writing, and the file itself is closed when this block ends.
                     using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    using (var ms = new MemoryStream())
                     {
+                        var ms = new MemoryStream();
                         fs.CopyTo(ms);
                         ms.Position = 0;
                         var img = Image.FromStream(ms);
