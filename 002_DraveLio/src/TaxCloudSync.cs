@@ -232,15 +232,15 @@ namespace DraveLio
                 {
                     fiscalMode = 1;
                     verifactuEnabled = true;
-                    verifactuUser = (info.VerifactuUser ?? info.ActiveUser ?? info.Nif ?? "").Trim();
-                    verifactuKey = (info.VerifactuKey ?? info.ActiveKey ?? "").Trim();
+                    verifactuUser = FirstNonBlank(info.VerifactuUser, info.ActiveUser, info.Nif);
+                    verifactuKey = FirstNonBlank(info.VerifactuKey, info.ActiveKey);
                 }
                 else if (service == "tkbai" || service == "ticketbai")
                 {
                     fiscalMode = 2;
                     ticketBaiEnabled = true;
-                    ticketBaiUser = (info.TicketBaiUser ?? info.ActiveUser ?? info.Nif ?? "").Trim();
-                    ticketBaiKey = (info.TicketBaiKey ?? info.ActiveKey ?? "").Trim();
+                    ticketBaiUser = FirstNonBlank(info.TicketBaiUser, info.ActiveUser, info.Nif);
+                    ticketBaiKey = FirstNonBlank(info.TicketBaiKey, info.ActiveKey);
                 }
                 else if (service == "noverifactu")
                 {
@@ -1076,13 +1076,54 @@ END", conn))
                 return "";
             }
 
-            return s
-                .Replace("\\\\", "\\")
-                .Replace("\\\"", "\"")
-                .Replace("\\/", "/")
-                .Replace("\\r", "\r")
-                .Replace("\\n", "\n")
-                .Replace("\\t", "\t");
+            System.Text.StringBuilder sb = new System.Text.StringBuilder(s.Length);
+            for (int i = 0; i < s.Length; i++)
+            {
+                char c = s[i];
+                if (c != '\\' || i + 1 >= s.Length)
+                {
+                    sb.Append(c);
+                    continue;
+                }
+
+                char e = s[++i];
+                switch (e)
+                {
+                    case 'n': sb.Append('\n'); break;
+                    case 'r': sb.Append('\r'); break;
+                    case 't': sb.Append('\t'); break;
+                    case 'b': sb.Append('\b'); break;
+                    case 'f': sb.Append('\f'); break;
+                    case 'u':
+                        int code;
+                        if (i + 4 < s.Length && int.TryParse(s.Substring(i + 1, 4), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out code))
+                        {
+                            sb.Append((char)code);
+                            i += 4;
+                        }
+                        else
+                        {
+                            sb.Append('\\').Append('u');
+                        }
+                        break;
+                    default: sb.Append(e); break;
+                }
+            }
+
+            return sb.ToString();
+        }
+
+        private static string FirstNonBlank(params string[] values)
+        {
+            foreach (string v in values)
+            {
+                if (!string.IsNullOrWhiteSpace(v))
+                {
+                    return v.Trim();
+                }
+            }
+
+            return "";
         }
     }
 }
