@@ -869,24 +869,24 @@ ORDER BY OrderNo, ProductID;", conn);
                 conn.Open();
                 var cmd = new SqlCommand(@"
 UPDATE SalesHeader SET
-    TicketBAISerie      = @Serie,
-    TicketBAINumero     = @Numero,
-    TicketBAIQR         = @QR,
-    TicketBAITBAI       = @TBAI,
+    TicketBAISerie      = COALESCE(@Serie, TicketBAISerie),
+    TicketBAINumero     = COALESCE(@Numero, TicketBAINumero),
+    TicketBAIQR         = COALESCE(@QR, TicketBAIQR),
+    TicketBAITBAI       = COALESCE(@TBAI, TicketBAITBAI),
     TicketBAITipo       = @Tipo,
     TicketBAIEstado     = @Estado,
-    TicketBAIFecha      = @Fecha,
-    TicketBAIHora       = @Hora,
-    TicketBAITotal      = @Total,
-    TicketBAITotalFinal = @TotalFinal,
+    TicketBAIFecha      = COALESCE(@Fecha, TicketBAIFecha),
+    TicketBAIHora       = COALESCE(@Hora, TicketBAIHora),
+    TicketBAITotal      = COALESCE(@Total, TicketBAITotal),
+    TicketBAITotalFinal = COALESCE(@TotalFinal, TicketBAITotalFinal),
     TicketBAISentJson   = @SentJson,
     TicketBAIRespJson   = @RespJson,
     UpdateTime          = GETDATE()
 WHERE SalesNo = @SalesNo;", conn);
 
                 cmd.Parameters.AddWithValue("@SalesNo", salesNo);
-                // Empty or missing values are written as NULL. A resend that fails therefore
-                // clears any stored serie, number, QR and totals.
+                // Empty or missing values are passed as NULL. For the registration fields NULL keeps
+                // the stored value, so a resend that fails leaves stored serie, number, QR and totals.
                 cmd.Parameters.AddWithValue("@Serie", string.IsNullOrEmpty(result.TicketBAIResult.Serie) ? (object)DBNull.Value : (object)result.TicketBAIResult.Serie);
                 cmd.Parameters.AddWithValue("@Numero", result.TicketBAIResult.Numero.HasValue ? (object)result.TicketBAIResult.Numero.Value : (object)DBNull.Value);
                 cmd.Parameters.AddWithValue("@QR", string.IsNullOrEmpty(result.TicketBAIResult.QR) ? (object)DBNull.Value : (object)result.TicketBAIResult.QR);
