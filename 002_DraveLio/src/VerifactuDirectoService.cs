@@ -175,9 +175,9 @@ namespace DraveLio
                 }
 
                 X509Certificate2 cert = LoadCertificate(shop);
-                // A QR link already stored on the header is reused as it is, so a resend keeps the
-                // link from the first attempt.
-                string qr = !string.IsNullOrWhiteSpace(hdr.VerifactuQR)
+                // A QR link already stored on the header is reused as it is when the number is
+                // reused, so a resend keeps the link from the first attempt.
+                string qr = reusedExisting && !string.IsNullOrWhiteSpace(hdr.VerifactuQR)
                     ? hdr.VerifactuQR
                     : BuildQrContent(shop.FiscalProducerTaxID, facturaNo, issueDate, hdr.GrandTotal);
 
@@ -1806,7 +1806,7 @@ ORDER BY ISNULL(Numero,0) DESC;";
         {
             if (v == null || v == DBNull.Value) return 0m;
             decimal x;
-            if (decimal.TryParse(Convert.ToString(v), NumberStyles.Any, CultureInfo.InvariantCulture, out x))
+            if (decimal.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out x))
                 return x;
             if (decimal.TryParse(Convert.ToString(v), NumberStyles.Any, CultureInfo.CurrentCulture, out x))
                 return x;
