@@ -210,8 +210,8 @@ namespace DraveLio
             try
             {
                 // This runs for every outcome, including SKIP, DATA_MISMATCH and HTTP errors. A
-                // resend that returns no serie, numero or QR overwrites any values already stored
-                // on the sale with NULL.
+                // resend that returns no serie, numero or QR keeps any values already stored on
+                // the sale.
                 UpdateSalesHeaderVerifactu(connStr, salesNo, full);
             }
             catch
@@ -783,9 +783,9 @@ ORDER BY CAST(ISNULL(TaxRate,0) AS decimal(9,2));", conn);
                 conn.Open();
                 var cmd = new SqlCommand(@"
 UPDATE SalesHeader SET
-    VerifactuSerie    = @Serie,
-    VerifactuNumero   = @Numero,
-    VerifactuQR       = @QR,
+    VerifactuSerie    = COALESCE(@Serie, VerifactuSerie),
+    VerifactuNumero   = COALESCE(@Numero, VerifactuNumero),
+    VerifactuQR       = COALESCE(@QR, VerifactuQR),
     VerifactuEstado   = @Estado,
     VerifactuSentJson = @SentJson,
     VerifactuRespJson = @RespJson,
@@ -793,8 +793,8 @@ UPDATE SalesHeader SET
 WHERE SalesNo = @SalesNo;", conn);
 
                 cmd.Parameters.AddWithValue("@SalesNo",    salesNo);
-                // Empty values are stored as NULL, so a send without a response number clears
-                // Serie, Numero and QR.
+                // Empty values are passed as NULL. For Serie, Numero and QR the COALESCE then keeps
+                // the stored value.
                 cmd.Parameters.AddWithValue("@Serie",      string.IsNullOrEmpty(result.VerifactuResult.Serie) ? DBNull.Value : (object)result.VerifactuResult.Serie);
                 cmd.Parameters.AddWithValue("@Numero",     result.VerifactuResult.Numero.HasValue ? (object)result.VerifactuResult.Numero.Value : DBNull.Value);
                 cmd.Parameters.AddWithValue("@QR",         string.IsNullOrEmpty(result.VerifactuResult.QR) ? DBNull.Value : (object)result.VerifactuResult.QR);
