@@ -35,6 +35,7 @@ namespace QuareMex
 
         private bool _autoMode = false;
         private bool _autoTriggered = false;
+        private volatile bool _refreshDone = false;
 
         private readonly string _appDir;
         private string _connStr;
@@ -60,6 +61,7 @@ namespace QuareMex
                     t.Interval = 900;
                     t.Tick += (ss, ee) =>
                     {
+                        if (!_refreshDone) return;
                         t.Stop();
                         if (_cloud != null && NeedUpgrade())
                         {
@@ -171,6 +173,7 @@ namespace QuareMex
                 }
                 finally
                 {
+                    _refreshDone = true;
                     SetBusy(false);
                 }
             });
