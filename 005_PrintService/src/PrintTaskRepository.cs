@@ -347,20 +347,22 @@ UPDATE dbo.Printsetting
                 var legacyAddress = string.Empty;
                 var zoneName = string.Empty;
 
-                // The IF guard returns no result set when the table or address columns are absent,
+                // The IF guard returns no result set when the table or its address or zone columns are absent,
                 // so the reader simply finds no row and the order counts as non-delivery unless
                 // the task's zone says otherwise.
                 const string holdSql = @"
 IF OBJECT_ID(N'dbo.HoldHeader', N'U') IS NOT NULL
    AND COL_LENGTH('dbo.HoldHeader','DomicilioAddressID') IS NOT NULL
    AND COL_LENGTH('dbo.HoldHeader','DomicilioAddress') IS NOT NULL
+   AND COL_LENGTH('dbo.HoldHeader','ZonaName') IS NOT NULL
 BEGIN
+    EXEC sp_executesql N'
     SELECT TOP 1
            ISNULL(DomicilioAddressID,0) AS DomicilioAddressID,
-           ISNULL(DomicilioAddress,N'') AS DomicilioAddress,
-           ISNULL(ZonaName,N'') AS ZonaName
+           ISNULL(DomicilioAddress,N'''') AS DomicilioAddress,
+           ISNULL(ZonaName,N'''') AS ZonaName
     FROM dbo.HoldHeader WITH (NOLOCK)
-    WHERE HoldID=@HoldID;
+    WHERE HoldID=@HoldID;', N'@HoldID INT', @HoldID=@HoldID;
 END";
 
                 using (var cmd = new SqlCommand(holdSql, conn))
@@ -639,10 +641,10 @@ BEGIN
         ALTER TABLE dbo.PrintGroupPrinter ADD Copies INT NOT NULL CONSTRAINT DF_PrintGroupPrinter_Copies DEFAULT(1);
     END;
 
-    UPDATE dbo.PrintGroupPrinter
+    EXEC(N'UPDATE dbo.PrintGroupPrinter
        SET Copies = CASE WHEN ISNULL(Copies,0) <= 0 THEN 1 ELSE Copies END,
            PaperType = CASE WHEN ISNULL(PaperType,0) IN (40,80) THEN PaperType ELSE 80 END,
-           PrintMode = CASE WHEN ISNULL(PrintMode,0) IN (1,2) THEN PrintMode ELSE 1 END;
+           PrintMode = CASE WHEN ISNULL(PrintMode,0) IN (1,2) THEN PrintMode ELSE 1 END;');
 END";
             using (var cmd = new SqlCommand(sql, conn))
                 cmd.ExecuteNonQuery();
