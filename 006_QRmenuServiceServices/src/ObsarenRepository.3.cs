@@ -202,8 +202,9 @@ public partial class ObsarenRepository
         if (hasComboExtra) { cols.Add("ComboExtraPrice"); vals.Add("@ce"); }
         var optionalCols = cols.Count == 0 ? "" : "," + string.Join(",", cols);
         var optionalVals = vals.Count == 0 ? "" : "," + string.Join(",", vals);
-        await ExecuteTx(conn, tx, $@"INSERT INTO HoldDetail(HoldID, OrderNo, ProductID, ProductName, ProductName2, SplitNo, Qty, UnitPrice, DiscountRate, TaxRate, LineSubtotal, LineTax, LineTotal, IsSentToKitchen, IsPrepared, IsDelivered, ItemRemark, isprint, KitchenTaskCreated, ordertime, printer, camarero, ReturnTime, ReqRate, LineaReq, CostPrice, CondimentText{optionalCols})
-VALUES(@h,@no,@pid,@pn,@pn2,@split,@qty,@up,@dr,@taxrate,@sub,@ltax,@total,0,0,0,@remark,0,0,NULL,@printer,@user,NULL,@req,@lineareq,@cost,@cond{optionalVals})", p =>
+        var newId = await ScalarTx(conn, tx, $@"INSERT INTO HoldDetail(HoldID, OrderNo, ProductID, ProductName, ProductName2, SplitNo, Qty, UnitPrice, DiscountRate, TaxRate, LineSubtotal, LineTax, LineTotal, IsSentToKitchen, IsPrepared, IsDelivered, ItemRemark, isprint, KitchenTaskCreated, ordertime, printer, camarero, ReturnTime, ReqRate, LineaReq, CostPrice, CondimentText{optionalCols})
+VALUES(@h,@no,@pid,@pn,@pn2,@split,@qty,@up,@dr,@taxrate,@sub,@ltax,@total,0,0,0,@remark,0,0,NULL,@printer,@user,NULL,@req,@lineareq,@cost,@cond{optionalVals});
+SELECT CAST(ISNULL(SCOPE_IDENTITY(),0) AS int)", p =>
         {
             p.AddWithValue("@h", holdId);
             p.AddWithValue("@no", I(r["OrderNo"]));
@@ -230,7 +231,7 @@ VALUES(@h,@no,@pid,@pn,@pn2,@split,@qty,@up,@dr,@taxrate,@sub,@ltax,@total,0,0,0
             if (hasComboGroup) p.Add("@cg", System.Data.SqlDbType.NVarChar, 100).Value = string.IsNullOrWhiteSpace(S(r["ComboGroupName"])) ? DBNull.Value : S(r["ComboGroupName"]);
             if (hasComboExtra) p.AddWithValue("@ce", D(r["ComboExtraPrice"]));
         });
-        return Convert.ToInt32(await ScalarTx(conn, tx, "SELECT ISNULL(MAX(HoldDetailID),0) FROM HoldDetail WHERE HoldID=@h", p => p.AddWithValue("@h", holdId)) ?? 0);
+        return newId == null || newId == DBNull.Value ? 0 : Convert.ToInt32(newId);
     }
 
     private static string EncryptQrSecret(string plain)
