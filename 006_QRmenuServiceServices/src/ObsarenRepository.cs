@@ -470,10 +470,23 @@ WHERE HoldDetailID=@id
                 if (!printersByGroup.TryGetValue(printGroupId, out var printers))
                     printers = new List<object>();
 
-                // Groups with no configured printer are skipped, yet their lines were already
-                // marked above, so they are not retried on a later call.
+                // Groups with no configured printer are skipped and their lines are unmarked
+                // again, so they are retried on a later call.
                 if (printers.Count == 0)
+                {
+                    foreach (var r in grp)
+                    {
+                        int unmarkId = I(r["HoldDetailID"]);
+                        await ExecuteTx(conn, tx, @"
+UPDATE HoldDetail
+SET KitchenTaskCreated=0
+WHERE HoldDetailID=@id", p =>
+                        {
+                            p.AddWithValue("@id", unmarkId);
+                        });
+                    }
                     continue;
+                }
 
                 var payload = new
                 {
