@@ -200,6 +200,11 @@ namespace DraveLio.Tests
                 Assert.Equal(sales, Sales());
                 Assert.Single((System.Collections.IList)Ui.Get(f, "_cartLines"));
             }
+
+            // a terminal's "no autorizada" holds the word for authorised, and is a decline
+            var declined = new Redsys.PayResult { RawXml = "<resultado>Operación no autorizada</resultado>" };
+            typeof(Redsys).GetMethod("FillFromXmlOrText", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { declined });
+            Assert.False(declined.Authorized);
         }
 
         /// <summary>A weighed product scanned on either screen with the scale at [SCALES] COM: the weight becomes the line's quantity.</summary>

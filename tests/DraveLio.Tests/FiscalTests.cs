@@ -160,6 +160,10 @@ VALUES ((SELECT SalesID FROM SalesHeader WHERE SalesNo=@p0), 1, 1, N'Pan', 1, 12
             Shop(1, "VerifactuEnabled=1, VerifactuUser='B12345678', VerifactuPassword='clave1'");
             string no = NewSale();
             Assert.True(VerifactuService.ResendInvoiceBySalesNo(fx.ConnStr, no).VerifactuResult.Success);
+            // a later resend that fails leaves the serie, number and QR the cancellation needs
+            fx.Stop();
+            try { Assert.False(VerifactuService.ResendInvoiceBySalesNo(fx.ConnStr, no).VerifactuResult.Success); }
+            finally { fx.Start(); }
 
             var c = VerifactuService.CancelInvoiceBySalesNo(fx.ConnStr, no);
 
@@ -225,6 +229,10 @@ VALUES ((SELECT SalesID FROM SalesHeader WHERE SalesNo=@p0), 1, 1, N'Pan', 1, 12
             TicketBaiShop();
             string no = NewSale();
             CheckoutTicketBai(no);
+            // a later resend that fails leaves the serie, number and TBAI code the cancellation needs
+            fx.Stop();
+            try { Assert.False(TicketBAIService.ResendInvoiceBySalesNo(fx.ConnStr, no).TicketBAIResult.Success); }
+            finally { fx.Start(); }
 
             var c = TicketBAIService.CancelInvoiceBySalesNo(fx.ConnStr, no);
 

@@ -34,6 +34,7 @@ CREATE TABLE vale (DocumentoNo varchar(30), Fecha date, DocumentoOrigenNo varcha
 INSERT INTO vale VALUES ('V0001', '2026-01-10', '0', '123', 15.50, 'L1', 'devolucion', 0, '2026-01-10 10:00:00', NULL, 'nota', 3);");
 
             Import("btnImport", f => Set(f, "txtHost", "127.0.0.1"));
+            Import("btnImport", f => Set(f, "txtHost", "127.0.0.1")); // a second run adds no voucher twice
 
             AssertBohao();
             Assert.Equal("123:15.50:V0001:False:L1 nota:devolucion:3", Rows("SELECT SalesID, Amount, ValeCode, IsUsed, Remark, Razon, UserName FROM Vale"));
@@ -49,6 +50,7 @@ INSERT INTO vale VALUES ('V0002', 8.25, '2026-01-11', 'L2', '2026-01-11 12:30:00
   ('V0003', 3.00, '2026-01-12', 'L3', '2026-01-12 09:00:00', 1, NULL, '');");
 
             Import("btnImportBH297", f => Set(f, "txtHost", "127.0.0.1"));
+            Import("btnImportBH297", f => Set(f, "txtHost", "127.0.0.1")); // a second run adds no voucher twice
 
             AssertBohao();
             Assert.Equal("8.25:V0002:2026-01-11 12:30:00:False:L2ok|3.00:V0003:2026-01-12 09:00:00:True:L3",
@@ -75,12 +77,14 @@ CREATE TABLE dbo.Vouchers (VouchersID int, OrderID nvarchar(30), OrderDate datet
 INSERT INTO dbo.Vouchers VALUES (1, N'456', '2026-01-12 09:00:00', -12.40, 0);");
 
             Import("btnImportDensen", f => SourceBoxes(f, source));
+            Rows("UPDATE Clients SET Puntos = 7");
+            Import("btnImportDensen", f => SourceBoxes(f, source)); // a second run keeps the points and adds no voucher twice
 
             Assert.Equal("1:Bebidas|2:Comida", Rows("SELECT ClaseID, ClaseName FROM Articuloclase ORDER BY ClaseID"));
             Assert.Equal("11:8410001:Agua:1:7:0.20:0.50:0.45:0.40:21.00|12:8410002:Pan:2:7:0.30:1.20:1.10:1.00:10.00|13:8410003:Leche:1:7:0.60:1.10:1.00:0.90:10.00",
                 Rows("SELECT ProductID, BarCode, ProductName, CategoryID, SupplierID, PricePurchase, UnitPrice, UnitPrice2, UnitPrice3, Tax FROM Articulo ORDER BY ProductID"));
             Assert.Equal("11:24.000|12:0.000|13:0.000", Rows("SELECT ProductID, UnitsInStock FROM Inventario ORDER BY ProductID"));
-            Assert.Equal("5:Cliente Uno:B12345678:C/ Mayor 1:28001:Madrid:600111222:uno@example.com:5.00", Rows("SELECT ClientID, NombreES, CIF, Domicilio, CodigoPostal, Poblacion, Telefono, Email, Descuento FROM Clients"));
+            Assert.Equal("5:Cliente Uno:B12345678:C/ Mayor 1:28001:Madrid:600111222:uno@example.com:5.00:7.00", Rows("SELECT ClientID, NombreES, CIF, Domicilio, CodigoPostal, Poblacion, Telefono, Email, Descuento, Puntos FROM Clients"));
             Assert.Equal("7:Proveedor Siete:Ana:C/ Sol 7 28002 Madrid Madrid:CIF B7", Rows("SELECT SupplierID, SupplierName, ContactName, Address, Note FROM Suppliers"));
             Assert.Equal("456:12.40:456:False", Rows("SELECT SalesID, Amount, ValeCode, IsUsed FROM Vale"));
         }
@@ -106,12 +110,14 @@ CREATE TABLE dbo.t_sys_sup_info ([bx#] int, [mc] nvarchar(100), [lxr] nvarchar(5
 INSERT INTO dbo.t_sys_sup_info VALUES (7, N'Proveedor Siete', N'Ana', N'910000007', N'C/ Sol 7', N'28002', N'CIF B7');");
 
             Import("btnImportTCLY", f => SourceBoxes(f, source));
+            Rows("UPDATE Clients SET Puntos = 7");
+            Import("btnImportTCLY", f => SourceBoxes(f, source)); // a second run keeps the client's points
 
             Assert.Equal("1:Bebidas|2:Comida", Rows("SELECT ClaseID, ClaseName FROM Articuloclase ORDER BY ClaseID"));
             Assert.Equal("21:8410001:Agua:1:7:0.20:0.50:0.45:0.40:21.00|22:8410002:Pan:2:7:0.30:1.20:1.10:1.00:21.00|23:8410003:Leche:1:7:0.60:1.10:1.00:0.90:21.00",
                 Rows("SELECT ProductID, BarCode, ProductName, CategoryID, SupplierID, PricePurchase, UnitPrice, UnitPrice2, UnitPrice3, Tax FROM Articulo ORDER BY ProductID"));
             Assert.Equal("21:24.000", Rows("SELECT ProductID, UnitsInStock FROM Inventario"));
-            Assert.Equal("5:Cliente Uno:B12345678:600111222:5.00:卡号:C001 vip", Rows("SELECT ClientID, NombreES, CIF, Telefono, Descuento, Observacion FROM Clients"));
+            Assert.Equal("5:Cliente Uno:B12345678:600111222:5.00:卡号:C001 vip:7.00", Rows("SELECT ClientID, NombreES, CIF, Telefono, Descuento, Observacion, Puntos FROM Clients"));
             Assert.Equal("7:Proveedor Siete:Ana:C/ Sol 7 28002:CIF B7", Rows("SELECT SupplierID, SupplierName, ContactName, Address, Note FROM Suppliers"));
         }
 

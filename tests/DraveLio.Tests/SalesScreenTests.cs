@@ -147,6 +147,16 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
         static void Key(Form f, Keys k, params Action<Form>[] steps) =>
             Ui.Modal(() => Ui.Call(f, f is FormMain ? "FormMain_KeyDown" : "TxtBarcodeInput_KeyDown", null, new KeyEventArgs(k)), steps);
 
+        /// <summary>The number pad: presses its keys, then OK.</summary>
+        static Action<Form> PadKeys(string keys) => p =>
+        {
+            foreach (char k in keys)
+                Buttons(p).First(b => b.Text == k.ToString()).PerformClick();
+            ((FormNumberPad)p).OkButton.PerformClick();
+        };
+
+        static IEnumerable<Button> Buttons(Control c) => c.Controls.Cast<Control>().SelectMany(x => x is Button b ? new[] { b } : Buttons(x));
+
         static List<VirtualCartLine> Cart(Form f) => (List<VirtualCartLine>)Ui.Get(f, "_cartLines");
 
         static string Lines(Form f) => string.Join("; ", Cart(f).Select(l => l.ProductName + " " + l.Qty.ToString("0.###") + "x" + l.Price.ToString("0.00") + "-" + l.Discount.ToString("0.##") + "%=" + l.Total.ToString("0.00")));
@@ -186,8 +196,10 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
         {
             var f = Open(keyboard);
             Scan(f, "2001");
+            // OK on an empty entry keeps the pad open, and the line its quantity
+            Key(f, Keys.Pause, p => { Ui.Pad("")(p); Assert.Equal(DialogResult.None, p.DialogResult); p.Close(); });
             Key(f, Keys.Pause, Ui.Pad("3"));
-            Key(f, Keys.Prior, Ui.Pad("3.50"));
+            Key(f, Keys.Prior, PadKeys("3.50"));
             Key(f, Keys.Divide, Ui.Pad("10"));
             // 3 x 3.50 = 10.50, less 10 % = 9.45
             Assert.Equal("Bocadillo 3x3.50-10%=9.45", Lines(f));
