@@ -231,6 +231,28 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
         }
 
         [Fact]
+        public void KioscoPriceBarcodeChargesTheAmountOnItsLabel()
+        {
+            db.Exec("UPDATE ShopInfo SET FoodBarcodeMode = 1; INSERT INTO Articulo (BarCode, ProductName, UnitPrice, Tax) VALUES ('123456', N'Jamón', 100.00, 10)");
+            try
+            {
+                using (var k = new FormKiosco(1, "Admin", "Admin"))
+                {
+                    k.Show();
+                    Call(k, "EnterCheckoutScreen");
+                    ((TextBox)Get(k, "txtScan")).Text = "2123456012370";
+                    Call(k, "TxtScan_KeyDown", null, new KeyEventArgs(Keys.Enter));
+                    // 12.37 at 100.00 a kilo is 0.124 kg, and the line charges the label's 12.37
+                    var line = ((DataGridView)Get(k, "dgvCart")).Rows[0];
+                    string qtyTotal = Convert.ToDecimal(line.Cells["Qty"].Value).ToString("0.###") + ":" + line.Cells["Total"].Value;
+                    Call(k, "ShowStartScreen");
+                    Assert.Equal("0.124:12.37", qtyTotal);
+                }
+            }
+            finally { db.Exec("UPDATE ShopInfo SET FoodBarcodeMode = 0"); }
+        }
+
+        [Fact]
         public void ShortCashPaymentShowsMessageAndWritesNothing()
         {
             int sales = db.Rows("SELECT SalesID FROM SalesHeader").Rows.Count;
