@@ -223,7 +223,7 @@ namespace DraveLio
         // =========================
         //  单品进货：基于当前产品生成新的入库单
         // =========================
-#if DUPLICATE_COPY // 另一份 QuickSupplierItem（FormArticulo.6.cs 为构建的一份）
+#if DUPLICATE_COPY // 另一份 QuickSupplierItem（FormArticulo.Types.cs 为构建的一份）
         private sealed class QuickSupplierItem
         {
             public int SupplierID { get; set; }

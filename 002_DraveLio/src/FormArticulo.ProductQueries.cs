@@ -13,7 +13,7 @@ namespace DraveLio
 {
     public partial class FormArticulo : Form
     {
-#if DUPLICATE_COPY // 另一份 UpdateStatsFromDataTable（FormArticulo.4.cs 为构建的一份）
+#if DUPLICATE_COPY // 另一份 UpdateStatsFromDataTable（FormArticulo.Edit.cs 为构建的一份）
         private void UpdateStatsFromDataTable(System.Data.DataTable table, int totalFromDb)
         {
             try
@@ -578,7 +578,7 @@ if (dt.Columns.Contains(COL_IsWeightProduct)) dt.Columns[COL_IsWeightProduct].Re
             }
         }
 
-#if DUPLICATE_COPY // 另一份 DeleteBatchResult（FormArticulo.6.cs 为构建的一份）及只用它的 DeleteProductsSafelyAsync（无调用者）
+#if DUPLICATE_COPY // 另一份 DeleteBatchResult（FormArticulo.Types.cs 为构建的一份）及只用它的 DeleteProductsSafelyAsync（无调用者）
         // ===== 删除商品（UI 异步）=====
         private sealed class DeleteBatchResult
         {
