@@ -232,15 +232,15 @@ namespace DraveLio
                 {
                     fiscalMode = 1;
                     verifactuEnabled = true;
-                    verifactuUser = FirstNonBlank(info.VerifactuUser, info.ActiveUser, info.Nif);
-                    verifactuKey = FirstNonBlank(info.VerifactuKey, info.ActiveKey);
+                    verifactuUser = VerifactuDirectoService.FirstNotEmpty(info.VerifactuUser, info.ActiveUser, info.Nif);
+                    verifactuKey = VerifactuDirectoService.FirstNotEmpty(info.VerifactuKey, info.ActiveKey);
                 }
                 else if (service == "tkbai" || service == "ticketbai")
                 {
                     fiscalMode = 2;
                     ticketBaiEnabled = true;
-                    ticketBaiUser = FirstNonBlank(info.TicketBaiUser, info.ActiveUser, info.Nif);
-                    ticketBaiKey = FirstNonBlank(info.TicketBaiKey, info.ActiveKey);
+                    ticketBaiUser = VerifactuDirectoService.FirstNotEmpty(info.TicketBaiUser, info.ActiveUser, info.Nif);
+                    ticketBaiKey = VerifactuDirectoService.FirstNotEmpty(info.TicketBaiKey, info.ActiveKey);
                 }
                 else if (service == "noverifactu")
                 {
@@ -1111,19 +1111,6 @@ END", conn))
             }
 
             return sb.ToString();
-        }
-
-        private static string FirstNonBlank(params string[] values)
-        {
-            foreach (string v in values)
-            {
-                if (!string.IsNullOrWhiteSpace(v))
-                {
-                    return v.Trim();
-                }
-            }
-
-            return "";
         }
     }
 }

@@ -1865,7 +1865,7 @@ ORDER BY ISNULL(Numero,0) DESC;";
             return NullToEmpty(shop.FiscalProducerName);
         }
 
-        private static string FirstNotEmpty(params string[] values)
+        internal static string FirstNotEmpty(params string[] values)
         {
             if (values == null) return "";
             for (int i = 0; i < values.Length; i++)
