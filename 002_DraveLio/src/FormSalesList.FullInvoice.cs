@@ -381,6 +381,7 @@ WHERE SalesNo = @SalesNo;", conn, tx))
                     catch (Exception exNew)
                     {
                         // 完整发票没拿到 OK：回滚 SalesHeader 到转换前状态，保留原简易票 XML/QR/状态
+                        string rollbackError = null;
                         try
                         {
                             using (SqlConnection conn3 = new SqlConnection(_connStr))
@@ -413,18 +414,13 @@ WHERE SalesNo = @SalesNo;", conn3))
                         }
                         catch (Exception exRollback)
                         {
-                            MessageBox.Show(
-                                Lang.TMulti("SalesList.Msg.ConvertToFullFail", "转换失败：\n") + exNew.Message + "\n\n" + exRollback.Message,
-                                Lang.TMulti("SalesList.Title.Error", "错误"),
-                                MessageBoxButtons.OK,
-                                MessageBoxIcon.Error);
-
-                            LoadData();
-                            return;
+                            rollbackError = exRollback.Message;
                         }
 
                         MessageBox.Show(
-                            Lang.TMulti("SalesList.Msg.UploadFullFailRollback", "完整发票上传失败，已自动恢复原简易发票状态。\n") + exNew.Message,
+                            rollbackError == null
+                                ? Lang.TMulti("SalesList.Msg.UploadFullFailRollback", "完整发票上传失败，已自动恢复原简易发票状态。\n") + exNew.Message
+                                : Lang.TMulti("SalesList.Msg.ConvertToFullFail", "转换失败：\n") + exNew.Message + "\n\n" + rollbackError,
                             Lang.TMulti("SalesList.Title.Error", "错误"),
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Error);
