@@ -151,9 +151,7 @@ namespace DraveLio.Tests
 
         /// <summary>Clicks the button with this text on the window (pickers).</summary>
         static Action<Form> Pick(string text) => f =>
-            All(f).OfType<Button>().First(b => b.Text == text).PerformClick();
-
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+            Ui.All(f).OfType<Button>().First(b => b.Text == text).PerformClick();
 
         /// <summary>The client picker: chooses the client by name and confirms.</summary>
         internal static Action<Form> Client(string name) => f =>
@@ -180,7 +178,7 @@ namespace DraveLio.Tests
                 string detail = null;
                 var onDouble = typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.Instance | BindingFlags.NonPublic);
                 Modal(() => onDouble.Invoke(g, new object[] { new DataGridViewCellEventArgs(g.Columns["SalesNo"].Index, 2) }),
-                    w => { detail = All(w).OfType<TextBox>().Single().Text; w.Close(); });
+                    w => { detail = Ui.All(w).OfType<TextBox>().Single().Text; w.Close(); });
                 Assert.Contains("[841000000001]Leche entera", detail);
                 Assert.Contains("12.10", detail);
 
@@ -367,7 +365,7 @@ VALUES (1, 'S-0001', 'F2', 'NVF', 1, 'NVF1', @p0, 'Tienda', 'B99999999', 2.10, 1
                     {
                         w.AcceptButton.PerformClick(); // no reference: the dialog stays open
                         Assert.Equal(DialogResult.None, w.DialogResult);
-                        All(w).OfType<TextBox>().Single().Text = "REQ-2024-1";
+                        Ui.All(w).OfType<TextBox>().Single().Text = "REQ-2024-1";
                         w.AcceptButton.PerformClick();
                     },
                     Box("请先输入 AEAT requerimiento 参考号"), SaveAs(req), Box("共 1 条记录"));

@@ -94,7 +94,7 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
             return fi != null ? (string)fi.GetValue(f) : string.Join(" ", All(f).Select(c => c.Text));
         }
 
-        static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
         public static Action<Form> Answer(DialogResult r, string text = "") => f =>
         {
@@ -151,11 +151,9 @@ INSERT INTO Clients (NombreES, CIF, facturaconiva, precioconiva, facturaconReq, 
         static Action<Form> PadKeys(string keys) => p =>
         {
             foreach (char k in keys)
-                Buttons(p).First(b => b.Text == k.ToString()).PerformClick();
+                Ui.All(p).OfType<Button>().First(b => b.Text == k.ToString()).PerformClick();
             ((FormNumberPad)p).OkButton.PerformClick();
         };
-
-        static IEnumerable<Button> Buttons(Control c) => c.Controls.Cast<Control>().SelectMany(x => x is Button b ? new[] { b } : Buttons(x));
 
         static List<VirtualCartLine> Cart(Form f) => (List<VirtualCartLine>)Ui.Get(f, "_cartLines");
 
