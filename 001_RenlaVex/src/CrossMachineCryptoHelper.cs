@@ -96,7 +96,8 @@ namespace RenlaVex
         }
 
         /// <summary>
-        /// Compatibility with old plaintext/DPAPI data
+        /// Compatibility with old plaintext/DPAPI data: DPAPI is tried first, as DecryptString never fails
+        /// (it falls back to Base64 and then to the text itself).
         /// </summary>
         public static string DecryptStringSafe(string text)
         {
@@ -105,20 +106,13 @@ namespace RenlaVex
 
             try
             {
-                return DecryptString(text);
+                byte[] cipherBytes = Convert.FromBase64String(text);
+                byte[] plainBytes = ProtectedData.Unprotect(cipherBytes, null, DataProtectionScope.LocalMachine);
+                return Encoding.UTF8.GetString(plainBytes);
             }
             catch
             {
-                try
-                {
-                    byte[] cipherBytes = Convert.FromBase64String(text);
-                    byte[] plainBytes = ProtectedData.Unprotect(cipherBytes, null, DataProtectionScope.LocalMachine);
-                    return Encoding.UTF8.GetString(plainBytes);
-                }
-                catch
-                {
-                    return text;
-                }
+                return DecryptString(text);
             }
         }
     }

@@ -222,7 +222,8 @@ CREATE TABLE dbo.PuntosLog (
 );
 
 -- ===== Users =====
--- PasswordHash holds the password as typed (FormLogin compares it as plain text).
+-- PasswordHash holds FormUserEdit.HashPassword's salted hash, or a plain password (the admin row below,
+-- FormInitialize's reset) that FormLogin compares as it is.
 CREATE TABLE dbo.Users (
     UserID int IDENTITY(1,1) NOT NULL CONSTRAINT PK_Users PRIMARY KEY,
     LoginName nvarchar(50) NOT NULL,

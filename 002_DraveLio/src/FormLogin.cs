@@ -730,17 +730,19 @@ SELECT
     Perm_Maintenance,
     Perm_DailyClose,
     Perm_StockIn,
-ISNULL(Perm_NewVale,0) AS Perm_NewVale
+ISNULL(Perm_NewVale,0) AS Perm_NewVale,
+PasswordHash
 FROM Users
 WHERE LoginName=@u
-  AND PasswordHash=@p
   AND IsActive=1", conn);
                     cmd.Parameters.AddWithValue("@u", login);
-                    cmd.Parameters.AddWithValue("@p", pwd);
 
                     using (SqlDataReader r = cmd.ExecuteReader())
                     {
-                        if (!r.Read())
+                        // The first active row of that name whose stored password matches (FormUserEdit.PasswordMatches).
+                        bool found;
+                        while ((found = r.Read()) && !FormUserEdit.PasswordMatches(pwd, r["PasswordHash"].ToString())) { }
+                        if (!found)
                         {
                             // 验证失败时重置输入
                             txtPassword.Clear();

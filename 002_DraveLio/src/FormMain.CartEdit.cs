@@ -47,9 +47,7 @@ namespace DraveLio
             }
             catch
             {
-                // A failed query is cached as 0 like a missing row, so that IVA rate gets no
-                // surcharge until the cache entry is replaced.
-                _reqRateByIva[ivaRate] = 0m;
+                // A failed query gives 0 for this line only; it is not cached, so the next line asks again.
                 return 0m;
             }
         }

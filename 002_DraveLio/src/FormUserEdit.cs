@@ -1,6 +1,7 @@
 using System;
 using System.Data.SqlClient;
 using System.IO;
+using System.Security.Cryptography;
 using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
@@ -18,6 +19,33 @@ namespace DraveLio
             {
                 return _userId.HasValue && _userId.Value == 1;
             }
+        }
+
+        /// <summary>
+        /// A password as Users.PasswordHash stores it: "pbkdf2:" + Base64 salt + ":" + Base64 PBKDF2-SHA256 hash.
+        /// </summary>
+        internal static string HashPassword(string password)
+        {
+            byte[] salt = new byte[16];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(salt);
+            return HashPassword(password, salt);
+        }
+
+        static string HashPassword(string password, byte[] salt)
+        {
+            using (var kdf = new Rfc2898DeriveBytes(password, salt, 10000, HashAlgorithmName.SHA256))
+                return "pbkdf2:" + Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(kdf.GetBytes(32));
+        }
+
+        /// <summary>
+        /// FormLogin's check. A value without the "pbkdf2:" mark is a plain password (the schema's admin,
+        /// FormInitialize's reset to 1111, rows saved before hashing) and is compared as it is.
+        /// </summary>
+        internal static bool PasswordMatches(string password, string stored)
+        {
+            if (!stored.StartsWith("pbkdf2:", StringComparison.Ordinal)) return password == stored;
+            string[] parts = stored.Split(':');
+            return parts.Length == 3 && HashPassword(password, Convert.FromBase64String(parts[1])) == stored;
         }
 
         /// <summary>
@@ -515,7 +543,7 @@ WHERE UserID=@id;", conn))
                         }
 
                         if (updatePassword)
-                            cmd.Parameters.AddWithValue("@PasswordHash", txtPassword.Text.Trim());
+                            cmd.Parameters.AddWithValue("@PasswordHash", HashPassword(txtPassword.Text.Trim()));
 
                         cmd.ExecuteNonQuery();
                     }
@@ -544,7 +572,7 @@ VALUES
 ", conn))
                     {
                         cmd.Parameters.AddWithValue("@LoginName", txtLoginName.Text.Trim());
-                        cmd.Parameters.AddWithValue("@PasswordHash", txtPassword.Text.Trim());
+                        cmd.Parameters.AddWithValue("@PasswordHash", HashPassword(txtPassword.Text.Trim()));
                         cmd.Parameters.AddWithValue("@FullName", txtFullName.Text.Trim());
                         cmd.Parameters.AddWithValue("@Role", cbRole.Text);
                         cmd.Parameters.AddWithValue("@Phone", txtPhone.Text.Trim());

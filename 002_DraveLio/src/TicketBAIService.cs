@@ -214,7 +214,8 @@ namespace DraveLio
                     if (decimal.TryParse(ExtractJsonNumber(json2, "\"total_final\""), NumberStyles.Number, CultureInfo.InvariantCulture, out totFinal))
                         full.TicketBAIResult.TotalFinal = totFinal;
 
-                    full.TicketBAIResult.Success = string.Equals(full.TicketBAIResult.Estado, "Grabada", StringComparison.OrdinalIgnoreCase) || http.Success;
+                    full.TicketBAIResult.Success = string.Equals(full.TicketBAIResult.Estado, "Grabada", StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(full.TicketBAIResult.Estado, "OK", StringComparison.OrdinalIgnoreCase); // PostJson's Estado for a reply without one
                 }
 
                 LogTicketBAIDetail(salesNo, json, http.RawResponse, full.TicketBAIResult.Success, full.TicketBAIResult.Estado);

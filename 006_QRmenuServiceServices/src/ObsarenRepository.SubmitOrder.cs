@@ -264,7 +264,7 @@ SELECT CAST(ISNULL(SCOPE_IDENTITY(),0) AS int)", p =>
     private static string NewDomicilioToken(string email)
     {
         email = NormalizeEmail(email);
-        using var sha = System.Security.Cryptography.SHA256.Create();
+        using var sha = new System.Security.Cryptography.HMACSHA256(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
         var data = Encoding.UTF8.GetBytes("OBSAREN_QRMENU_DOMICILIO_LOGIN_V1|" + email);
         return Convert.ToHexString(sha.ComputeHash(data)).ToLowerInvariant();
     }

@@ -221,6 +221,22 @@ VALUES ((SELECT SalesID FROM SalesHeader WHERE SalesNo=@p0), 1, 1, N'Pan', 1, 12
             Assert.Contains("&nf=" + h["TicketBAINumero"] + "&i=12.10", (string)h["TicketBAIQR"]);
             Assert.Equal(DateTime.Now.ToString("dd-MM-yyyy"), h["TicketBAIFecha"]);
             Assert.Equal(12.10m, h["TicketBAITotal"]);
+
+            // a 2xx reply whose estado is not Grabada registers nothing
+            string url = "http://127.0.0.1:" + FiscalServersFixture.FreePort() + "/";
+            var service = new HttpListener();
+            service.Prefixes.Add(url);
+            service.Start();
+            service.BeginGetContext(ar =>
+            {
+                var c = service.EndGetContext(ar);
+                byte[] body = System.Text.Encoding.UTF8.GetBytes("{\"estado\":\"Rechazada\",\"error\":\"NIF\"}");
+                c.Response.OutputStream.Write(body, 0, body.Length);
+                c.Response.Close();
+            }, null);
+            LocalSettings.Set("Fiscal", "TicketBAIApiUrl", url.TrimEnd('/'));
+            try { Assert.False(CheckoutTicketBai(NewSale()).TicketBAIResult.Success); }
+            finally { service.Close(); LocalSettings.Set("Fiscal", "TicketBAIApiUrl", fx.Url); }
         }
 
         [Fact]

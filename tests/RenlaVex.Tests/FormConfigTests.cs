@@ -39,6 +39,13 @@ namespace RenlaVex.Tests
                 Assert.Equal("PosTest", Field<TextBox>(f, "txtDatabase").Text);
                 Assert.Equal("Sa12345", Field<TextBox>(f, "txtPassword").Text);
             }
+
+            // a dbconfig from before, its password DPAPI-protected
+            byte[] dpapi = System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes("Viejo123"), null,
+                System.Security.Cryptography.DataProtectionScope.LocalMachine);
+            File.WriteAllLines(path, new[] { "Server=127.0.0.1,14330", "Password=" + Convert.ToBase64String(dpapi) });
+            using (var f = new FormConfig())
+                Assert.Equal("Viejo123", Field<TextBox>(f, "txtPassword").Text);
         }
 
         [Fact]
