@@ -264,9 +264,9 @@ SELECT CAST(ISNULL(SCOPE_IDENTITY(),0) AS int)", p =>
     private static string NewDomicilioToken(string email)
     {
         email = NormalizeEmail(email);
-        using var sha = new System.Security.Cryptography.HMACSHA256(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        using var hmac = new System.Security.Cryptography.HMACSHA256(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
         var data = Encoding.UTF8.GetBytes("OBSAREN_QRMENU_DOMICILIO_LOGIN_V1|" + email);
-        return Convert.ToHexString(sha.ComputeHash(data)).ToLowerInvariant();
+        return Convert.ToHexString(hmac.ComputeHash(data)).ToLowerInvariant();
     }
 
     public async Task<object> QrDomicilioBootstrapAsync()
